@@ -7,9 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using Newtonsoft.Json;
-using PharmaApi.Connections;
-using PharmaApi.Message;
-using PharmaCommon.Models.Authentication;
 using PharmaCommon.Services;
 
 namespace PharmaApi.Controllers

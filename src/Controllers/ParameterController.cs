@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using PharmaApi.Dtos;
-using PharmaApi.ResponseModel;
 using PharmaApi.Services;
 using PharmaCommon.Data;
 using PharmaCommon.Models.Setting;

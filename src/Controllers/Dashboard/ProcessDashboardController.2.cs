@@ -8,8 +8,6 @@ using System.IdentityModel.Tokens.Jwt;
 using PharmaApi.Services; 
 using PharmaCommon.Services;
 using PharmaCommon.Models.Log;
-using PharmaCommon.Models.Alert;
-using PharmaCommon.Models.Master;
 using PharmaCommon.Models.Dashboard.ProcessDashboard;
 using PharmaCommon.Models.Setting;
 

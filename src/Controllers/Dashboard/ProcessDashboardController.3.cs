@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using PharmaApi.Services;
 using PharmaCommon.Data;
-using PharmaCommon.Models.Dashboard.LayoutDb;
 using PharmaMqtt.Services;
 using System;
 using System.IdentityModel.Tokens.Jwt;

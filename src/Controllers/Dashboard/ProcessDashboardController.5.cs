@@ -1,15 +1,10 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using PharmaCommon.Context;
 using PharmaCommon.Models;
-using PharmaCommon.Models.Parameter;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.Models.View;
 using Newtonsoft.Json;
-using PharmaApi.Library.Response;
 using System.IdentityModel.Tokens.Jwt;
-using PharmaApi.Library.Service;
 using MongoDB.Driver;
 using FluentValidation;
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using PharmaApi.Data;
 using PharmaCommon.Models.Setting;
 using PharmaMqtt;
 

@@ -1,11 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.OpenApi.Validations;
 using Newtonsoft.Json;
-using PharmaApi.Controllers.Alarm;
 using PharmaApi.Controllers.Setting;
-using PharmaApi.Settings;
 using PharmaCommon.Models.Setting;
 using System;
 using System.Data;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
-using User = PharmaCommon.Models.Identity.User;
 
 namespace PharmaApi.Controllers.Dashboard
 {

@@ -11,7 +11,6 @@ using PharmaCommon.Models.Setting;
 using PharmaCommon.Models.User;
 using PharmaCommon.Security;
 using PharmaCommon.Services;
-using PharmaMqtt.MqttModel;
 using PharmaMqtt.Services;
 using System.Security.Claims;
 

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using PharmaApi.Dtos;
-using PharmaApi.Dtos.Authentication;
 using PharmaApi.Services;
 using PharmaCommon.Data;
 using PharmaCommon.Models;

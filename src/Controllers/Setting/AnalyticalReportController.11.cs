@@ -1,12 +1,9 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using PharmaApi.ExternalApi;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.Models.StaticData;
 using Newtonsoft.Json;
 using PharmaCommon.Models.AnalyticalReporting;
-using PharmaCommon.Models.Language;
 using MongoDB.Driver;
 using MongoDB.Bson;
 

@@ -11,9 +11,6 @@ using PharmaMqtt;
 using PharmaCommon.Models;
 using PharmaCommon.Models.Setting;
 using PharmaCommon.Models.MongoDb;
-using PharmaCommon.Models.Request;
-using PharmaCommon.Models.SpParameter;
-using PharmaCommon.Models.SpResult;
 using System.Data;
 
 namespace PharmaApi.Controllers.Setting

@@ -6,16 +6,11 @@ using MongoDB.Driver;
 using MongoDB.Driver.Core.Operations;
 using MongoDB.Driver.Linq;
 using Newtonsoft.Json;
-using PharmaApi.Models.User.Login;
-using PharmaApi.Models.User.Signup;
-using PharmaApi.ViewModel.User;
-using PharmaCommon.Context;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Models.Setting;
 using System.CodeDom;
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
-using static PharmaApi.Controllers.Setting.DeviceCustomParameterController;
 
 namespace PharmaApi.Controllers.Setting
 {

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using PharmaApi.Helpear;
 using PharmaCommon.Models.AnalyticalReporting;
 using PharmaCommon.Models.Reporting;
 using PharmaCommon.Models.Setting;

@@ -4,15 +4,10 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using PharmaApi.Service.Paginations;
 using PharmaCommon.Data;
-using PharmaCommon.DbMigrations.Security;
-using PharmaCommon.Models.Security;
 using PharmaCommon.Models.Setting;
 using System.Data;
 using System.IdentityModel.Tokens.Jwt;
-using static PharmaApi.Controllers.Settings.UnitController;
-using static PharmaApi.MonitoringDataUpdateService;
 
 namespace PharmaApi.Controllers.Setting
 {

@@ -1,16 +1,13 @@
 #nullable disable
-using PharmaApi.Controllers.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Rewrite;
 using Microsoft.EntityFrameworkCore;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.Models.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Microsoft.Data.SqlClient;
 using System.IdentityModel.Tokens.Jwt;
 using MongoDB.Driver;
 using PharmaCommon.Models.MongoDb;

@@ -2,14 +2,11 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using Newtonsoft.Json;
-using PharmaApi.Data;
-using PharmaApi.Models;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Services;
 using PharmaCommon.Models.Setting;
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
-using static PharmaCommon.Models.General.Enums;
 
 namespace PharmaApi.Controllers.Setting
 {

@@ -1,7 +1,4 @@
-using PharmaCommon.Context.Common;
-using PharmaCommon.Helpers.Personalization;
 using PharmaCommon.Models.AnalyticalReporting;
-using PharmaCommon.Models.Mqtt;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Models.Setting;
 using Microsoft.AspNetCore.Authorization;

@@ -1,14 +1,9 @@
-using IdentityModel;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
 using Newtonsoft.Json;
-using PharmaApi.Controllers.Device;
 using PharmaApi.Services;
-using PharmaApi.Services.Setting;
-using PharmaApp.Hub;
-using PharmaCommon.Context;
 using PharmaCommon.Models.AnalyticalReporting;
 using PharmaCommon.Models.MongoDb;
 using PharmaCommon.Models.Setting;

@@ -1,13 +1,9 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PharmaApi.Services;
-using PharmaApi.WebApiService;
-using PharmaCommon.Models.Doc;
 using Newtonsoft.Json;
-using PharmaApi.ApplicationDbContext;
 using System.IdentityModel.Tokens.Jwt;
 using PharmaCommon.Models.AnalyticalReporting;
-using PharmaApi.Validation.AnalyticalReport;
 
 namespace PharmaApi.Controllers.Setting
 {

@@ -1,7 +1,5 @@
 using PharmaApi.Services;
-using PharmaApi.Validation.Setting;
 using PharmaCommon.Data;
-using PharmaCommon.Helper;
 using PharmaCommon.Models.AnalyticalReporting;
 using PharmaCommon.Models.Setting;
 using FluentValidation;
@@ -13,8 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.IdentityModel.Tokens.Jwt;
 using PharmaCommon.Models;
-using PharmaCommon.Models.SetupMasterData;
-using PharmaCommon.Models.MonitoringAndQuarantine;
 
 namespace PharmaApi.Controllers.Setting
 {

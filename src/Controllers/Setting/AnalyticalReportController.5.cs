@@ -6,10 +6,7 @@ using PharmaCommon.Models.AnalyticalReporting;
 using Newtonsoft.Json;
 using PharmaCommon.Models.Setting;
 using Microsoft.EntityFrameworkCore;
-using PharmaCommon.Models.Other;
-using PharmaCommon.Models.Authentication;
 using Microsoft.Extensions.Primitives;
-using PharmaCommon.ViewModels.Filter;
 
 namespace PharmaApi.Controllers.Setting
 {

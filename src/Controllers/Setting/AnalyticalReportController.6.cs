@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System;
 using PharmaCommon.Models.Setting;
-using PharmaApi.Models.Auth;
-using PharmaApi.Models;
 using PharmaMqtt;
 using MongoDB.Driver;
 using PharmaCommon.Models.MongoDb;

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using FluentValidation;
 using FluentValidation.Results;
-using fennorix;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -14,7 +13,6 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PharmaCommon.Models.AnalyticalReporting;
-using PharmaCommon.Models.Common;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Models.Setting;
 

@@ -1,4 +1,3 @@
-using PharmaApi.Dtos.ApplicationUser;
 using FluentValidation.Results;
 using MongoDB.Driver;
 using Newtonsoft.Json;
@@ -6,9 +5,6 @@ using PharmaCommon.Data;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PharmaApi.Dtos;
-using PharmaApi.Dtos.Setting;
-using PharmaApi.Middleware;
-using PharmaCommon.Models.Settings;
 using PharmaApi.Services;
 using PharmaCommon.Models.MongoDb;
 using PharmaCommon.Services;
@@ -18,9 +14,6 @@ using PharmaApi.Dtos.AnalyticalReporting;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
-using PharmaCommon.Models.ApplicationUser;
-using PharmaApi.Dtos.Client;
-using PharmaApi.Dtos.Location;
 
 namespace PharmaApi.Controllers.Setting
 {

@@ -15,7 +15,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using PharmaApi.Dtos;
-using PharmaApi.GenericModals;
 using PharmaApi.Services;
 using PharmaCommon.Data;
 using PharmaCommon.Models.Dashboard.ProcessDashboard;
@@ -270,7 +269,7 @@ namespace PharmaApi.Controllers.Setting
                                     Address = ApplicationUserDto.Address,
                                     State = ApplicationUserDto.State,
                                     PhoneNumberCode = ApplicationUserDto.PhoneNumberCode,
-                                    PhoneNumber = ApplicationUserDto.PhoneNumber,
+                                    PhoneNumber = ApplicationUserDto.PhoneNumber?.ToString(),
                                     MobileNumberCode = ApplicationUserDto.MobileNumberCode,
                                     MobileNumber = ApplicationUserDto.MobileNumber,
                                     HardwareSetting = HardwareSetting
@@ -358,7 +357,7 @@ namespace PharmaApi.Controllers.Setting
                                     user.Address = ApplicationUserDto.Address;
                                     user.State = ApplicationUserDto.State;
                                     user.PhoneNumberCode = ApplicationUserDto.PhoneNumberCode;
-                                    user.PhoneNumber = ApplicationUserDto.PhoneNumber;
+                                    user.PhoneNumber = ApplicationUserDto.PhoneNumber?.ToString();
                                     user.MobileNumberCode = ApplicationUserDto.MobileNumberCode;
                                     user.MobileNumber = ApplicationUserDto.MobileNumber;
                                     user.HardwareSetting = HardwareSetting;

@@ -2,14 +2,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using PharmaApi.Data.Setting;
 using static System.Net.Mime.MediaTypeNames;
-using Pharma.Controllers.Setting;
 using System.Data;
-using PharmaApi.Models.Common;
-using Microsoft.Data.SqlClient;
 using PharmaCommon.Models.Setting;
-using PharmaApi.ViewModel.Setting;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using System.Linq;
 

@@ -2,14 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using Newtonsoft.Json;
-using PharmaApi.Repositories.Log;
-using PharmaApi.Repositories.Reporting;
-using PharmaApi.Repositories.Service;
-using PharmaApi.Repositories.Setting;
-using PharmaCommon.Entities;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.ViewModels.Setting;
-using static PharmaApi.Controllers.Setting.ProfessionController;
 
 namespace PharmaApi.Controllers.Setting
 {

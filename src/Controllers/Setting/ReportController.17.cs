@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using PharmaCommon.Data;
 using PharmaCommon.Services;
-using PharmaCommon.Entities;
-using PharmaCommon.Common;
 using MongoDB.Driver;
 
 namespace PharmaApi.Controllers.Setting

@@ -9,14 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using PharmaApi.Dtos.Reporting;
-using PharmaApi.Contracts;
-using PharmaApi.Dtos.General;
-using PharmaApi.EmailService;
-using PharmaApi.Extensions;
 using PharmaApi.Services;
 using PharmaCommon.Data;
-using PharmaCommon.Models.AuthModels;
-using PharmaCommon.Models.General;
 using PharmaCommon.Services;
 
 using System.IdentityModel.Tokens.Jwt;

@@ -9,17 +9,10 @@ using Microsoft.AspNetCore.Mvc;
 using PharmaApi.Services;
 using PharmaCommon;
 using PharmaCommon.Data;
-using PharmaCommon.Models.Company;
 
-using PharmaCommon.Models.Notification;
-using PharmaCommon.Models.Notification.Enums;
-using PharmaCommon.Models.Notification.Methods;
 using PharmaCommon.Models.Reporting;
-using PharmaCommon.Models.Request;
 using PharmaCommon.Models.Setting;
 using PharmaCommon.Models.User;
-using PharmaCommon.Models.User.Validations;
-using PharmaCommon.Options;
 using PharmaCommon.Services;
 using PharmaMqtt.Services;
 

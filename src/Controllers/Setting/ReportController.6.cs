@@ -1,12 +1,7 @@
 using Newtonsoft.Json;
-using PharmaApi.Models;
 using PharmaCommon.Data;
-using PharmaCommon.Models.AuditAction;
-using PharmaCommon.Models.Authorization;
 using PharmaCommon.Models.Reporting;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.Models.Shiping;
-using PharmaCommon.Responses;
 using PharmaMqtt;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -7,7 +7,6 @@ using PharmaApi;
 using PharmaCommon.Models;
 using PharmaCommon.Models.Reporting;
 using PharmaCommon.Models.Setting;
-using PharmaCommon.ViewModel;
 using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;

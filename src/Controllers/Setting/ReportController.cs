@@ -14,7 +14,6 @@ using PharmaApi.Services;
 using PharmaCommon.Data;
 using PharmaCommon.Models.MongoDb;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
-using PharmaCommon.Models.Localisation;
 
 using Newtonsoft.Json;
 using PharmaCommon.Models.Reporting;

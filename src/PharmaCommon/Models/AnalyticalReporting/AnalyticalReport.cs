@@ -1,0 +1,14 @@
+using PharmaCommon.Models.User;
+
+namespace PharmaCommon.Models.AnalyticalReporting
+{
+    public class AnalyticalReport
+    {
+        public long Id { get; set; }
+        public string? ApplicationUserId { get; set; }
+        public string? Name { get; set; }
+        public string? GraphType { get; set; }
+        public ApplicationUser ApplicationUsers { get; set; }
+        public ICollection<AnalyticalReportDevice> AnalyticalReportDevices { get; set; }
+    }
+}

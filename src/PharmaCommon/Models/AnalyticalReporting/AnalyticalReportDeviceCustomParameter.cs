@@ -1,0 +1,12 @@
+using PharmaCommon.Models.Setting;
+
+namespace PharmaCommon.Models.AnalyticalReporting
+{
+    public class AnalyticalReportDeviceCustomParameter
+    {
+        public long Id { get; set; }
+        public long? AnalyticalReportDeviceId { get; set; }
+        public long? DeviceCustomParameterId { get; set; }
+        public DeviceCustomParameter DeviceCustomParameters { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PharmaCommon.Models.Setting
+{
+    public class TopicType
+    {
+        public long Id { get; set; }
+        public string Name { get; set; }
+    }
+}

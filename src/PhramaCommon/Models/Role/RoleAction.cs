@@ -1,0 +1,8 @@
+namespace PhramaCommon.Models.Role
+{
+    public class RoleAction
+    {
+        public long Id { get; set; }
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PharmaApi.Services
+{
+    public class UomConserionCreateService
+    {
+        public void Action(long? FromUomId, long?[] ToUomIds)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
