@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PharmaCommon.Models.Setting;
 using Newtonsoft.Json;
+using PharmaApi.Dtos;
 using PharmaCommon.Models.AnalyticalReporting;
 using MongoDB.Driver;
 using MongoDB.Bson;

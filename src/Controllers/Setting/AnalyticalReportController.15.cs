@@ -129,6 +129,7 @@ namespace PharmaApi.Controllers.Setting
             }
         }
 
+#if ANALYTICAL_REPORT_LIVE_DEVICE_GROUP // written against another data model (second SQL context, metadata, buildings, rooms); left out of the build, see README
         [HttpGet("AnalyticalReportLiveDeviceGroup")]
         public async Task<IActionResult> GetAnalyticalReportLiveDeviceGroupDatas(string? globalSearch, string? name, long? AnalyticalReportDeviceId, bool? sortDesc, string? sortBy, int? skip, int? take)
         {
@@ -422,5 +423,6 @@ namespace PharmaApi.Controllers.Setting
                 return BadRequest(jsonResponseEmpty);
             }
         }
+#endif
     }
 }

@@ -11,8 +11,6 @@ using System.IdentityModel.Tokens.Jwt;
 
 namespace PharmaApi.Controllers.Setting
 {
-	[Route("api/[controller]")]
-	[ApiController]
 
 	public partial class AnalyticalReportController : ControllerBase
 	{

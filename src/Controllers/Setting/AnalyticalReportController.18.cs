@@ -11,8 +11,6 @@ using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class AnalyticalReportController : ControllerBase
     {
         /// <summary>

@@ -18,7 +18,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
-        [HttpPost]
+        [HttpPost("GetRawData")]
         public async Task<IActionResult> GetRawData(long? StartDateTime, long? EndDateTime, LiveRawData LiveRawData, int? skip, int? take)
         {
             try

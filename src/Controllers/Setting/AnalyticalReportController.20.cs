@@ -13,7 +13,7 @@ namespace PharmaApi.Controllers.Setting
     public partial class AnalyticalReportController : ControllerBase
     {
         [HttpPost, Route("StatisticsForDevice")]
-        public async Task<IActionResult> AdvancedFilters(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] AnalyticalReportLiveDeviceCustomParametersList LiveStatisticsForDeviceCustomParameters, int? skip, int? take)
+        public async Task<IActionResult> AdvancedFilters(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] LiveStatisticsForDeviceCustomParameters LiveStatisticsForDeviceCustomParameters, int? skip, int? take)
         {
             try
             {

@@ -13,8 +13,6 @@ using System.Security.Claims;
 
 namespace PharmaApi.Controllers.Setting;
 
-[Route("api/[controller]")]
-[ApiController]
 public partial class AnalyticalReportController : ControllerBase
 {
     /// <summary>
@@ -154,7 +152,7 @@ public partial class AnalyticalReportController : ControllerBase
                                 var ToUom = context.AnalyticalReports
                                     .Where(x => x.Id == AnalyticalReportId)
                                     .SelectMany(x => x.AnalyticalReportDevices)
-                                    .Where(x => x.Id == x.Id)
+                                    .Where(x => x.DeviceId == Device.Id)
                                     .SelectMany(x => x.AnalyticalReportDeviceParameters)
                                     .Where(x => x.DeviceParameters.Id == MqttReceive.DeviceParameterId)
                                     .Include(x => x.Uoms)

@@ -28,7 +28,7 @@ namespace PharmaApi.Controllers.Setting
                 }
                 JwtSecurityTokenHandler handler = new();
                 JwtSecurityToken jwt = handler.ReadJwtToken(token);
-                string? UserId = jwt.Claims.FirstOrDefault(c => c.Type == JwtClaimTypes.Subject)?.Value;
+                string? UserId = jwt.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
                 //Check Users Role
                 string? MyRoleNameResult = UserCustomRoleIdsGetService.GetRole(UserId);
                 List<long> ActionIds = UserCustomRoleIdsGetService.GetActionIds(UserId);

@@ -12,12 +12,10 @@ using PharmaCommon.Models.Setting;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class AnalyticalReportController : ControllerBase
     {
-        [HttpGet("GetStatisticsForParameters")]
-        public async Task<IActionResult> GetStatisticsForParameters(long? StartDateTime, long? EndDateTime, string? GroupBy, int? skip, int? take)
+        [HttpPost("GetStatisticsForParameters")]
+        public async Task<IActionResult> GetStatisticsForParameters(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] LiveStatisticsForDeviceParameters LiveStatisticsForDeviceParameters, int? skip, int? take)
         {
             try
             {

@@ -9,6 +9,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
+        [HttpGet("GetListData")]
         public async Task<IActionResult> GetListData(
                                           string? ApplicationUserId,
                                           string? globalSearch,

@@ -14,8 +14,6 @@ using PharmaCommon.Models;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class AnalyticalReportController : ControllerBase
     {
         /// <summary>

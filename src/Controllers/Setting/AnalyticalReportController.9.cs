@@ -8,6 +8,7 @@ using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PharmaApi.Dtos;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Models.Setting;
 using PharmaMqtt;

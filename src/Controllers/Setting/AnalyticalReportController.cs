@@ -119,7 +119,7 @@ namespace PharmaApi.Controllers.Setting
                     // alike.
                     query = query.Where(mcb =>
                         mcb.Id.ToString().Contains(globalSearch) ||
-                        mcb.ParameterId.ToString().Contains(globalSearch)
+                        mcb.DeviceParameterId.ToString().Contains(globalSearch)
                     );
                 }
 
@@ -138,20 +138,20 @@ namespace PharmaApi.Controllers.Setting
                 string sortColumn = string.IsNullOrEmpty(sortBy) ? "Id" : sortBy;
                
                 // The name filter is ANDed with globalSearch. With both set, a row must contain
-                // both strings in Id or ParameterId.
+                // both strings in Id or DeviceParameterId.
                 if (!string.IsNullOrEmpty(name))
                 {
                     query = query.Where(mcb =>
                         mcb.Id.ToString().Contains(name) ||
-                        mcb.ParameterId.ToString().Contains(name)
+                        mcb.DeviceParameterId.ToString().Contains(name)
                     );
                 }
 
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
-                    Data.ParameterId,
-                    ParameterName = context.Params.Where(x=>x.Id == Data.ParameterId).Select(x=>x.ParameterName).FirstOrDefault(),
+                    Data.DeviceParameterId,
+                    ParameterName = context.DeviceParameters.Where(x=>x.Id == Data.DeviceParameterId).Select(x=>x.Name).FirstOrDefault(),
                     Data.IsActive
                 }).ToListAsync();
                 return Ok(new
@@ -208,7 +208,7 @@ namespace PharmaApi.Controllers.Setting
                 {
                     query = query.Where(mcb =>
                         mcb.Id.ToString().Contains(globalSearch) ||
-                        mcb.CustomParameterId.ToString().Contains(globalSearch)
+                        mcb.DeviceCustomParameterId.ToString().Contains(globalSearch)
                     );
                 }
 
@@ -228,15 +228,15 @@ namespace PharmaApi.Controllers.Setting
                 {
                     query = query.Where(mcb =>
                         mcb.Id.ToString().Contains(name) ||
-                        mcb.CustomParameterId.ToString().Contains(name)
+                        mcb.DeviceCustomParameterId.ToString().Contains(name)
                     );
                 }
 
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
-                    Data.CustomParameterId,
-                    CustomParameterName = context.CustomParams.Where(x=>x.Id == Data.CustomParameterId).Select(x=>x.CustomParameterName).FirstOrDefault(),
+                    Data.DeviceCustomParameterId,
+                    CustomParameterName = context.DeviceCustomParameters.Where(x=>x.Id == Data.DeviceCustomParameterId).Select(x=>x.Name).FirstOrDefault(),
                     Data.IsActive
                 }).ToListAsync();
                 return Ok(new
@@ -319,7 +319,7 @@ namespace PharmaApi.Controllers.Setting
                 {
                     Data.Id,
                     Data.DeviceId,
-                    DeviceName = context.Devices.Where(x=>x.Id == Data.DeviceId).Select(x=>x.DeviceName).FirstOrDefault(),
+                    DeviceName = context.Devices.Where(x=>x.Id == Data.DeviceId).Select(x=>x.Name).FirstOrDefault(),
                     Data.IsActive
                 }).ToListAsync();
                 return Ok(new
@@ -411,8 +411,8 @@ namespace PharmaApi.Controllers.Setting
                     Data.GraphType,
                     Data.Name,
                     DeviceIds = context.AnalyticalReportDevices.Where(x=>x.AnalyticalReportId == Data.Id).Select(x=>x.DeviceId).ToList(),
-                    DeviceParameters = context.AnalyticalReportDeviceParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.ParameterId).ToList(),
-                    DeviceCustomParameters = context.AnalyticalReportDeviceCustomParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.CustomParameterId).ToList(),
+                    DeviceParameters = context.AnalyticalReportDeviceParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.DeviceParameterId).ToList(),
+                    DeviceCustomParameters = context.AnalyticalReportDeviceCustomParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.DeviceCustomParameterId).ToList(),
                     
                     Data.IsActive
                 }).ToListAsync();
@@ -498,13 +498,11 @@ namespace PharmaApi.Controllers.Setting
 
                 if (!string.IsNullOrEmpty(applicationUserName))
                 {
-                    // The user filter is a substring match on user name, "first last" joined by
-                    // one space, email or phone. "Ann Lee" therefore matches FirstName "Ann" with
-                    // LastName "Lee", while a search spanning a double space does not.
-                    query = query.Where(mcb => mcb.ApplicationUser.UserName.Contains(applicationUserName)
-                    || (mcb.ApplicationUser.FirstName + " " + mcb.ApplicationUser.LastName).Contains(applicationUserName)
-                    || mcb.ApplicationUser.Email.Contains(applicationUserName)
-                    || mcb.ApplicationUser.PhoneNumber.Contains(applicationUserName));
+                    // The user filter is a substring match on user name, name, email or phone.
+                    query = query.Where(mcb => mcb.ApplicationUsers.UserName.Contains(applicationUserName)
+                    || mcb.ApplicationUsers.Name.Contains(applicationUserName)
+                    || mcb.ApplicationUsers.Email.Contains(applicationUserName)
+                    || mcb.ApplicationUsers.PhoneNumber.Contains(applicationUserName));
                 }
 
                 var List = await query.Select(Data => new
@@ -512,18 +510,18 @@ namespace PharmaApi.Controllers.Setting
                     Data.Id,
                     Data.GraphType,
                     Data.Name,
-                    ApplicationUser = Data.ApplicationUser == null ? null : new ApplicationUserOutputDto
+                    ApplicationUser = Data.ApplicationUsers == null ? null : new ApplicationUserOutputDto
                     {
-                        Id = Data.ApplicationUser.Id,
-                        UserName = Data.ApplicationUser.UserName,
-                        Email = Data.ApplicationUser.Email,
-                        PhoneNumber = Data.ApplicationUser.PhoneNumber,
-                        Role = Data.ApplicationUser.ApplicationUserRoles.Select(Roles => Roles.Role.Name).FirstOrDefault(),
-                        IsActive = Data.ApplicationUser.IsActive
+                        Id = Data.ApplicationUsers.Id,
+                        UserName = Data.ApplicationUsers.UserName,
+                        Email = Data.ApplicationUsers.Email,
+                        PhoneNumber = Data.ApplicationUsers.PhoneNumber,
+                        Role = Data.ApplicationUsers.RoleName,
+                        IsActive = Data.ApplicationUsers.LockoutEnd == null
                     },
                     DeviceIds = context.AnalyticalReportDevices.Where(x=>x.AnalyticalReportId == Data.Id).Select(x=>x.DeviceId).ToList(),
-                    DeviceParameters = context.AnalyticalReportDeviceParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.ParameterId).ToList(),
-                    DeviceCustomParameters = context.AnalyticalReportDeviceCustomParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.CustomParameterId).ToList(),
+                    DeviceParameters = context.AnalyticalReportDeviceParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.DeviceParameterId).ToList(),
+                    DeviceCustomParameters = context.AnalyticalReportDeviceCustomParameters.Where(x=>x.AnalyticalReportDevice.AnalyticalReportId == Data.Id).Select(x=>x.DeviceCustomParameterId).ToList(),
                     
                     Data.IsActive
                 }).ToListAsync();

@@ -8,6 +8,7 @@ namespace PharmaCommon.Models.AnalyticalReporting
         public string? ApplicationUserId { get; set; }
         public string? Name { get; set; }
         public string? GraphType { get; set; }
+        public bool IsActive { get; set; } = true;
         public ApplicationUser ApplicationUsers { get; set; }
         public ICollection<AnalyticalReportDevice> AnalyticalReportDevices { get; set; }
     }

@@ -7,6 +7,8 @@ namespace PharmaCommon.Models.AnalyticalReporting
         public long Id { get; set; }
         public long? AnalyticalReportDeviceId { get; set; }
         public long? DeviceCustomParameterId { get; set; }
+        public bool IsActive { get; set; } = true;
         public DeviceCustomParameter DeviceCustomParameters { get; set; }
+        public AnalyticalReportDevice AnalyticalReportDevice { get; set; }
     }
 }
