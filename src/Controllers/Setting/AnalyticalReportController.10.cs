@@ -22,7 +22,7 @@ namespace PharmaApi.Controllers.Setting
     {
         [HttpGet("GetAnalyticalReportParameterData/{AnalyticalReportId}")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> GetAnalyticalReportParameterData(long AnalyticalReportId, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetAnalyticalReportParameterData(long AnalyticalReportId, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string? GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {

@@ -87,7 +87,7 @@ namespace PharmaApi.Controllers.Setting
                                     AnalyticalReportDeviceId,
                                     DeviceParameterId = x.DeviceParameters.Id,
                                     DeviceParameterName = x.DeviceParameters.Name,
-                                    DeviceParameterUomId = x.Uoms.Id,
+                                    DeviceParameterUomId = (long?)x.Uoms.Id,
                                     DeviceParameterUomName = x.Uoms.Name,
                                     DeviceParameterUomSymbol = x.Uoms.Symbol,
                                 }).ToList();

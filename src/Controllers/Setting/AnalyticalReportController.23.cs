@@ -402,7 +402,7 @@ namespace PharmaApi.Controllers.Setting
                                         DateTime Current = DateTime.ParseExact(Day, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                                         int? RequestedHourYear = Current.Year;
                                         //Fetch Existing Data from MongoDB
-                                        var MongoQuery = ParamterMonthlyCollection.AsQueryable();
+                                        var MongoQuery = ParamterYearlyCollection.AsQueryable();
                                         if (RequestedHourYear.HasValue)
                                         {
                                             MongoQuery = MongoQuery.Where(x => x.Year == RequestedHourYear);

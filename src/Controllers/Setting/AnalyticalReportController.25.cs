@@ -505,7 +505,7 @@ namespace PharmaApi.Controllers.Setting
                                         int? RequestedHourYear = dateTime.Year;
 
 
-                                        var MqttRecords = ParamterMonthlyCollection.AsQueryable()
+                                        var MqttRecords = ParamterYearlyCollection.AsQueryable()
                                                                                           .Where(
                                                                                                      x => x.Year == RequestedHourYear
                                                                                           )

@@ -83,7 +83,7 @@ namespace PharmaApi.Controllers.Setting
                                                           x.Id,
                                                           DeviceParameterId = x.DeviceParameters.Id,
                                                           DeviceParametername = x.DeviceParameters.Name,
-                                                          DeviceParameterUomId = x.Uoms.Id,
+                                                          DeviceParameterUomId = (long?)x.Uoms.Id,
                                                           DeviceParameterUomName = x.Uoms.Name
                                                       }).ToList(),
                                                       DeviceCustomParametersCount = x.AnalyticalReportDeviceCustomParameters.Count(),

@@ -95,7 +95,7 @@ namespace PharmaApi.Controllers.Setting
                                         Id = x.Id,
                                         DeviceParamterId = x.DeviceParameters.Id,
                                         DeviceParamterName = x.DeviceParameters.Name,
-                                        DeviceParamterUomId = x.Uoms.Id,
+                                        DeviceParamterUomId = (long?)x.Uoms.Id,
                                         DeviceParamterUomName = x.Uoms.Name
                                     }).ToList(),
                                     DeviceCustomParametersCount = x.AnalyticalReportDeviceCustomParameters.Count,

@@ -181,7 +181,7 @@ namespace PharmaApi.Controllers.Setting
                                     // custom parameters still adds an element with an empty list.
                                     var AnalyticalReportGraphForDeviceCustomParametersList = new List<AnalyticalReportGraphForDeviceCustomParameters>();
                                     // GroupBy values are matched exactly and case-sensitively:
-                                    // "Hourly", "Daily", "Monthly" and lowercase "yearly".
+                                    // "Hourly", "Daily", "Monthly" and "Yearly".
                                     if (GroupBy == "Hourly")
                                     {
                                         // Counts whole hours between the two instants, plus one
@@ -428,7 +428,7 @@ namespace PharmaApi.Controllers.Setting
 
                                         }
                                     }
-                                    else if (GroupBy == "yearly")
+                                    else if (GroupBy == "Yearly")
                                     {
                                         // Same listing approach as the monthly branch, stepping
                                         // one year at a time. A start of 29 Feb moves to 28 Feb
