@@ -31,8 +31,8 @@ wait_port() {
   echo "nothing answers on port $1" >&2; return 1
 }
 
-start_postgres() {
-  local cluster
+start_postgres() { # "fresh" drops the database first
+  local mode=${1:-} cluster
   cluster=$(pg_lsclusters -h | head -n 1)
   if [ -z "$cluster" ]; then
     as_root pg_createcluster 15 main
@@ -43,6 +43,7 @@ start_postgres() {
   wait_port 5432
   as_root su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='pharmaapi'\"" | grep -q 1 ||
     as_root su postgres -c "psql -c \"CREATE ROLE pharmaapi LOGIN CREATEDB PASSWORD 'pharmaapi'\""
+  [ "$mode" = fresh ] && as_root su postgres -c "dropdb --if-exists $DB_NAME"
   as_root su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$DB_NAME'\"" | grep -q 1 ||
     as_root su postgres -c "createdb -O pharmaapi $DB_NAME"
 }
@@ -56,7 +57,7 @@ start_background() { # name port command...
 
 setup() {
   install_missing
-  start_postgres
+  start_postgres "${1:-}"
   [ -d stubs/mongo/node_modules ] || npm ci --prefix stubs/mongo --no-audit --no-fund
   start_background mongo 27017 node stubs/mongo/server.js
   start_background mosquitto 1883 "$(command -v mosquitto || echo /usr/sbin/mosquitto)" -p 1883
@@ -64,7 +65,7 @@ setup() {
 }
 
 case "${1:-}" in
-  test) setup; dotnet test tests/PharmaApi.Tests ;;
+  test) setup fresh; dotnet test tests/PharmaApi.Tests ;;
   start) setup; dotnet run --project src --urls "${PHARMA_URLS:-http://127.0.0.1:5000}" ;;
   *) echo "usage: $0 test|start" >&2; exit 2 ;;
 esac

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -19,7 +20,9 @@ public class ApiFixture : IAsyncLifetime
     public const string AdminPassword = "SuperAdmin@123";
     public static readonly string[] Keys = { "board-1", "bios-1", "cpu-1", "disk-1" };
 
-    public WebApplicationFactory<Program> Factory { get; } = new();
+    // Each run reads and writes its own MongoDB database, so readings of an earlier run never show.
+    public WebApplicationFactory<Program> Factory { get; } = new WebApplicationFactory<Program>()
+        .WithWebHostBuilder(builder => builder.UseSetting("MongoDb:DatabaseName", "PharmaApiTest" + DateTime.UtcNow.Ticks));
     public HttpClient Client { get; private set; }
     public string AdminToken { get; private set; }
 

@@ -67,9 +67,16 @@ namespace PharmaCommon.Data
         public DbSet<AnalyticalReportDeviceParameter> AnalyticalReportDeviceParameters { get; set; }
         public DbSet<AnalyticalReportDeviceCustomParameter> AnalyticalReportDeviceCustomParameters { get; set; }
 
+        // Text compares and sorts without regard to case, as on the SQL Server the code was written for.
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Properties<string>().HaveColumnType("citext");
+        }
+
         protected override void OnModelCreating(ModelBuilder builder)
         {
             base.OnModelCreating(builder);
+            builder.HasPostgresExtension("citext");
 
             // Navigations whose name does not match their foreign key.
             builder.Entity<UomConversion>().HasOne(x => x.FromUoms).WithMany().HasForeignKey(x => x.FromUomId);
