@@ -1,8 +1,20 @@
+using System.Globalization;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using PharmaCommon.Data;
+using PharmaCommon.Models.MongoDb;
+using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
+using PharmaCommon.Models.MongoDb.DeviceParamter;
 
 namespace PharmaCommon.Services
 {
+    // Generates sample readings for a device parameter or device custom parameter and saves them
+    // to MongoDB in the collections the dashboards and reports read. Every value comes from one
+    // reading per minute of a made-up signal fixed by the id and the minute (UTC), so raw readings,
+    // current values and the hourly, daily, monthly and yearly statistics agree with each other.
+    // Each run first deletes the id's documents from the collection it writes, so running a route
+    // again replaces what it generated before.
     public class ManualDataMongoDbService
     {
         private readonly IMongoDatabase database;
@@ -16,92 +28,327 @@ namespace PharmaCommon.Services
 
         public Task DigitalMqttReceive(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddMqttReceive(DeviceParameterId, true);
         }
 
         public Task AnalogMqttReceive(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddMqttReceive(DeviceParameterId, false);
         }
 
         public Task DigitalCurrentParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddCurrentValue(DeviceParameterId, true);
         }
 
         public Task AnalogCurrentParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddCurrentValue(DeviceParameterId, false);
         }
 
         public Task HourlyAnalogParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddHourly(DeviceParameterId, false);
         }
 
         public Task DailyAnalogParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddDaily(DeviceParameterId, false);
         }
 
         public Task MonthlyAnalogParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddMonthly(DeviceParameterId, false);
         }
 
         public Task YearlyAnalogParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddYearly(DeviceParameterId, false);
         }
 
         public Task HourlyDigitalParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddHourly(DeviceParameterId, true);
         }
 
         public Task DailyDigitalParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddDaily(DeviceParameterId, true);
         }
 
         public Task MonthlyDigitalParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddMonthly(DeviceParameterId, true);
         }
 
         public Task YearlyDigitalParameter(long DeviceParameterId)
         {
-            throw new NotImplementedException();
+            return AddYearly(DeviceParameterId, true);
         }
 
-        public Task AddCurrentCustomParameterData(long DeviceCustomParameterId)
+        public async Task AddCurrentCustomParameterData(long DeviceCustomParameterId)
         {
-            throw new NotImplementedException();
+            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var value = Sample(CustomSeed(DeviceCustomParameterId), false, now);
+            await Save("CustomParameterCurrent", x => x.DeviceCustomParameterId == DeviceCustomParameterId,
+                new List<CustomParameterCurrent> { new CustomParameterCurrent { DeviceCustomParameterId = DeviceCustomParameterId, Value = value.ToString(CultureInfo.InvariantCulture), DateTime = now } });
         }
 
-        public Task AddHourlyCustomParameterData(long DeviceCustomParameterId)
+        public async Task AddHourlyCustomParameterData(long DeviceCustomParameterId)
         {
-            throw new NotImplementedException();
+            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-(HourlyHours - 1));
+            var documents = new List<CustomParameterHourly>();
+            for (var start = first; start <= now; start = start.AddHours(1))
+            {
+                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddHours(1), now);
+                documents.Add(new CustomParameterHourly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("CustomParameterHourly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
-        public Task AddDailyCustomParameterData(long DeviceCustomParameterId)
+        public async Task AddDailyCustomParameterData(long DeviceCustomParameterId)
         {
-            throw new NotImplementedException();
+            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = now.Date.AddDays(-(DailyDays - 1));
+            var documents = new List<CustomParameterDaily>();
+            for (var start = first; start <= now; start = start.AddDays(1))
+            {
+                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddDays(1), now);
+                documents.Add(new CustomParameterDaily { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("CustomParameterDaily", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
-        public Task AddMonthlyCustomParameterData(long DeviceCustomParameterId)
+        public async Task AddMonthlyCustomParameterData(long DeviceCustomParameterId)
         {
-            throw new NotImplementedException();
+            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-(MonthlyMonths - 1));
+            var documents = new List<CustomParameterMonthly>();
+            for (var start = first; start <= now; start = start.AddMonths(1))
+            {
+                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddMonths(1), now);
+                documents.Add(new CustomParameterMonthly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("CustomParameterMonthly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
-        public Task AddYearlyCustomParameterData(long DeviceCustomParameterId)
+        public async Task AddYearlyCustomParameterData(long DeviceCustomParameterId)
         {
-            throw new NotImplementedException();
+            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year - (YearlyYears - 1), 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var documents = new List<CustomParameterYearly>();
+            for (var start = first; start <= now; start = start.AddYears(1))
+            {
+                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddYears(1), now);
+                documents.Add(new CustomParameterYearly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("CustomParameterYearly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
-        public Task AddPredictionHourlyParameterData()
+        // Predicted hourly averages, today and tomorrow in UTC, for every analog device parameter:
+        // the signal's smooth level without its noise.
+        public async Task AddPredictionHourlyParameterData()
         {
-            throw new NotImplementedException();
+            var DeviceParameterIds = await context.DeviceParameters.Where(x => x.Parameters.ParameterTypeId != 1).Select(x => x.Id).ToListAsync();
+            var first = DateTime.UtcNow.Date;
+            foreach (var DeviceParameterId in DeviceParameterIds)
+            {
+                var documents = new List<HourlyPredictions>();
+                for (var start = first; start < first.AddDays(2); start = start.AddHours(1))
+                {
+                    documents.Add(new HourlyPredictions { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Avg = Math.Round(Level(DeviceParameterId, start.AddMinutes(30)), 2) });
+                }
+                await Save("HourlyPredictions", x => x.DeviceParameterId == DeviceParameterId, documents);
+            }
+        }
+
+        private const int HourlyHours = 30 * 24, DailyDays = 90, MonthlyMonths = 24, YearlyYears = 5;
+
+        // True when the device parameter exists and is digital (parameter type 1) exactly when the
+        // route is a digital one.
+        private async Task<bool> IsDeviceParameter(long DeviceParameterId, bool digital)
+        {
+            var row = await context.DeviceParameters.Where(x => x.Id == DeviceParameterId).Select(x => new { x.Parameters.ParameterTypeId }).FirstOrDefaultAsync();
+            return row != null && (row.ParameterTypeId == 1) == digital;
+        }
+
+        // One reading a minute for the last 24 hours.
+        private async Task AddMqttReceive(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc).AddDays(-1).AddMinutes(1);
+            var documents = new List<MqttReceive>();
+            for (var time = first; time <= now; time = time.AddMinutes(1))
+            {
+                documents.Add(new MqttReceive { DeviceParameterId = DeviceParameterId, Value = Sample(DeviceParameterId, digital, time).ToString(CultureInfo.InvariantCulture), DateTime = time });
+            }
+            await Save("MqttReceive", x => x.DeviceParameterId == DeviceParameterId, documents);
+        }
+
+        private async Task AddCurrentValue(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            await Save("CurrentValue", x => x.DeviceParameterId == DeviceParameterId,
+                new List<CurrentValue> { new CurrentValue { DeviceParameterId = DeviceParameterId, Value = Sample(DeviceParameterId, digital, now).ToString(CultureInfo.InvariantCulture), DateTime = now } });
+        }
+
+        private async Task AddHourly(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-(HourlyHours - 1));
+            var documents = new List<Hourly>();
+            for (var start = first; start <= now; start = start.AddHours(1))
+            {
+                var s = Statistics(DeviceParameterId, digital, start, start.AddHours(1), now);
+                documents.Add(new Hourly { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("Hourly", x => x.DeviceParameterId == DeviceParameterId, documents);
+        }
+
+        private async Task AddDaily(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = now.Date.AddDays(-(DailyDays - 1));
+            var documents = new List<Daily>();
+            for (var start = first; start <= now; start = start.AddDays(1))
+            {
+                var s = Statistics(DeviceParameterId, digital, start, start.AddDays(1), now);
+                documents.Add(new Daily { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("Daily", x => x.DeviceParameterId == DeviceParameterId, documents);
+        }
+
+        private async Task AddMonthly(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-(MonthlyMonths - 1));
+            var documents = new List<Monthly>();
+            for (var start = first; start <= now; start = start.AddMonths(1))
+            {
+                var s = Statistics(DeviceParameterId, digital, start, start.AddMonths(1), now);
+                documents.Add(new Monthly { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("Monthly", x => x.DeviceParameterId == DeviceParameterId, documents);
+        }
+
+        private async Task AddYearly(long DeviceParameterId, bool digital)
+        {
+            if (!await IsDeviceParameter(DeviceParameterId, digital))
+            {
+                return;
+            }
+            var now = DateTime.UtcNow;
+            var first = new DateTime(now.Year - (YearlyYears - 1), 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var documents = new List<Yearly>();
+            for (var start = first; start <= now; start = start.AddYears(1))
+            {
+                var s = Statistics(DeviceParameterId, digital, start, start.AddYears(1), now);
+                documents.Add(new Yearly { DeviceParameterId = DeviceParameterId, Year = start.Year, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+            }
+            await Save("Yearly", x => x.DeviceParameterId == DeviceParameterId, documents);
+        }
+
+        private async Task Save<T>(string name, Expression<Func<T, bool>> previous, List<T> documents)
+        {
+            var collection = database.GetCollection<T>(name);
+            await collection.DeleteManyAsync(previous);
+            await collection.InsertManyAsync(documents);
+        }
+
+        // Statistics of the minute readings from start up to end, none later than now.
+        private static (long Count, double Sum, double Avg, double Min, double Max, double Variance, double StandardDeviation) Statistics(long seed, bool digital, DateTime start, DateTime end, DateTime now)
+        {
+            long count = 0;
+            double sum = 0, squares = 0, min = double.MaxValue, max = double.MinValue;
+            for (var time = start; time < end && time <= now; time = time.AddMinutes(1))
+            {
+                var value = Sample(seed, digital, time);
+                count++;
+                sum += value;
+                squares += value * value;
+                min = Math.Min(min, value);
+                max = Math.Max(max, value);
+            }
+            var avg = sum / count;
+            var variance = Math.Max(0, squares / count - avg * avg);
+            return (count, sum, avg, min, max, variance, Math.Sqrt(variance));
+        }
+
+        // The reading of the minute that holds `time`: digital readings switch between 0 and 1 in
+        // blocks of 15 minutes, analog ones follow Level with a little noise, to two decimals.
+        private static double Sample(long seed, bool digital, DateTime time)
+        {
+            var minute = time.Ticks / TimeSpan.TicksPerMinute;
+            if (digital)
+            {
+                return Noise(seed, minute / 15) < 0.6 ? 1 : 0;
+            }
+            return Math.Round(Level(seed, time) + (Noise(seed, minute) - 0.5) * 4, 2);
+        }
+
+        // A daily and a yearly swing around a base that differs from id to id.
+        private static double Level(long seed, DateTime time)
+        {
+            var day = time.TimeOfDay.TotalDays;
+            var year = time.DayOfYear / 365.25;
+            return 20 + Math.Abs(seed % 7) * 10 + 5 * Math.Sin(2 * Math.PI * day) + 3 * Math.Sin(2 * Math.PI * year);
+        }
+
+        // A number in [0, 1) fixed by the seed and the step (splitmix64).
+        private static double Noise(long seed, long step)
+        {
+            var z = unchecked((ulong)seed * 0x9E3779B97F4A7C15UL + (ulong)step);
+            z = unchecked((z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL);
+            z = unchecked((z ^ (z >> 27)) * 0x94D049BB133111EBUL);
+            z ^= z >> 31;
+            return (z >> 11) / (double)(1UL << 53);
+        }
+
+        // Custom parameters take their own signals, apart from the device parameters of equal id.
+        private static long CustomSeed(long DeviceCustomParameterId)
+        {
+            return -DeviceCustomParameterId;
         }
     }
 }
