@@ -22,7 +22,7 @@ namespace PharmaApi.Controllers.Setting
     {
         [HttpGet("GetAnalyticalReportParameterData/{AnalyticalReportId}")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> GetAnalyticalReportParameterData(long AnalyticalReportId, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string? GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetAnalyticalReportParameterData(long AnalyticalReportId, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {
@@ -109,7 +109,7 @@ namespace PharmaApi.Controllers.Setting
                                     foreach (var DeviceParameter in DeviceParameterList)
                                     {
                                         var avgvalue = await ParamterHourlyCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && x.Year == RequestedHourYear && x.Month == RequestedHourMonth && x.Day == RequestedHourDay && x.Hour == RequestedHourHour).Project(x => x.Avg).FirstOrDefaultAsync(); double? Value = avgvalue;
-                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.Id).Select(x => x.Uoms).FirstOrDefault();
+                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
                                         var ToUom = new Uom();
                                         if (DeviceParameter.Uoms != null)
                                         {
@@ -188,7 +188,7 @@ namespace PharmaApi.Controllers.Setting
                                     foreach (var DeviceParameter in DeviceParameterList)
                                     {
                                         var avgvalue = await ParamterDailyCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && x.Year == RequestedHourYear && x.Month == RequestedHourMonth && x.Day == RequestedHourDay).Project(x => x.Avg).FirstOrDefaultAsync(); double? Value = avgvalue;
-                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.Id).Select(x => x.Uoms).FirstOrDefault();
+                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
                                         var ToUom = new Uom();
                                         if (DeviceParameter.Uoms != null)
                                         {
@@ -272,7 +272,7 @@ namespace PharmaApi.Controllers.Setting
                                     foreach (var DeviceParameter in DeviceParameterList)
                                     {
                                         var avgvalue = await ParamterMonthlyCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && x.Year == RequestedHourYear && x.Month == RequestedHourMonth).Project(x => x.Avg).FirstOrDefaultAsync(); double? Value = avgvalue;
-                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.Id).Select(x => x.Uoms).FirstOrDefault();
+                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
                                         var ToUom = new Uom();
                                         if (DeviceParameter.Uoms != null)
                                         {
@@ -355,7 +355,7 @@ namespace PharmaApi.Controllers.Setting
                                     foreach (var DeviceParameter in DeviceParameterList)
                                     {
                                         var avgvalue = await ParamterYearlyCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && x.Year == RequestedHourYear).Project(x => x.Avg).FirstOrDefaultAsync(); double? Value = avgvalue;
-                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.Id).Select(x => x.Uoms).FirstOrDefault();
+                                        var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameter.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
                                         var ToUom = new Uom();
                                         if (DeviceParameter.Uoms != null)
                                         {

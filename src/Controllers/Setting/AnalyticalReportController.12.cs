@@ -20,7 +20,7 @@ namespace PharmaApi.Controllers.Setting
         [HttpPost]
         [Route("GetLiveAnalyticalReportParameterData")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> GetLiveAnalyticalReportParameterData([FromBody] AnalyticalReportLiveDataForParameter AnalyticalReportLiveDataForParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string? GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetLiveAnalyticalReportParameterData([FromBody] AnalyticalReportLiveDataForParameter AnalyticalReportLiveDataForParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {

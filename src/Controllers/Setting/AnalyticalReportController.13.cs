@@ -18,7 +18,7 @@ namespace PharmaApi.Controllers.Setting
     {
         [HttpPost("GetLiveAnalyticalReportCustomParameterData")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> GetLiveAnalyticalReportCustomParameterData([FromBody] AnalyticalReportLiveDataForCustomParameter AnalyticalReportLiveDataForCustomParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string? GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetLiveAnalyticalReportCustomParameterData([FromBody] AnalyticalReportLiveDataForCustomParameter AnalyticalReportLiveDataForCustomParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {

@@ -15,7 +15,7 @@ namespace PharmaApi.Controllers.Setting;
 public partial class AnalyticalReportController : ControllerBase
 {
     [HttpPost("GetAnalyticalReportDevicesStatistics")]
-    public async Task<IActionResult> GetAnalyticalReportDevicesStatistics(long AnalyticalReportId, long? StartDateTime, long? EndDateTime, string? GroupBy, int? skip, int? take)
+    public async Task<IActionResult> GetAnalyticalReportDevicesStatistics(long AnalyticalReportId, long? StartDateTime, long? EndDateTime, string GroupBy, int? skip, int? take)
     {
         try
         {

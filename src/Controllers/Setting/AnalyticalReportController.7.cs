@@ -259,7 +259,7 @@ namespace PharmaApi.Controllers.Setting
                                                     DeviceCustomParameterName = DeviceCustomParameter.DeviceCustomParameters.Name,
                                                     DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                                     DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
-                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
+                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
                                                     AnalyticalReportGraphDataValueForDeviceCustomParameters = AnalyticalReportGraphDataValueForDeviceCustomParametersList
 
                                                 };
@@ -335,7 +335,7 @@ namespace PharmaApi.Controllers.Setting
                                                     DeviceCustomParameterName = DeviceCustomParameter.DeviceCustomParameters.Name,
                                                     DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                                     DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
-                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
+                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
                                                     AnalyticalReportGraphDataValueForDeviceCustomParameters = AnalyticalReportGraphDataValueForDeviceCustomParametersList
 
                                                 };
@@ -412,7 +412,7 @@ namespace PharmaApi.Controllers.Setting
                                                     DeviceCustomParameterName = DeviceCustomParameter.DeviceCustomParameters.Name,
                                                     DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                                     DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
-                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
+                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
                                                     AnalyticalReportGraphDataValueForDeviceCustomParameters = AnalyticalReportGraphDataValueForDeviceCustomParametersList
 
                                                 };
@@ -477,7 +477,7 @@ namespace PharmaApi.Controllers.Setting
                                                     DeviceCustomParameterName = DeviceCustomParameter.DeviceCustomParameters.Name,
                                                     DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                                     DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
-                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
+                                                    DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
                                                     AnalyticalReportGraphDataValueForDeviceCustomParameters = AnalyticalReportGraphDataValueForDeviceCustomParametersList
 
                                                 };

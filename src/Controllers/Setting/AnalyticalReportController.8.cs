@@ -26,7 +26,7 @@ namespace PharmaApi.Controllers.Setting
             [FromBody] AnalyticalReportLiveDataForParameter AnalyticalReportLiveDataForParameter,
             [FromQuery] long? StartDateTime,
             [FromQuery] long? EndDateTime,
-            [FromQuery] string? GroupBy,
+            [FromQuery] string GroupBy,
             [FromQuery] int? skip,
             [FromQuery] int? take)
         {

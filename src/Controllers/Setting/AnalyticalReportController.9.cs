@@ -31,7 +31,7 @@ namespace PharmaApi.Controllers.Setting
     {
         [HttpPost("GetLiveAnalyticalReportCustomParameterGraph")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> GetLiveAnalyticalReportCustomParameterGraph([FromBody] AnalyticalReportLiveDataForCustomParameter AnalyticalReportLiveDataForCustomParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string? GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetLiveAnalyticalReportCustomParameterGraph([FromBody] AnalyticalReportLiveDataForCustomParameter AnalyticalReportLiveDataForCustomParameter, [FromQuery] long? StartDateTime, [FromQuery] long? EndDateTime, [FromQuery] string GroupBy, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {

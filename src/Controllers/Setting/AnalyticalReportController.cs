@@ -69,11 +69,11 @@ namespace PharmaApi.Controllers.Setting
         [Authorize(Policy = "ApiUser")]
         public async Task<IActionResult> AnalyticalReportDeviceParameterList(
            [FromQuery] long? AnalyticalReportDeviceId,
-           [FromQuery] string? globalSearch,
-           [FromQuery] string? name,
+           [FromQuery] string globalSearch,
+           [FromQuery] string name,
            [FromQuery] int? skip,
            [FromQuery] int? take,
-           [FromQuery] string? sortBy,
+           [FromQuery] string sortBy,
            [FromQuery] bool? sortDesc = null
        )
         {
@@ -168,11 +168,11 @@ namespace PharmaApi.Controllers.Setting
         [Authorize(Policy = "ApiUser")]
         public async Task<IActionResult> AnalyticalReportDeviceCustomParameterList(
            [FromQuery] long? AnalyticalReportDeviceId,
-           [FromQuery] string? globalSearch,
-           [FromQuery] string? name,
+           [FromQuery] string globalSearch,
+           [FromQuery] string name,
            [FromQuery] int? skip,
            [FromQuery] int? take,
-           [FromQuery] string? sortBy,
+           [FromQuery] string sortBy,
            [FromQuery] bool? sortDesc = null
        )
         {
@@ -251,11 +251,11 @@ namespace PharmaApi.Controllers.Setting
         [Authorize(Policy = "ApiUser")]
         public async Task<IActionResult> AnalyticalReportDeviceList(
            [FromQuery] long? AnalyticalReportId,
-           [FromQuery] string? globalSearch,
-           [FromQuery] string? name,
+           [FromQuery] string globalSearch,
+           [FromQuery] string name,
            [FromQuery] int? skip,
            [FromQuery] int? take,
-           [FromQuery] string? sortBy,
+           [FromQuery] string sortBy,
            [FromQuery] bool? sortDesc = null
        )
         {
@@ -333,12 +333,12 @@ namespace PharmaApi.Controllers.Setting
         [HttpGet("UserAnalyticalReportList/{ApplicationUserId}")]
         [Authorize(Policy = "ApiUser")]
         public async Task<IActionResult> UserAnalyticalReportList(string ApplicationUserId,
-           [FromQuery] string? globalSearch,
-           [FromQuery] string? name,
-           [FromQuery] string? graphType,
+           [FromQuery] string globalSearch,
+           [FromQuery] string name,
+           [FromQuery] string graphType,
            [FromQuery] int? skip,
            [FromQuery] int? take,
-           [FromQuery] string? sortBy,
+           [FromQuery] string sortBy,
            [FromQuery] bool? sortDesc = null
        )
         {
@@ -427,13 +427,13 @@ namespace PharmaApi.Controllers.Setting
         [HttpGet("AllAnalyticalReportList")]
         [Authorize(Policy = "ApiUser")]
         public async Task<IActionResult> AllAnalyticalReportList(
-           [FromQuery] string? globalSearch,
-           [FromQuery] string? name,
-           [FromQuery] string? graphType,
-           [FromQuery] string? applicationUserName,
+           [FromQuery] string globalSearch,
+           [FromQuery] string name,
+           [FromQuery] string graphType,
+           [FromQuery] string applicationUserName,
            [FromQuery] int? skip,
            [FromQuery] int? take,
-           [FromQuery] string? sortBy,
+           [FromQuery] string sortBy,
            [FromQuery] bool? sortDesc = null
        )
         {
