@@ -23,8 +23,6 @@ namespace PharmaApi.Controllers.Setting
     /// <summary>
     /// API controller for report management.
     /// </summary>
-    [Route("api/[controller]")]
-    [ApiController]
 
     public partial class ReportController : ControllerBase
     {
@@ -280,7 +278,7 @@ namespace PharmaApi.Controllers.Setting
 
                         if (!string.IsNullOrEmpty(name))
                         {
-                            query = query.Where(p => p.Name.Contains(name));
+                            query = query.Where(p => p.Devices.Name.Contains(name));
                         }
 
                         query = query.OrderBy(p => p.Id);
@@ -293,22 +291,22 @@ namespace PharmaApi.Controllers.Setting
                             ReportId = x.Reports.Id,
                             ReportName = x.Reports.Name,
                             ReportDeviceId = x.Id,
-                            ReportDeviceName = x.Name,
+                            ReportDeviceName = x.Devices.Name,
                             UserName = x.Reports.ApplicationUsers.Name,
                             UserId = x.Reports.ApplicationUsers.Id
                         }).FirstOrDefault();
                         if (selectedReportDevices != null)
                         {
-                            var parmaters = context.ReportDeviceParameters.Include(x => x.DeviceParameter).ThenInclude(x => x.DeviceParameterUoms).Where(RP => RP.ReportDeviceId == selectedReportDevices.ReportDeviceId).Select(
+                            var parmaters = context.ReportDeviceParameters.Include(x => x.DeviceParameters).ThenInclude(x => x.Parameters).ThenInclude(x => x.ParameterUoms).Where(RP => RP.ReportDeviceId == selectedReportDevices.ReportDeviceId).Select(
 
                                 y => new
                                 {
 
 
-                                    DeviceParameterUomsDto = y.DeviceParameter.DeviceParameterUoms.Where(DPU => DPU.IsActive == true).Select(a => new DeviceParameterUomsDto
+                                    DeviceParameterUomsDto = y.DeviceParameters.Parameters.ParameterUoms.Select(a => new DeviceParameterUomsDto
                                     {
                                         Id = a.Id,
-                                        UomId = a.UomId,
+                                        UomId = a.ToUomId,
                                         UomName = a.Uoms.Name,
                                         UomSymbol = a.Uoms.Symbol
 
@@ -354,6 +352,7 @@ namespace PharmaApi.Controllers.Setting
             }
         }
 
+#if REPORT_FEATURE_MODEL // written against another data model (mapping tables, operational devices, ping extraction, report extractors); left out of the build, see README
         [HttpGet("GetNewReportDeviceParameter")]
         public async Task<IActionResult> GetNewReportDeviceParameter(List<long> ReportDeviceId, long TimeFrom, long TimeTo)
         {
@@ -1102,5 +1101,6 @@ namespace PharmaApi.Controllers.Setting
                 return BadRequest(Message);
             }
         }
+#endif
     }
 }

@@ -10,8 +10,6 @@ using System.Linq;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ReportController : ControllerBase
     {
        

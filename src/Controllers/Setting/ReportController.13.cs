@@ -10,8 +10,6 @@ using System.Net.Http.Headers;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ReportController: ControllerBase {
 
         [HttpGet("ReportStructureQuery")]

@@ -6,8 +6,6 @@ using PharmaCommon.Models.Setting;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ReportController : ControllerBase
     {
         [HttpGet("GetReportDevices")]

@@ -9,10 +9,9 @@ using System.Threading.Tasks;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ReportController : ControllerBase
     {
+        [HttpGet("Get")]
         public async Task<IActionResult> Get(string globalSearch, string name, long? ReportDeviceId, bool? sortDesc, string sortBy, int? skip, int? take)
         {
             try
@@ -161,6 +160,7 @@ namespace PharmaApi.Controllers.Setting
 
 
 
+        [HttpGet("GetDevice")]
         public async Task<IActionResult> GetDevice(string globalSearch, string name, long? ReportDeviceParameterId, bool? sortDesc, string sortBy, int? skip, int? take)
         {
             try
@@ -192,14 +192,14 @@ namespace PharmaApi.Controllers.Setting
                             if (ReportDeviceParameterId == null)
                             {
 
-                                var q = context.ReportDeviceParameters.Include(x => x.Devices).AsQueryable();
+                                var q = context.ReportDeviceParameters.Include(x => x.ReportDevices.Devices).AsQueryable();
                                 if (!string.IsNullOrEmpty(globalSearch))
                                 {
-                                    q = q.Where(p => p.Devices.Name.Contains(globalSearch)); ;
+                                    q = q.Where(p => p.ReportDevices.Devices.Name.Contains(globalSearch)); ;
                                 }
                                 if (!string.IsNullOrEmpty(name))
                                 {
-                                    q = q.Where(p => p.Devices.Name.Contains(name)); ;
+                                    q = q.Where(p => p.ReportDevices.Devices.Name.Contains(name)); ;
                                 }
 
                                 bool sortOrder = sortDesc ?? false;
@@ -207,7 +207,7 @@ namespace PharmaApi.Controllers.Setting
                                 switch (sortBy?.ToLower())
                                 {
                                     case "name":
-                                        q = sortOrder ? q.OrderByDescending(p => p.Devices.Name) : q.OrderBy(p => p.Devices.Name);
+                                        q = sortOrder ? q.OrderByDescending(p => p.ReportDevices.Devices.Name) : q.OrderBy(p => p.ReportDevices.Devices.Name);
                                         break;
                                     default:
                                         q = sortOrder ? q.OrderByDescending(p => p.Id) : q.OrderBy(p => p.Id);
@@ -216,7 +216,7 @@ namespace PharmaApi.Controllers.Setting
                                 var total = q.Count();
 
                                 q = q.Skip(skip ?? 0).Take(take ?? 10);
-                                var FilterTableResult = q.Select(x => new { x.Id, x.ReportDeviceId, x.DeviceId, x.Devices.Name }).ToList();
+                                var FilterTableResult = q.Select(x => new { x.Id, x.ReportDeviceId, x.ReportDevices.DeviceId, x.ReportDevices.Devices.Name }).ToList();
 
                                 if (FilterTableResult.Any())
                                 {
@@ -234,14 +234,14 @@ namespace PharmaApi.Controllers.Setting
                             }
                             else
                             {
-                                var q = context.ReportDeviceParameters.Include(x => x.Devices).Where(x => x.ReportDeviceId == ReportDeviceParameterId).AsQueryable();
+                                var q = context.ReportDeviceParameters.Include(x => x.ReportDevices.Devices).Where(x => x.ReportDeviceId == ReportDeviceParameterId).AsQueryable();
                                 if (!string.IsNullOrEmpty(globalSearch))
                                 {
-                                    q = q.Where(p => p.Devices.Name.Contains(globalSearch)); ;
+                                    q = q.Where(p => p.ReportDevices.Devices.Name.Contains(globalSearch)); ;
                                 }
                                 if (!string.IsNullOrEmpty(name))
                                 {
-                                    q = q.Where(p => p.Devices.Name.Contains(name)); ;
+                                    q = q.Where(p => p.ReportDevices.Devices.Name.Contains(name)); ;
                                 }
 
                                 bool sortOrder = sortDesc ?? false;
@@ -249,7 +249,7 @@ namespace PharmaApi.Controllers.Setting
                                 switch (sortBy?.ToLower())
                                 {
                                     case "name":
-                                        q = sortOrder ? q.OrderByDescending(p => p.Devices.Name) : q.OrderBy(p => p.Devices.Name);
+                                        q = sortOrder ? q.OrderByDescending(p => p.ReportDevices.Devices.Name) : q.OrderBy(p => p.ReportDevices.Devices.Name);
                                         break;
                                     default:
                                         q = sortOrder ? q.OrderByDescending(p => p.Id) : q.OrderBy(p => p.Id);
@@ -258,7 +258,7 @@ namespace PharmaApi.Controllers.Setting
                                 var total = q.Count();
 
                                 q = q.Skip(skip ?? 0).Take(take ?? 10);
-                                var FilterTableResult = q.Select(x => new { x.Id, x.ReportDeviceId, x.DeviceId, x.Devices.Name }).ToList();
+                                var FilterTableResult = q.Select(x => new { x.Id, x.ReportDeviceId, x.ReportDevices.DeviceId, x.ReportDevices.Devices.Name }).ToList();
 
                                 if (FilterTableResult.Any())
                                 {

@@ -17,6 +17,7 @@ using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 
 using Newtonsoft.Json;
 using PharmaCommon.Models.Reporting;
+using PharmaCommon.Models.Setting;
 using PharmaCommon.Services;
 
 namespace PharmaApi.Controllers.Setting
@@ -29,7 +30,7 @@ namespace PharmaApi.Controllers.Setting
     /// </summary>
     [Route("api/[controller]")]
     [ApiController]
-    public class ReportController : ControllerBase
+    public partial class ReportController : ControllerBase
     {
         private readonly ApplicationDbContext context;
         private readonly EntityOperationsLoggerService _loggerService;
@@ -116,14 +117,14 @@ namespace PharmaApi.Controllers.Setting
                 // units for a custom parameter.
                 if (Role == "SuperAdmin" || RoleActionIds.Contains(54))
                 {
-                    // The custom parameter id resolves to its template device parameter, and the
-                    // units are those of that template parameter.
+                    // The id is a device custom parameter id, and the unit is the one that
+                    // custom parameter carries.
                     var CustomParameter = context.DeviceCustomParameters.Where(x => x.Id == DeviceParamterId).FirstOrDefault();
-                    // This yields the UomId of the matching device parameter. Since Id is a key,
+                    // This yields the UomId of the matching custom parameter. Since Id is a key,
                     // at most one value comes back, so totalRecord is 0 or 1.
-                    var query = from DeviceParameter in context.DeviceParameters
-                                where DeviceParameter.Id == CustomParameter.TemplateDeviceParameterId
-                                select DeviceParameter.UomId;
+                    var query = from DeviceCustomParameter in context.DeviceCustomParameters
+                                where DeviceCustomParameter.Id == CustomParameter.Id
+                                select (long)DeviceCustomParameter.UomId;
                     var totalRecord = query.Count();
 
                     UomsSearchFilter UomsSearchFilter;
@@ -138,7 +139,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -151,7 +152,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -225,10 +226,9 @@ namespace PharmaApi.Controllers.Setting
                 {
 
                     var ReportDeviceParameter = context.ReportDeviceParameters.Where(x => x.Id == ReportDeviceParameterId).FirstOrDefault();
-                    // UomId on a report device parameter is a collection of unit ids, which is why
-                    // Count, Take and Contains apply to it. The null-forgiving operator only
-                    // silences the compiler.
-                    var query = ReportDeviceParameter.UomId!;
+                    // The units of a report device parameter are its ReportDeviceParameterUom rows,
+                    // whose DeviceParameterUomId holds the unit id.
+                    var query = context.ReportDeviceParameterUoms.Where(x => x.ReportDeviceParameterId == ReportDeviceParameter.Id).Select(x => (long)x.DeviceParameterUomId);
                     var totalRecord = query.Count();
 
                     UomsSearchFilter UomsSearchFilter;
@@ -242,23 +242,22 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
 
                         UomList = context.Uoms.Where(x => UomsSearchFilter.Ids.Contains(x.Id)).ToList();
                     }
                     else
                     {
-                        // With a name, every unit whose lowercased name contains the text is
-                        // visited. The projection yields the unit only when it belongs to this
-                        // parameter's id collection, and null otherwise.
+                        // With a name, the units of this parameter whose lowercased name contains
+                        // the text are selected.
                         var queryNew =
                         from re in context.Uoms
-                        where re.Name.ToLower().Contains(name)
-                        select query.Contains(re.Id) ? re : null;
+                        where re.Name.ToLower().Contains(name) && query.Contains(re.Id)
+                        select re;
                         var totalRecordNew = queryNew.Count();
 
-                        var re11 = queryNew.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList();
+                        var re11 = queryNew.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList();
                         UomList = re11;
 
                         // In the name branch, the id filter is rebuilt from the units already
@@ -364,7 +363,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -383,33 +382,31 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
 
-                    // The DTO flattens the device parameter name and the stored UomName, so
-                    // callers get display text without further lookups.
+                    // The rows flatten the device parameter name and the linked unit ids and
+                    // names, so callers get display text without further lookups.
                     var ReportDeviceParametersList =
                     from re in context.ReportDeviceParameters
                     where ReportDeviceParameterSearchFilter.Ids.Contains(re.Id)
-                    select new ReportDeviceParameterDto
+                    select new
                     {
                         Id = re.Id,
                         ReportDeviceId = re.ReportDeviceId,
                         DeviceParameterId = re.DeviceParameterId,
-                        DeviceParameter = re.DeviceParameter.Name,
-                        UomId = re.UomId,
-                        Uom = re.UomName,
-                        IsLocal = re.IsLocal,
-                        IsAverage = re.IsAverage
+                        DeviceParameter = re.DeviceParameters.Name,
+                        UomId = re.ReportDeviceParameterUoms.Select(x => x.DeviceParameterUomId).ToList(),
+                        Uom = re.ReportDeviceParameterUoms.Select(x => x.Uoms.Name).ToList()
                     };
 
 
 
                     // Sorting by parameter name happens after the id filter. Both counts are the
                     // parameter count for the report device regardless of the name filter.
-                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord,Records = ReportDeviceParametersList.OrderBy(x => x.DeviceParameter).Take(take ?? totalRecord).Skip(skip ?? 0).ToList() };
+                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord,Records = ReportDeviceParametersList.OrderBy(x => x.DeviceParameter).Take(take ?? totalRecord).ToList() };
                     var rData = new { status = "1", response=Records };
                     string serializedData = JsonConvert.SerializeObject(rData);
                     return Ok(serializedData);
@@ -430,8 +427,8 @@ namespace PharmaApi.Controllers.Setting
         }
 
         /// <summary>
-        /// Lists the report device parameters whose DeviceParameterId matches a custom parameter of
-        /// the same physical device. The caller needs action 56 unless SuperAdmin.
+        /// Lists the custom parameters of one report device, paged over the custom parameters of
+        /// its physical device. The caller needs action 56 unless SuperAdmin.
         /// </summary>
         [HttpGet("ReportDeviceCustomParameterList")]
         [Authorize(Policy = "ApiUser")]
@@ -487,18 +484,17 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
                     {
-                        // This counts the custom parameters whose lowercased name contains the
-                        // search text. That count then sizes the page taken from the unfiltered id
-                        // list below.
+                        // The page is taken from the custom parameters whose lowercased name
+                        // contains the search text.
                         var newId =
                         from re in context.DeviceCustomParameters
                         where re.Name.ToLower().Contains(name) && query.Contains(re.Id)
-                        select re.TemplateDeviceParameterId;
+                        select re.Id;
                         var totalRecordNew = newId.Count();
                         ReportDeviceCustomParameterSearchFilter = new ReportDeviceCustomParameterSearchFilter
                         {
@@ -507,32 +503,30 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
 
-                    // Report device parameters are matched on DeviceParameterId against custom
-                    // parameter ids. The cast assumes DeviceParameterId has a value for the rows
-                    // being compared.
+                    // This report device's custom parameter rows are matched on
+                    // DeviceCustomParameterId against the paged custom parameter ids. The cast
+                    // assumes DeviceCustomParameterId has a value for the rows being compared.
                     var ReportDeviceParametersList =
-                    from re in context.ReportDeviceParameters
-                    where ReportDeviceCustomParameterSearchFilter.Ids.Contains((long)re.DeviceParameterId!)
-                    select new ReportDeviceCustomParameterDto
+                    from re in context.ReportDeviceCustomParameters
+                    where re.ReportDeviceId == ReportDevice.Id && ReportDeviceCustomParameterSearchFilter.Ids.Contains((long)re.DeviceCustomParameterId!)
+                    select new
                     {
                         Id = re.Id,
                         ReportDeviceId = re.ReportDeviceId,
-                        DeviceParameterId = re.DeviceParameterId,
-                        DeviceParameter = re.DeviceParameter.Name,
-                        UomId = re.UomId,
-                        Uom = re.UomName,
-                        IsLocal = re.IsLocal,
-                        IsAverage = re.IsAverage
+                        DeviceParameterId = re.DeviceCustomParameterId,
+                        DeviceParameter = re.DeviceCustomParameters.Name,
+                        UomId = re.DeviceCustomParameters.UomId,
+                        Uom = re.DeviceCustomParameters.Uoms.Name
                     };
 
                     // CustomParameterRecords returns every custom parameter id of the device,
                     // unpaged and unfiltered by name.
-                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord, Records = ReportDeviceParametersList.OrderBy(x => x.DeviceParameter).Take(take ?? totalRecord).Skip(skip ?? 0).ToList(), CustomParameterRecords=query.ToList() };
+                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord, Records = ReportDeviceParametersList.OrderBy(x => x.DeviceParameter).Take(take ?? totalRecord).ToList(), CustomParameterRecords=query.ToList() };
                     var rData = new { status = "1", response=Records };
                     // The object is returned directly and serialized by the framework, unlike the
                     // string bodies of the error paths.
@@ -612,7 +606,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -632,7 +626,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -642,14 +636,12 @@ namespace PharmaApi.Controllers.Setting
                     var ReportDevicesList =
                     from re in context.ReportDevices
                     where ReportDeviceSearchFilter.Ids.Contains(re.Id)
-                    select new ReportDeviceDto
+                    select new
                     {
                         Id = re.Id,
                         ReportId = re.ReportId,
                         DeviceId = re.DeviceId,
-                        Device = re.Device.Name,
-                        Location = re.Device.Location.Name,
-                        TemplateDevice=re.Device.Device.Name
+                        Device = re.Devices.Name
                     };
                     // Only Take is applied at this point, because the id list already holds the
                     // selected page. The report name and user name appear once, beside the
@@ -735,7 +727,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -755,7 +747,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -766,13 +758,12 @@ namespace PharmaApi.Controllers.Setting
                     from re in context.Reports
                     where ReportSearchFilter.Ids.Contains((long)re.Id!)
                     orderby re.Name ascending
-                    select new ReportDto
+                    select new
                     {
                         Id = re.Id,
-                        ApplicationUser = re.ApplicationUser.FirstName + " " + (re.ApplicationUser.MiddleName == null ? "" : re.ApplicationUser.MiddleName),
+                        ApplicationUser = re.ApplicationUsers.Name,
                         ApplicationUserId=re.ApplicationUserId,
-                        Name = re.Name,
-                        IsActive = re.IsActive
+                        Name = re.Name
                     };
 
 
@@ -848,7 +839,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Take(take ?? totalRecord).Skip(skip ?? 0).ToList(),
+                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -867,7 +858,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Take(take ?? totalRecordNew).Skip(skip ?? 0).ToList(),
+                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -875,12 +866,11 @@ namespace PharmaApi.Controllers.Setting
                     var ReportList =
                     from re in context.Reports
                     where ReportSearchFilter.Ids.Contains((long)re.Id!)
-                    select new ReportDto
+                    select new
                     {
                         Id = re.Id,
-                        ApplicationUser = re.ApplicationUser.FirstName + " " + (re.ApplicationUser.MiddleName == null ? "" : re.ApplicationUser.MiddleName),
-                        Name = re.Name,
-                        IsActive = re.IsActive
+                        ApplicationUser = re.ApplicationUsers.Name,
+                        Name = re.Name
                     };
 
 
