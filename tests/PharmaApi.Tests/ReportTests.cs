@@ -1,0 +1,149 @@
+using Newtonsoft.Json.Linq;
+
+namespace PharmaApi.Tests;
+
+[Collection("api")]
+public class ReportTests
+{
+    private readonly ApiFixture api;
+
+    public ReportTests(ApiFixture api) => this.api = api;
+
+    private record Setup(TestData Data, string UserId, long ReportId, long ReportDeviceId, long Dp1, long Dp2, long Rdp1, long Rdp2, long Dcp, long Rdcp);
+
+    private static long Id(JObject body, string key) => (long?)body[key] ?? throw new InvalidOperationException(body.ToString());
+
+    private async Task<long> AddDeviceCustomParameter(TestData data, long deviceParameterId, string name)
+    {
+        var cp = Id(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Name = ApiFixture.Unique("Double"), Expression = "{" + deviceParameterId + "}*2", UomId = data.KgId }), "CustomParameterId");
+        return Id(await api.Post("Device/DeviceCustomParameterCreateUpdate", new { DeviceId = data.DeviceId, Name = name, CustomParameterId = cp }), "Id");
+    }
+
+    /// <summary>A report owned by a new user, with the test device, two device parameters (the first shown in g) and one custom parameter.</summary>
+    private async Task<Setup> CreateReport()
+    {
+        var data = await TestData.Create(api);
+        var dp1 = await data.AddDeviceParameter();
+        var dp2 = await data.AddDeviceParameter();
+        var dcp = await AddDeviceCustomParameter(data, dp1, ApiFixture.Unique("Doubled"));
+        var (userId, _) = await api.CreateUser("Digital Monitoring And Analytics");
+        var reportId = Id(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = userId, Name = ApiFixture.Unique("Report") }), "Identity");
+        var rd = Id(await api.Post("Report/ReportDeviceCreateUpdate", new { ReportId = reportId, DeviceId = data.DeviceId }), "Identity");
+        var rdp1 = Id(await api.Post("Report/ReportDeviceParameterCreateUpdate", new { ReportDeviceId = rd, DeviceParameterId = dp1 }), "Id");
+        var rdp2 = Id(await api.Post("Report/ReportDeviceParameterCreateUpdate", new { ReportDeviceId = rd, DeviceParameterId = dp2 }), "Id");
+        var rdcp = Id(await api.Post("Report/ReportDeviceCustomParameterCreateUpdate", new { ReportDeviceId = rd, DeviceCustomParameterId = dcp }), "Id");
+        Id(await api.Post("Report/ReportDeviceParameterUomCreateUpdate", new { ReportDeviceParameterId = rdp1, DeviceParameterUomId = data.GramId }), "Id");
+        return new Setup(data, userId, reportId, rd, dp1, dp2, rdp1, rdp2, dcp, rdcp);
+    }
+
+    [Fact]
+    public async Task ReportDefinitions_CreateUpdateViewAndDelete()
+    {
+        var s = await CreateReport();
+        var renamed = ApiFixture.Unique("Renamed");
+        Assert.Equal("Report Updated", (string)(await api.Post("Report/ReportCreateUpdate", new { Id = s.ReportId, ApplicationUserId = s.UserId, Name = renamed }))["response"]);
+
+        var view = (await api.Get($"Report/ReportView/{s.ReportId}"))["Status"];
+        Assert.Equal(renamed, (string)view["Name"]);
+        var device = view["Devices"].Single();
+        Assert.Equal(s.Data.DeviceId, (long)device["DeviceId"]);
+        Assert.Equal(new[] { s.Dp1, s.Dp2 }, device["DeviceParameters"].Select(x => (long)x["DeviceParamterId"]).OrderBy(x => x));
+        Assert.Equal("g", (string)device["DeviceParameters"].Single(x => (long)x["Id"] == s.Rdp1)["Uoms"].Single()["UomSymbol"]);
+        Assert.Equal(s.Dcp, (long)device["DeviceCustomParameters"].Single()["DeviceCustomParamterId"]);
+        Assert.Equal(2, (int)(await api.Get($"Report/ReportDeviceView/{s.ReportDeviceId}"))["query"][0]["DeviceParametersCount"]);
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/ReportDeviceParameterView/{s.Rdp1}"))["Data"][0]["ReportId"]);
+
+        var uomRow = (long)(await api.Get($"Report/GetMethodForReportDeviceParameterUom?ReportDeviceParameterId={s.Rdp1}"))["Data"].Single()["Id"];
+        Assert.Equal("1", (string)(await api.Get($"Report/ReportDeviceParameterUomDelete/{uomRow}"))["opr"]);
+        Assert.Equal("1", (string)(await api.Get($"Report/ReportDeviceCustomParameterDelete/{s.Rdcp}"))["result"]);
+        Assert.Equal("1", (string)(await api.Get($"Report/ReportDeviceParameterDelete/{s.Rdp2}"))["result"]);
+        device = (await api.Get($"Report/ReportView/{s.ReportId}"))["Status"]["Devices"].Single();
+        Assert.Equal(0, (int)device["DeviceCustomParametersCount"]);
+        Assert.Empty(device["DeviceParameters"].Single()["Uoms"]);
+
+        Assert.Equal("1", (string)(await api.Get($"Report/ReportDelete/{s.ReportId}"))["result"]);
+        Assert.Equal("Invalid Credential", (string)(await api.Get($"Report/ReportView/{s.ReportId}"))["Status"]);
+        Assert.Empty((await api.Get($"Report/ReportDeviceParameterView/{s.Rdp1}"))["Data"]);
+    }
+
+    [Fact]
+    public async Task ReportDefinitions_ListsAndUnitLookups()
+    {
+        var s = await CreateReport();
+        var name = (string)(await api.Get($"Report/ReportView/{s.ReportId}"))["Status"]["Name"];
+
+        var devices = await api.Get($"Report/ReportDeviceList?ReportId={s.ReportId}");
+        Assert.Equal(s.Data.DeviceId, (long)devices["response"]["records"].Single()["deviceId"]);
+        var parameters = (await api.Get($"Report/ReportDeviceParameterList?ReportDeviceId={s.ReportDeviceId}"))["response"]["Records"];
+        Assert.Equal(new[] { s.Rdp1, s.Rdp2 }, parameters.Select(x => (long)x["Id"]).OrderBy(x => x));
+        Assert.Equal(s.Data.GramId, (long)parameters.Single(x => (long)x["Id"] == s.Rdp1)["UomId"].Single());
+        var custom = (await api.Get($"Report/ReportDeviceCustomParameterList?ReportDeviceId={s.ReportDeviceId}"))["response"]["records"].Single();
+        Assert.Equal(s.Rdcp, (long)custom["id"]);
+        Assert.Equal(s.Data.KgId, (long)custom["uomId"]);
+        Assert.Equal(s.Data.GramId, (long)(await api.Get($"Report/ReportDeviceParameterUomList?ReportDeviceParameterId={s.Rdp1}"))["response"]["UomData"].Single()["Id"]);
+
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/UserReportList/{s.UserId}"))["response"]["records"].Single()["id"]);
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/AllReportList?name={Uri.EscapeDataString(name.ToLower())}"))["response"]["records"].Single()["id"]);
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/GetReports?name={Uri.EscapeDataString(name)}"))["Reports"].Single()["Id"]);
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/GetMethodForReportAsigning?ApplicationUserId={s.UserId}"))["Data"].Single()["Id"]);
+        Assert.Equal(s.Data.DeviceId, (long)(await api.Get($"Report/GetReportDevices?ReportId={s.ReportId}"))["List"].Single()["DeviceId"]);
+        Assert.Equal(s.Dcp, (long)(await api.Get($"Report/ReportStructureQuery?ReportDeviceId={s.ReportDeviceId}"))["Item3"].Single()["DeviceCustomParametersId"]);
+        Assert.Equal(2, (int)(await api.Get($"Report/Get?ReportDeviceId={s.ReportDeviceId}"))["Total"]);
+        Assert.Equal(s.Data.DeviceId, (long)(await api.Get($"Report/GetDevice?ReportDeviceParameterId={s.ReportDeviceId}"))["Data"][0]["DeviceId"]);
+        var reportDevice = await api.Get($"Report/GetReportDevice?DeviceParamterId={s.Rdp1}");
+        Assert.Equal(s.ReportDeviceId, (long)reportDevice["Reports"]["ReportDeviceId"]);
+        Assert.Equal(s.Data.GramId, (long)reportDevice["ReportDeviceParameters"][0]["DeviceParameterUomsDto"].Single()["UomId"]);
+
+        // Units: a device parameter offers its own unit and its parameter's units; a custom parameter its own.
+        var uoms = await api.Get($"Report/uoms/{s.Dp1}");
+        Assert.Equal(new[] { s.Data.KgId, s.Data.GramId }, uoms["qry"].Select(x => (long)x["UomId"]));
+        Assert.Equal(s.Data.KgId, (long)(await api.Get($"Report/GetUomsByDeviceParameter/{s.Dcp}"))["response"].Single()["id"]);
+    }
+
+    [Fact]
+    public async Task ReportDefinitions_PagesFiltersDuplicatesAndGates()
+    {
+        var s = await CreateReport();
+        // A second page holds the next rows.
+        var pages = new List<long>();
+        for (var skip = 0; skip < 2; skip++)
+        {
+            pages.Add((long)(await api.Get($"Report/ReportDeviceParameterList?ReportDeviceId={s.ReportDeviceId}&skip={skip}&take=1"))["response"]["Records"].Single()["Id"]);
+        }
+        Assert.Equal(new[] { s.Rdp1, s.Rdp2 }, pages.OrderBy(x => x));
+        var second = Id(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = s.UserId, Name = ApiFixture.Unique("Report") }), "Identity");
+        var reports = new List<long>();
+        for (var skip = 0; skip < 2; skip++)
+        {
+            reports.Add((long)(await api.Get($"Report/UserReportList/{s.UserId}?skip={skip}&take=1"))["response"]["records"].Single()["id"]);
+        }
+        Assert.Equal(new[] { s.ReportId, second }, reports.OrderBy(x => x));
+
+        // Custom parameters are this report device's rows, filtered by name; units of a report parameter filtered by name.
+        var tripled = ApiFixture.Unique("Tripled");
+        var dcp2 = await AddDeviceCustomParameter(s.Data, s.Dp2, tripled);
+        var rdcp2 = Id(await api.Post("Report/ReportDeviceCustomParameterCreateUpdate", new { ReportDeviceId = s.ReportDeviceId, DeviceCustomParameterId = dcp2 }), "Id");
+        var otherDevice = Id(await api.Post("Report/ReportDeviceCreateUpdate", new { ReportId = second, DeviceId = s.Data.DeviceId }), "Identity");
+        Id(await api.Post("Report/ReportDeviceCustomParameterCreateUpdate", new { ReportDeviceId = otherDevice, DeviceCustomParameterId = dcp2 }), "Id");
+        var custom = (await api.Get($"Report/ReportDeviceCustomParameterList?ReportDeviceId={s.ReportDeviceId}"))["response"]["records"];
+        Assert.Equal(new[] { s.Rdcp, rdcp2 }, custom.Select(x => (long)x["id"]).OrderBy(x => x));
+        custom = (await api.Get($"Report/ReportDeviceCustomParameterList?ReportDeviceId={s.ReportDeviceId}&name={Uri.EscapeDataString(tripled.ToLower())}"))["response"]["records"];
+        Assert.Equal(rdcp2, (long)custom.Single()["id"]);
+        var gram = (string)(await api.Get($"Report/ReportDeviceParameterUomList?ReportDeviceParameterId={s.Rdp1}&name=gram"))["responses"].Single()["Name"];
+        Assert.StartsWith("Gram", gram);
+
+        Assert.Equal("Already Added", (string)(await api.Post("Report/ReportDeviceCreateUpdate", new { ReportId = s.ReportId, DeviceId = s.Data.DeviceId }))["response"]);
+        Assert.Equal("Already Added", (string)(await api.Post("Report/ReportDeviceParameterCreateUpdate", new { ReportDeviceId = s.ReportDeviceId, DeviceParameterId = s.Dp1 }))["msg"]);
+        Assert.Equal("Report Name Is Required", (string)(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = s.UserId }))["response"]);
+
+        // Only SuperAdmin and "Digital Monitoring And Analytics" pass, the latter with the action id.
+        var (_, monitor) = await api.CreateUser("Monitoring System", 33);
+        var (_, analyst) = await api.CreateUser("Digital Monitoring And Analytics");
+        var (_, lister) = await api.CreateUser("Digital Monitoring And Analytics", 33);
+        var list = $"Report/ReportDeviceList?ReportId={s.ReportId}";
+        Assert.Equal("You Don't Have The Right To Access", (string)(await api.Get(list, monitor))["response"]);
+        Assert.Equal("You Don't Have Permission", (string)(await api.Get(list, analyst))["response"]);
+        Assert.Equal("1", (string)(await api.Get(list, lister))["status"]);
+        Assert.Equal("You Don't Have Permission", (string)(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = s.UserId, Name = "x" }, lister))["response"]);
+    }
+}
