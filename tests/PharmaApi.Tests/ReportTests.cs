@@ -1,3 +1,6 @@
+using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 
 namespace PharmaApi.Tests;
@@ -145,5 +148,116 @@ public class ReportTests
         Assert.Equal("You Don't Have Permission", (string)(await api.Get(list, analyst))["response"]);
         Assert.Equal("1", (string)(await api.Get(list, lister))["status"]);
         Assert.Equal("You Don't Have Permission", (string)(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = s.UserId, Name = "x" }, lister))["response"]);
+    }
+
+    private static readonly string[] Periods = { "Hourly", "Daily", "Monthly", "Yearly" };
+
+    /// <summary>The start of the bucket three periods before the current one, and the current one's start.</summary>
+    private static (DateTime Start, DateTime End) Window(string period)
+    {
+        var now = DateTime.UtcNow;
+        return period switch
+        {
+            "Hourly" => (now.Date.AddHours(now.Hour - 3), now.Date.AddHours(now.Hour)),
+            "Daily" => (now.Date.AddDays(-3), now.Date),
+            "Monthly" => (new DateTime(now.Year, now.Month, 1).AddMonths(-3), new DateTime(now.Year, now.Month, 1)),
+            _ => (new DateTime(now.Year - 3, 1, 1), new DateTime(now.Year, 1, 1)),
+        };
+    }
+
+    private static long Ms(DateTime t) => new DateTimeOffset(t, TimeSpan.Zero).ToUnixTimeMilliseconds();
+
+    /// <summary>The average the generator stored for the id in the period's bucket that holds t.</summary>
+    private double Avg(string collection, string idField, long id, string period, DateTime t)
+    {
+        var filter = new BsonDocument { { idField, id }, { "Year", t.Year } };
+        if (period != "Yearly") filter.Add("Month", t.Month);
+        if (period is "Hourly" or "Daily") filter.Add("Day", t.Day);
+        if (period == "Hourly") filter.Add("Hour", t.Hour);
+        using var scope = api.Scope();
+        var db = scope.ServiceProvider.GetRequiredService<IMongoDatabase>();
+        return db.GetCollection<BsonDocument>(collection).Find(filter).First()["Avg"].ToDouble();
+    }
+
+    [Fact]
+    public async Task HistoricalData_PeriodAveragesConvertedToEachUnitAndPaged()
+    {
+        var s = await CreateReport();
+        Id(await api.Post("Report/ReportDeviceParameterUomCreateUpdate", new { ReportDeviceParameterId = s.Rdp1, DeviceParameterUomId = s.Data.KgId }), "Id");
+        foreach (var period in Periods)
+        {
+            await api.Get($"ManualDataMongoDb/AnalogParameter{period}?DeviceParameterId={s.Dp1}");
+            await api.Get($"ManualDataMongoDb/CustomParameter{period}?DeviceCustomParameterId={s.Dcp}");
+
+            // Four buckets; the second page of two holds the last two.
+            var (start, end) = Window(period);
+            var query = $"{s.ReportId}?StartDateTime={Ms(start)}&EndDateTime={Ms(end)}&GroupBy={period}&skip=2&take=2";
+            var result = await api.Get($"Report/GetNewReportParameterData/{query}");
+            Assert.Equal(4, (int)result["Count"]);
+            var custom = await api.Get($"Report/GetNewReportCustomParameterData/{query}");
+            Assert.Equal(4, (int)custom["Count"]);
+            var times = result["Data"].Select(x => (long)x["DateTime"]).ToList();
+            Assert.Equal(times, custom["Result"].Select(x => (long)x["DateTime"]));
+            Assert.Equal(2, times.Count);
+            Assert.Equal(Ms(end), times[1]);
+            foreach (var bucket in result["Data"])
+            {
+                var t = DateTimeOffset.FromUnixTimeMilliseconds((long)bucket["DateTime"]).UtcDateTime;
+                var avg = Avg(period, "DeviceParameterId", s.Dp1, period, t);
+                var parameters = bucket["NewReportDevicesForParameter"].Single()["NewReportDeviceParameter"];
+                var values = parameters.Single(x => (long)x["DeviceParameterId"] == s.Dp1)["NewReportDeviceParameterUoms"]
+                    .ToDictionary(x => (long)x["DeviceParameterUomId"], x => (double)x["Value"]);
+                Assert.Equal(avg, values[s.Data.KgId], 6);
+                Assert.Equal(avg * 1000, values[s.Data.GramId], 3);
+                // A parameter without report units gives one entry in its own unit; this one has no readings.
+                Assert.Equal(JTokenType.Null, parameters.Single(x => (long)x["DeviceParameterId"] == s.Dp2)["NewReportDeviceParameterUoms"].Single()["Value"].Type);
+            }
+            foreach (var bucket in custom["Result"])
+            {
+                var t = DateTimeOffset.FromUnixTimeMilliseconds((long)bucket["DateTime"]).UtcDateTime;
+                var value = bucket["NewReportDevicesForCustomParameter"].Single()["NewReportDeviceCustomParameter"].Single()["NewReportDeviceCustomParameterUom"];
+                Assert.Equal(Avg("CustomParameter" + period, "DeviceCustomParameterId", s.Dcp, period, t), (double)value["Value"], 6);
+                Assert.Equal(s.Data.KgId, (long)value["DeviceCustomParameterUomId"]);
+            }
+        }
+
+        Assert.Equal("Group By Is Required", (string)(await api.Get($"Report/GetNewReportParameterData/{s.ReportId}?StartDateTime=0&EndDateTime=1"))["Message"]);
+        Assert.Equal("Invalid Credential", (string)(await api.Get($"Report/GetNewReportCustomParameterData/{s.ReportId + 100000}?StartDateTime=0&EndDateTime=1&GroupBy=Daily"))["Result"]);
+        var (_, live) = await api.CreateUser("Digital Monitoring And Analytics", 8);
+        Assert.Equal("You Don't Have Permission", (string)(await api.Get($"Report/GetNewReportParameterData/{s.ReportId}?StartDateTime=0&EndDateTime=1&GroupBy=Daily", live))["Message"]);
+    }
+
+    [Fact]
+    public async Task LiveData_ValuesForTheRequestedWindow()
+    {
+        var data = await TestData.Create(api);
+        var dp = await data.AddDeviceParameter();
+        var dcp = await AddDeviceCustomParameter(data, dp, ApiFixture.Unique("Doubled"));
+        await api.Get($"ManualDataMongoDb/AnalogParameterDaily?DeviceParameterId={dp}");
+        await api.Get($"ManualDataMongoDb/CustomParameterDaily?DeviceCustomParameterId={dcp}");
+
+        var (start, end) = Window("Daily");
+        var query = $"StartDateTime={Ms(start)}&EndDateTime={Ms(end)}&GroupBy=Daily&skip=1&take=2";
+        var body = new { LiveDevicesForParameter = new[] { new { DeviceId = data.DeviceId, LiveDeviceParameters = new[] { new { DeviceParameterId = dp, LiveDeviceParameterUoms = new[] { new { DeviceParameterUomId = data.GramId } } } } } } };
+        var result = await api.Post($"Report/GetLiveReportParameterData?{query}", body);
+        Assert.Equal(4, (int)result["Count"]);
+        Assert.Equal(new[] { Ms(start.AddDays(1)), Ms(start.AddDays(2)) }, result["Result"].Select(x => (long)x["DateTime"]));
+        foreach (var bucket in result["Result"])
+        {
+            var t = DateTimeOffset.FromUnixTimeMilliseconds((long)bucket["DateTime"]).UtcDateTime;
+            var value = bucket["NewReportDevicesForParameter"].Single()["NewReportDeviceParameter"].Single()["NewReportDeviceParameterUoms"].Single();
+            Assert.Equal(Avg("Daily", "DeviceParameterId", dp, "Daily", t) * 1000, (double)value["Value"], 3);
+        }
+
+        var customBody = new { LiveDevicesForCustomParameter = new[] { new { DeviceId = data.DeviceId, LiveDeviceCustomParameters = new[] { new { DeviceCustomParameterId = dcp } } } } };
+        var custom = await api.Post($"Report/GetLiveReportCustomParameterData?{query}", customBody);
+        Assert.Equal(4, (int)custom["Count"]);
+        foreach (var bucket in custom["DataList"])
+        {
+            var t = DateTimeOffset.FromUnixTimeMilliseconds((long)bucket["DateTime"]).UtcDateTime;
+            var value = bucket["NewReportDevicesForCustomParameter"].Single()["NewReportDeviceCustomParameter"].Single()["NewReportDeviceCustomParameterUom"];
+            Assert.Equal(Avg("CustomParameterDaily", "DeviceCustomParameterId", dcp, "Daily", t), (double)value["Value"], 6);
+        }
+        Assert.Equal("Start Date Time Is Required", (string)(await api.Post("Report/GetLiveReportCustomParameterData?GroupBy=Daily", customBody))["msg"]);
     }
 }
