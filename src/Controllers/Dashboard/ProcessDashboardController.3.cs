@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using PharmaApi.Services;
 using PharmaCommon.Data;
+using PharmaMqtt.MQTTDefine;
 using PharmaMqtt.Services;
 using System;
 using System.IdentityModel.Tokens.Jwt;

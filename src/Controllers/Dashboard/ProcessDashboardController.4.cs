@@ -14,6 +14,7 @@ using MongoDB.Driver;
 using MongoDB.Driver.Core.Configuration;
 using PharmaCommon.Models.MongoDb.DeviceParamter;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
+using PharmaMqtt.MQTTRespond;
 namespace PharmaApi.Controllers.Dashboard
 {
     public partial class ProcessDashboardController : ControllerBase

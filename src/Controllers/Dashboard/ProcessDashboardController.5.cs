@@ -16,6 +16,7 @@ namespace PharmaApi.Controllers.Dashboard
         /// Lists device parameters for the device view as a page of labelled records with units.
         /// The page and perPage arguments are not read; paging uses only skip and take.
         /// </summary>
+        [HttpGet("GetAllDeviceParameters")]
         public async Task<IActionResult> GetAllDeviceParameters(string? globalSearch, int? page, int? perPage, int? skip, int? take)
         {
             try
@@ -103,6 +104,7 @@ namespace PharmaApi.Controllers.Dashboard
         /// Batch view listing with the same search, paging and response shape as the device view.
         /// It keeps rows whose TopicTypeId is 1 or 3 and whose parameter type id is 2.
         /// </summary>
+        [HttpGet("GetAllBatchParameters")]
         public async Task<IActionResult> GetAllBatchParameters(string? globalSearch, int? page, int? perPage, int? skip, int? take)
         {
             try
@@ -174,6 +176,7 @@ namespace PharmaApi.Controllers.Dashboard
         /// Result view listing with the same response shape. It keeps rows where TopicTypeId is 3
         /// or the parameter type id is 2.
         /// </summary>
+        [HttpGet("GetAllResultParameters")]
         public async Task<IActionResult> GetAllResultParameters(string? globalSearch, int? page, int? perPage, int? skip, int? take)
         {
             try

@@ -8,8 +8,6 @@ using PharmaMqtt;
 
 namespace PharmaApi.Controllers.Dashboard
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ProcessDashboardController : ControllerBase
     {
         /// <summary>

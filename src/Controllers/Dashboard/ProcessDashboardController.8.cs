@@ -10,8 +10,6 @@ using System.Security.Claims;
 
 namespace PharmaApi.Controllers.Dashboard
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class ProcessDashboardController : ControllerBase
     {
         [Authorize]

@@ -74,7 +74,6 @@ namespace PharmaApi.Controllers.Dashboard
             }
         }
 
-        [HasPermission("ProcessDashboard", "ProcessDashboard::GetProcessDetail")]
         [HttpGet("GetProcessDetail")]
         public async Task<IActionResult> GetProcessDetail(long processDashboardId)
         {

@@ -18,7 +18,7 @@ namespace PharmaApi.Controllers.Dashboard
 {
     [Route("api/[controller]")]
     [ApiController]
-    public class ProcessDashboardController : ControllerBase
+    public partial class ProcessDashboardController : ControllerBase
     {
 
         private readonly IMongoCollection<CurrentValue> CurrentValueCollection;
@@ -844,7 +844,7 @@ namespace PharmaApi.Controllers.Dashboard
             try
             {
 
-                string currentUserName = User.FindFirstValue(claimType: "userShortName");
+                string currentUserName = User.FindFirstValue(claimType: "sub");
                
                 var isRealDashboardCreatePermission = context.UserPermissions.Include(x => x.Permissions).AsQueryable()
                    .FirstOrDefault(x => x.Permissions.Name == PermissionCheck.ProcessDashboardCreate && x.ApplicationUserId == currentUserName);
@@ -877,7 +877,7 @@ namespace PharmaApi.Controllers.Dashboard
         {
             try
             {
-                string currentUserName = User.FindFirstValue(claimType: "userShortName");
+                string currentUserName = User.FindFirstValue(claimType: "sub");
 
                 var isRealDashboardUpdatePermission = context.UserPermissions.Include(x => x.Permissions).AsQueryable()
                    .FirstOrDefault(x => x.Permissions.Name == PermissionCheck.ProcessDashboardUpdate && x.ApplicationUserId == currentUserName);

@@ -7,6 +7,7 @@ using PharmaCommon.Models.Log;
 using PharmaCommon.Models.Reporting;
 using PharmaCommon.Models.Setting;
 using PharmaCommon.Models.User;
+using PharmaCommon.Security;
 using PhramaCommon.Models.Role;
 
 namespace PharmaCommon.Data
@@ -55,6 +56,8 @@ namespace PharmaCommon.Data
         public DbSet<RealDashboard> RealDashboards { get; set; }
         public DbSet<ApplicationUserProcessDashboard> ApplicationUserProcessDashboards { get; set; }
         public DbSet<ApplicationUserRealDashboard> ApplicationUserRealDashboards { get; set; }
+        public DbSet<Permission> Permissions { get; set; }
+        public DbSet<UserPermission> UserPermissions { get; set; }
 
         public DbSet<Report> Reports { get; set; }
         public DbSet<ReportDevice> ReportDevices { get; set; }
@@ -91,6 +94,9 @@ namespace PharmaCommon.Data
                 new ParameterType { Id = 2, Name = "Process" },
                 new ParameterType { Id = 3, Name = "Variable" });
             RoleSeed.Apply(builder);
+            builder.Entity<Permission>().HasData(
+                new Permission { Id = 1, Name = PermissionCheck.ProcessDashboardCreate },
+                new Permission { Id = 2, Name = PermissionCheck.ProcessDashboardUpdate });
         }
     }
 }
