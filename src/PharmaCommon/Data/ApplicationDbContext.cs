@@ -90,6 +90,8 @@ namespace PharmaCommon.Data
             builder.Entity<ParameterUom>().HasOne(x => x.Uoms).WithMany().HasForeignKey(x => x.ToUomId);
             builder.Entity<ReportDeviceParameterUom>().HasOne(x => x.Uoms).WithMany().HasForeignKey(x => x.DeviceParameterUomId);
             builder.Entity<UserCustomRole>().HasOne(x => x.CustomRoles).WithMany().HasForeignKey(x => x.CustomRoleId).OnDelete(DeleteBehavior.Cascade);
+            // ProcessDashboardDelete removes the dashboard's parameter links but not its assignments to users.
+            builder.Entity<ApplicationUserProcessDashboard>().HasOne(x => x.ProcessDashboards).WithMany(x => x.ApplicationUserProcessDashboards).HasForeignKey(x => x.ProcessDashboardId).OnDelete(DeleteBehavior.Cascade);
 
             // Lookup rows the code compares by id.
             builder.Entity<TopicType>().HasData(
