@@ -6,7 +6,8 @@ namespace PharmaCommon.Models.Setting
         public string Name { get; set; }
         public string Expression { get; set; }
         public long? UomId { get; set; }
-        public DateTime? CreatedDatetime { get; set; }
+        // Set when a row is created; the stored values are recomputed from this time on.
+        public DateTime? CreatedDatetime { get; set; } = DateTime.Now;
         public Uom Uoms { get; set; }
     }
 }

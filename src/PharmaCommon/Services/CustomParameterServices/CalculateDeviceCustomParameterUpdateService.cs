@@ -1,10 +1,142 @@
+using System.Data;
+using System.Globalization;
+using System.Linq.Expressions;
+using System.Text.RegularExpressions;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using PharmaCommon.Data;
+using PharmaCommon.Models.MongoDb;
+using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
+using PharmaCommon.Models.MongoDb.DeviceParamter;
+
 namespace PharmaCommon.Services.CustomParameterServices
 {
+    // Recomputes the values stored in MongoDB for the device custom parameters built on one custom
+    // parameter, after its expression or unit changed. The expression names device parameters by
+    // id in braces ("{12}*{7}"). The current value is the expression over the device parameters'
+    // current values. For every hour, day, month and year from the custom parameter's creation on
+    // in which all of those device parameters have statistics, the average is the expression over
+    // their averages, the minimum and maximum are the expression over their minimums and over
+    // their maximums (the smaller one is the minimum), the count is the smallest count and the sum
+    // is average times count. Expressions are evaluated with DataTable.Compute, as unit conversion
+    // expressions are.
     public class CalculateDeviceCustomParameterUpdateService
     {
+        private readonly ApplicationDbContext context;
+        private readonly IMongoDatabase database;
+
+        public CalculateDeviceCustomParameterUpdateService(ApplicationDbContext context, IMongoDatabase database)
+        {
+            this.context = context;
+            this.database = database;
+        }
+
         public void Calculate(long customParameterId, DateTime? createdDatetime)
         {
-            throw new NotImplementedException();
+            var expression = context.CustomParameters.Where(x => x.Id == customParameterId).Select(x => x.Expression).FirstOrDefault();
+            var DeviceCustomParameterIds = context.DeviceCustomParameters.Where(x => x.CustomParameterId == customParameterId).Select(x => x.Id).ToList();
+            if (expression == null || !DeviceCustomParameterIds.Any())
+            {
+                return;
+            }
+            var DeviceParameterIds = Regex.Matches(expression, @"\{(\d+)\}").Select(x => long.Parse(x.Groups[1].Value)).Distinct().ToList();
+            var since = createdDatetime ?? DateTime.MinValue;
+            var firstHour = new DateTime(since.Year, since.Month, since.Day, since.Hour, 0, 0);
+            var firstDay = since.Date;
+            var firstMonth = new DateTime(since.Year, since.Month, 1);
+            var firstYear = new DateTime(since.Year, 1, 1);
+
+            // Everything is computed before anything is written, so an expression that fails to
+            // evaluate leaves the stored values as they were.
+            var currentValues = database.GetCollection<CurrentValue>("CurrentValue").Find(x => DeviceParameterIds.Contains(x.DeviceParameterId)).ToList();
+            var current = Evaluate(expression, DeviceParameterIds, id => currentValues.Where(x => x.DeviceParameterId == id).Select(x => x.Value == null ? (double?)null : double.Parse(x.Value, CultureInfo.InvariantCulture)).FirstOrDefault());
+
+            var hourly = Combine(expression, DeviceParameterIds, firstHour, database.GetCollection<Hourly>("Hourly")
+                .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Count, x.Avg, x.Min, x.Max)));
+            var daily = Combine(expression, DeviceParameterIds, firstDay, database.GetCollection<Daily>("Daily")
+                .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Count, x.Avg, x.Min, x.Max)));
+            var monthly = Combine(expression, DeviceParameterIds, firstMonth, database.GetCollection<Monthly>("Monthly")
+                .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, 1), x.Count, x.Avg, x.Min, x.Max)));
+            var yearly = Combine(expression, DeviceParameterIds, firstYear, database.GetCollection<Yearly>("Yearly")
+                .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, 1, 1), x.Count, x.Avg, x.Min, x.Max)));
+
+            var now = DateTime.Now;
+            Save("CustomParameterCurrent", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId), x => true, x => x.Id,
+                current == null ? new List<CustomParameterCurrent>() : DeviceCustomParameterIds.Select(id => new CustomParameterCurrent { DeviceCustomParameterId = id, Value = current.Value.ToString(CultureInfo.InvariantCulture), DateTime = now }).ToList());
+            Save("CustomParameterHourly", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId) && x.Year >= since.Year,
+                x => new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0) >= firstHour, x => x.Id,
+                DeviceCustomParameterIds.SelectMany(id => hourly.Select(s => new CustomParameterHourly { DeviceCustomParameterId = id, Year = s.Period.Year, Month = s.Period.Month, Day = s.Period.Day, Hour = s.Period.Hour, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max })).ToList());
+            Save("CustomParameterDaily", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId) && x.Year >= since.Year,
+                x => new DateTime(x.Year.Value, x.Month.Value, x.Day.Value) >= firstDay, x => x.Id,
+                DeviceCustomParameterIds.SelectMany(id => daily.Select(s => new CustomParameterDaily { DeviceCustomParameterId = id, Year = s.Period.Year, Month = s.Period.Month, Day = s.Period.Day, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max })).ToList());
+            Save("CustomParameterMonthly", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId) && x.Year >= since.Year,
+                x => new DateTime(x.Year.Value, x.Month.Value, 1) >= firstMonth, x => x.Id,
+                DeviceCustomParameterIds.SelectMany(id => monthly.Select(s => new CustomParameterMonthly { DeviceCustomParameterId = id, Year = s.Period.Year, Month = s.Period.Month, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max })).ToList());
+            Save("CustomParameterYearly", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId) && x.Year >= since.Year,
+                x => true, x => x.Id,
+                DeviceCustomParameterIds.SelectMany(id => yearly.Select(s => new CustomParameterYearly { DeviceCustomParameterId = id, Year = s.Period.Year, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max })).ToList());
+        }
+
+        // The statistics of one device parameter in the period that starts at Period.
+        private record Reading(long DeviceParameterId, DateTime Period, long? Count, double? Avg, double? Min, double? Max);
+
+        // The custom parameter's statistics in the period that starts at Period.
+        private record Result(DateTime Period, long? Count, double? Avg, double? Min, double? Max);
+
+        // The custom parameter's statistics for each period from `first` on in which every device
+        // parameter of the expression has statistics.
+        private static List<Result> Combine(string expression, List<long> DeviceParameterIds, DateTime first, IEnumerable<Reading> readings)
+        {
+            var results = new List<Result>();
+            foreach (var period in readings.Where(x => x.Period >= first).GroupBy(x => x.Period).OrderBy(x => x.Key))
+            {
+                var byId = period.GroupBy(x => x.DeviceParameterId).ToDictionary(x => x.Key, x => x.First());
+                if (!DeviceParameterIds.All(byId.ContainsKey))
+                {
+                    continue;
+                }
+                var avg = Evaluate(expression, DeviceParameterIds, id => byId[id].Avg);
+                var atMin = Evaluate(expression, DeviceParameterIds, id => byId[id].Min);
+                var atMax = Evaluate(expression, DeviceParameterIds, id => byId[id].Max);
+                var count = DeviceParameterIds.Min(id => byId[id].Count);
+                results.Add(new Result(period.Key, count, avg,
+                    atMin == null || atMax == null ? null : Math.Min(atMin.Value, atMax.Value),
+                    atMin == null || atMax == null ? null : Math.Max(atMin.Value, atMax.Value)));
+            }
+            return results;
+        }
+
+        // Puts each device parameter's value in place of its "{id}" and evaluates the expression;
+        // null when a value is missing.
+        private static double? Evaluate(string expression, List<long> DeviceParameterIds, Func<long, double?> valueOf)
+        {
+            var values = DeviceParameterIds.ToDictionary(id => id, valueOf);
+            if (values.Values.Any(x => x == null))
+            {
+                return null;
+            }
+            var text = Regex.Replace(expression, @"\{(\d+)\}", x => "(" + values[long.Parse(x.Groups[1].Value)]!.Value.ToString(CultureInfo.InvariantCulture) + ")");
+            return Convert.ToDouble(new DataTable().Compute(text, string.Empty));
+        }
+
+        // Replaces the stored documents of the device custom parameters (those the filter finds and
+        // `replaced` keeps) with the new ones.
+        private void Save<T>(string name, Expression<Func<T, bool>> filter, Func<T, bool> replaced, Func<T, ObjectId> id, List<T> documents)
+        {
+            var collection = database.GetCollection<T>(name);
+            var previous = collection.Find(filter).ToList().Where(replaced).Select(id).ToList();
+            if (previous.Any())
+            {
+                collection.DeleteMany(Builders<T>.Filter.In("_id", previous));
+            }
+            if (documents.Any())
+            {
+                collection.InsertMany(documents);
+            }
         }
     }
 }
