@@ -65,13 +65,13 @@ public class CustomParameterTests
         Assert.Equal("Custom Parameter Updated", (string)(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Id = id, Name = name, Expression = $"{{{a}}}*{{{b}}}/2", UomId = data.KgId }))["message"]);
         var current = await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}?IsCurrent=true");
         Assert.NotEqual(sampleCurrent, current);
-        Assert.Equal(await Card($"GetRealDashboardCardDataForDeviceParameter/{a}?DeviceParameterUomId={data.KgId}&IsCurrent=true") * await Card($"GetRealDashboardCardDataForDeviceParameter/{b}?DeviceParameterUomId={data.KgId}&IsCurrent=true") / 2, current, 6);
+        Assert.Equal(await Card($"GetRealDashboardCardDataForDeviceParameter/{a}?DeviceParameterUomId={data.KgId}&IsCurrent=true") * await Card($"GetRealDashboardCardDataForDeviceParameter/{b}?DeviceParameterUomId={data.KgId}&IsCurrent=true") / 2, current, 1e-6);
         for (var parts = 1; parts <= 4; parts++)
         {
             var period = "?IsCurrent=false" + Period(now, parts);
             var avgA = await Card($"GetRealDashboardCardDataForDeviceParameter/{a}{period}&DeviceParameterUomId={data.KgId}");
             var avgB = await Card($"GetRealDashboardCardDataForDeviceParameter/{b}{period}&DeviceParameterUomId={data.KgId}");
-            Assert.Equal(avgA * avgB / 2, await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}{period}"), 6);
+            Assert.Equal(avgA * avgB / 2, await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}{period}"), 1e-6);
         }
         Assert.Equal(sampleEarlier, await Card(earlier));
 
