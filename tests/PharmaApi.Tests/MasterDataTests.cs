@@ -138,7 +138,7 @@ public class MasterDataTests
         Assert.Equal(3, (int)(await api.Get("Device/GetTopicTypes"))["totalItems"]);
         var data = await TestData.Create(api);
         // Type 1 keeps only the publish topic, type 2 only the subscribe topic, type 3 both.
-        var ids = new[] { await data.AddDeviceParameter(topicTypeId: 1), await data.AddDeviceParameter(topicTypeId: 2), await data.AddDeviceParameter(topicTypeId: 3) };
+        var ids = new[] { await data.AddDeviceParameter(topicTypeId: 1), await data.AddDeviceParameter(topicTypeId: 2), await data.AddDeviceParameter(digital: true, topicTypeId: 3) };
         var rows = (await api.Get($"Device/DeviceParameterList/{data.DeviceId}"))["rows"];
         Assert.Equal(ids, rows.Select(x => (long)x["Id"]));
         Assert.Equal(new[] { true, false, true }, rows.Select(x => x["PublishTopicName"].Type != JTokenType.Null));
@@ -147,6 +147,8 @@ public class MasterDataTests
         var device = (await api.Get($"Device/DeviceView/{data.DeviceId}"))["data"];
         Assert.Equal(data.DeviceId, (long)(await api.Get($"Device/DeviceList?globalSearch={(string)device["Name"]}"))["rows"].Single()["Id"]);
         Assert.Equal("Kilogram", ((string)(await api.Get($"Device/DeviceParameterView/{ids[0]}"))["data"]["UomName"]).Split(' ')[0]);
+        // A digital parameter has no unit, and its views say so instead of failing.
+        Assert.Equal(JTokenType.Null, (await api.Get($"Device/DeviceParameterView/{ids[2]}"))["data"]["UomId"].Type);
         Assert.Equal(ids, (await api.Get($"Device/DeviceCompleteView/{data.DeviceId}"))["data"]["DeviceParameters"].Select(x => (long)x["Id"]));
 
         Assert.Equal("1", (string)(await api.Get($"Device/DeviceParameterDelete/{ids[0]}"))["status"]);
