@@ -80,7 +80,7 @@ public class RealDashboardTests
     {
         var name = ApiFixture.Unique("Assigned");
         var id = await CreateDashboard(name);
-        var (userId, _) = await api.CreateUser("Digital Monitoring And Analytics");
+        var (userId, token) = await api.CreateUser("Digital Monitoring And Analytics");
 
         var assigned = await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new[] { new { RealDashboardId = id } } });
         Assert.Equal("1", (string)assigned["value"]);
@@ -89,6 +89,9 @@ public class RealDashboardTests
         var users = (await api.Get($"RealDashboard/RealDashboardView/{id}"))["RealDashboard"]["RealDashboardAllotedUsers"];
         Assert.Equal(userId, (string)users.Single()["UserId"]);
 
+        // Action 96 gates both; the user's role grants no action ids.
+        Assert.Equal("You Don't Have Permission", (string)(await api.Get($"ApplicationUser/Tab3View/{userId}", token))["Msg"]);
+        Assert.Equal("You Don't Have Permission", (string)(await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new object[0] }, token))["Msg"]);
         Assert.Equal("Dashboard Is Required", (string)(await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new[] { new { RealDashboardId = 0 } } }))["Msg"]);
         // Saving again replaces the user's dashboards.
         await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new object[0] });
@@ -219,5 +222,49 @@ public class RealDashboardTests
         Assert.Equal("Start Date Time Is Required", Message(await api.Post($"RealDashboard/GetRealDashboardGraphData?EndDateTime={end}&GroupBy=Hourly", body)));
         Assert.Equal("End Date Time Is Required", Message(await api.Post($"RealDashboard/GetRealDashboardGraphData?StartDateTime={start}&GroupBy=Hourly", body)));
         Assert.Equal("Group By Is Required", Message(await api.Post($"RealDashboard/GetRealDashboardGraphData?StartDateTime={start}&EndDateTime={end}", body)));
+    }
+
+    [Fact]
+    public async Task Alerts_ListAlertActionsAndTheirNotifications()
+    {
+        var (_, parameter, custom) = await Readings();
+        var alertName = ApiFixture.Unique("Alarm");
+        var alert = (long)(await api.Post("Alert/AlertCreateUpdate", new { Name = alertName, Color = "#ff0000" }))["Id"];
+        var high = (long)(await api.Post("AlertAction/AlertActionCreateUpdate", new { AlertId = alert, DeviceParameterId = parameter, ComparisonSymbol = ">", Value = "75", Message = "Too heavy", Action = "Stop" }))["Id"];
+        var low = (long)(await api.Post("AlertAction/AlertActionCreateUpdate", new { AlertId = alert, DeviceCustomParameterId = custom, ComparisonSymbol = "<", Value = "5" }))["Id"];
+        var other = (long)(await api.Post("AlertAction/AlertActionCreateUpdate", new { AlertId = alert, DeviceParameterId = parameter, ComparisonSymbol = "=", Value = "0" }))["Id"];
+
+        var alerts = await api.Get($"RealDashboard/GetAlerts?globalSearch={Uri.EscapeDataString(alertName)}&skip=1&take=2");
+        Assert.Equal(3, (int)alerts["Count"]);
+        Assert.Equal(2, alerts["AlertActionList"].Count());
+        Assert.All(alerts["AlertActionList"], x => Assert.Equal("#ff0000", (string)x["Color"]));
+
+        // Notifications as the alert engine writes them: three for "high", one each for "low" and "other".
+        var start = DateTime.UtcNow.AddMinutes(-10);
+        start = start.AddTicks(-(start.Ticks % TimeSpan.TicksPerMillisecond));
+        var raised = new[] { high, high, high, low, other }.Select((id, i) => new AlertNotification { AlertActionId = id, GeneratedDateTime = start.AddMinutes(i), ThresholdValue = (80 + i).ToString() }).ToList();
+        await api.Factory.Services.GetRequiredService<IMongoDatabase>().GetCollection<AlertNotification>("AlertNotification").InsertManyAsync(raised);
+
+        var page = await api.Post("RealDashboard/GetRealDashboardAlertActionList?skip=1&take=2", new[] { high, low });
+        Assert.Equal(4, (int)page["Count"]);
+        var messages = page["AlertMessages"];
+        Assert.Equal(new[] { high, high }, messages.Select(x => (long)x["Id"]));
+        Assert.Equal(new[] { "81", "82" }, messages.Select(x => (string)x["ThresholdValue"]));
+        Assert.Equal(new DateTimeOffset(start.AddMinutes(1)).ToUnixTimeMilliseconds(), (long)messages[0]["DateTime"]);
+        Assert.Equal((alert, alertName, parameter, ">", "75", "Too heavy", "Stop"), ((long)messages[0]["AlertId"], (string)messages[0]["AlertName"], (long)messages[0]["DeviceParameterId"], (string)messages[0]["ComparisonSymbol"], (string)messages[0]["Value"], (string)messages[0]["Message"], (string)messages[0]["Action"]));
+        var last = (await api.Post("RealDashboard/GetRealDashboardAlertActionList?skip=3", new[] { high, low }))["AlertMessages"].Single();
+        Assert.Equal((low, custom), ((long)last["Id"], (long)last["DeviceCustomParameterId"]));
+        Assert.Null((long?)last["DeviceParameterId"]);
+        // GetAlerts labels each action with its alert and parameter.
+        var labels = (await api.Get($"RealDashboard/GetAlerts?globalSearch={Uri.EscapeDataString(alertName)}"))["AlertActionList"].ToDictionary(x => (long)x["Id"], x => (string)x["Label"]);
+        Assert.Equal($"{alertName}:{messages[0]["DeviceParameterName"]}", labels[high]);
+        Assert.Equal($"{alertName}:{last["DeviceCustomParameterName"]}", labels[low]);
+
+        Assert.Equal("Invalid Credential", Message(await api.Post("RealDashboard/GetRealDashboardAlertActionList", new long[0])));
+        Assert.Equal("Invalid Credential", Message(await api.Post("RealDashboard/GetRealDashboardAlertActionList", new[] { high, 0 })));
+        Assert.Equal("No Data Found", Message(await api.Post("RealDashboard/GetRealDashboardAlertActionList", new[] { long.MaxValue })));
+        Assert.Equal("No Data Found", Message(await api.Get($"RealDashboard/GetAlerts?globalSearch={Guid.NewGuid():N}")));
+        var (_, token) = await api.CreateUser("Digital Monitoring And Analytics", 1, 3);
+        Assert.Equal("You Don't Have Permission", Message(await api.Post("RealDashboard/GetRealDashboardAlertActionList", new[] { high }, token)));
     }
 }
