@@ -11,8 +11,6 @@ using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
 namespace PharmaApi.Controllers.Setting
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class AnalyticalReportController : ControllerBase
     {
         /// <summary>
@@ -89,7 +87,7 @@ namespace PharmaApi.Controllers.Setting
                                     AnalyticalReportDeviceId,
                                     DeviceParameterId = x.DeviceParameters.Id,
                                     DeviceParameterName = x.DeviceParameters.Name,
-                                    DeviceParameterUomId = x.Uoms.Id,
+                                    DeviceParameterUomId = (long?)x.Uoms.Id,
                                     DeviceParameterUomName = x.Uoms.Name,
                                     DeviceParameterUomSymbol = x.Uoms.Symbol,
                                 }).ToList();

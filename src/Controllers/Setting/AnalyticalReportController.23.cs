@@ -28,7 +28,7 @@ namespace PharmaApi.Controllers.Setting
                 }
                 JwtSecurityTokenHandler handler = new();
                 JwtSecurityToken jwt = handler.ReadJwtToken(token);
-                string? UserId = jwt.Claims.FirstOrDefault(c => c.Type == JwtClaimTypes.Subject)?.Value;
+                string? UserId = jwt.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
                 //Check Users Role
                 string? MyRoleNameResult = UserCustomRoleIdsGetService.GetRole(UserId);
                 List<long> ActionIds = UserCustomRoleIdsGetService.GetActionIds(UserId);
@@ -402,7 +402,7 @@ namespace PharmaApi.Controllers.Setting
                                         DateTime Current = DateTime.ParseExact(Day, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                                         int? RequestedHourYear = Current.Year;
                                         //Fetch Existing Data from MongoDB
-                                        var MongoQuery = ParamterMonthlyCollection.AsQueryable();
+                                        var MongoQuery = ParamterYearlyCollection.AsQueryable();
                                         if (RequestedHourYear.HasValue)
                                         {
                                             MongoQuery = MongoQuery.Where(x => x.Year == RequestedHourYear);
