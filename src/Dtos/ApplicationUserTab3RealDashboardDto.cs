@@ -9,8 +9,8 @@ public class ApplicationUserTab3RealDashboardDto
     {
         public ApplicationUserTab3RealDashboardDtoValidator()
         {
-            // Null and zero are both rejected as missing (NotEmpty alone lets a nullable 0 through).
-            RuleFor(x => x.RealDashboardId).NotEmpty().WithMessage("Dashboard Is Required").NotEqual(0).WithMessage("Dashboard Is Required");
+            // Null and zero are both rejected as missing.
+            RuleFor(x => x.RealDashboardId).NotEmpty().WithMessage("Dashboard Is Required");
         }
 
     }

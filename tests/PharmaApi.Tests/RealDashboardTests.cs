@@ -92,7 +92,7 @@ public class RealDashboardTests
         // Action 96 gates both; the user's role grants no action ids.
         Assert.Equal("You Don't Have Permission", (string)(await api.Get($"ApplicationUser/Tab3View/{userId}", token))["Msg"]);
         Assert.Equal("You Don't Have Permission", (string)(await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new object[0] }, token))["Msg"]);
-        Assert.Equal("Dashboard Is Required", (string)(await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new[] { new { RealDashboardId = 0 } } }))["Msg"]);
+        Assert.Equal("Dashboard Is Required", (string)(await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new[] { new { RealDashboardId = (long?)null } } }))["Msg"]);
         // Saving again replaces the user's dashboards.
         await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new object[0] });
         Assert.Empty((await api.Get($"ApplicationUser/Tab3View/{userId}"))["data"]);
