@@ -97,6 +97,11 @@ public class RealDashboardTests
         await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new object[0] });
         Assert.Empty((await api.Get($"ApplicationUser/Tab3View/{userId}"))["data"]);
         Assert.Empty((await api.Get($"RealDashboard/RealDashboardView/{id}"))["RealDashboard"]["RealDashboardAllotedUsers"]);
+
+        // A dashboard still assigned to a user can be deleted; the assignment goes with it.
+        await api.Post("ApplicationUser/ApplicationUserRealDahboardCreateUpdate", new { ApplicationUserId = userId, ApplicationUserTab3RealDashboardDtos = new[] { new { RealDashboardId = id } } });
+        Assert.Equal("Process Dashboard Deleted", Message(await api.Get($"RealDashboard/RealDashboardDelete/{id}")));
+        Assert.Empty((await api.Get($"ApplicationUser/Tab3View/{userId}"))["data"]);
     }
 
     [Fact]

@@ -90,8 +90,9 @@ namespace PharmaCommon.Data
             builder.Entity<ParameterUom>().HasOne(x => x.Uoms).WithMany().HasForeignKey(x => x.ToUomId);
             builder.Entity<ReportDeviceParameterUom>().HasOne(x => x.Uoms).WithMany().HasForeignKey(x => x.DeviceParameterUomId);
             builder.Entity<UserCustomRole>().HasOne(x => x.CustomRoles).WithMany().HasForeignKey(x => x.CustomRoleId).OnDelete(DeleteBehavior.Cascade);
-            // ProcessDashboardDelete removes the dashboard's parameter links but not its assignments to users.
+            // The dashboard deletes remove the dashboards but not their assignments to users.
             builder.Entity<ApplicationUserProcessDashboard>().HasOne(x => x.ProcessDashboards).WithMany(x => x.ApplicationUserProcessDashboards).HasForeignKey(x => x.ProcessDashboardId).OnDelete(DeleteBehavior.Cascade);
+            builder.Entity<ApplicationUserRealDashboard>().HasOne(x => x.RealDashboards).WithMany(x => x.ApplicationUserRealDashboards).HasForeignKey(x => x.RealDashboardId).OnDelete(DeleteBehavior.Cascade);
 
             // Lookup rows the code compares by id.
             builder.Entity<TopicType>().HasData(
