@@ -9,7 +9,6 @@ public class AnalyticalReportTests
 
     public AnalyticalReportTests(ApiFixture api) => this.api = api;
 
-    private string AdminId => new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(api.AdminToken).Claims.First(c => c.Type == "sub").Value;
 
     private class Report
     {
@@ -26,7 +25,7 @@ public class AnalyticalReportTests
         var custom = await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Name = ApiFixture.Unique("Double"), Expression = "{" + r.DeviceParameterId + "}*2", UomId = data.KgId });
         foreach (var i in new[] { 1, 2 })
             r.DeviceCustomParameterId = (long)(await api.Post("Device/DeviceCustomParameterCreateUpdate", new { data.DeviceId, Name = ApiFixture.Unique("Twice"), CustomParameterId = (long)custom["CustomParameterId"] }))["Id"];
-        r.Id = (long)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { ApplicationUserId = AdminId, r.Name, GraphType = "Line" }))["Id"];
+        r.Id = (long)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { ApplicationUserId = api.AdminId, r.Name, GraphType = "Line" }))["Id"];
         r.ReportDeviceId = (long)(await api.Post("AnalyticalReport/AnalyticalReportDeviceCreateUpdate", new { AnalyticalReportId = r.Id, data.DeviceId }))["Id"];
         r.ReportParameterId = (long)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, r.DeviceParameterId, UomId = data.GramId }))["appId"];
         r.ReportCustomParameterId = (long)(await api.Post("AnalyticalReport/AnalyticalReportDeviceCustomParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, r.DeviceCustomParameterId }))["appId"];
@@ -41,7 +40,7 @@ public class AnalyticalReportTests
         var name = Uri.EscapeDataString(r.Name);
 
         r.Name += " Renamed";
-        Assert.Equal("Analytical Report Updated", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { r.Id, ApplicationUserId = AdminId, r.Name, GraphType = "Bar" }))["message"]);
+        Assert.Equal("Analytical Report Updated", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { r.Id, ApplicationUserId = api.AdminId, r.Name, GraphType = "Bar" }))["message"]);
         Assert.Equal("Already Added", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceCreateUpdate", new { AnalyticalReportId = r.Id, data.DeviceId }))["message"]);
         Assert.Equal("Already Added", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, r.DeviceParameterId, UomId = data.GramId }))["message"]);
         Assert.Equal("Already Added", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceCustomParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, r.DeviceCustomParameterId }))["message"]);
@@ -52,14 +51,14 @@ public class AnalyticalReportTests
         Assert.Equal(r.DeviceParameterId, (long)parameter["deviceParameterId"]);
         Assert.StartsWith("Scale", (string)parameter["parameterName"]);
         Assert.StartsWith("Twice", (string)(await api.Get($"AnalyticalReport/AnalyticalReportDeviceCustomParameterList?AnalyticalReportDeviceId={r.ReportDeviceId}"))["list"].Single()["customParameterName"]);
-        var own = (await api.Get($"AnalyticalReport/UserAnalyticalReportList/{AdminId}?graphType=Bar"))["list"].Single(x => (long)x["id"] == r.Id);
+        var own = (await api.Get($"AnalyticalReport/UserAnalyticalReportList/{api.AdminId}?graphType=Bar"))["list"].Single(x => (long)x["id"] == r.Id);
         Assert.Equal(new[] { r.DeviceParameterId }, own["deviceParameters"].Select(x => (long)x));
         var all = (await api.Get($"AnalyticalReport/AllAnalyticalReportList?name={r.Id}&applicationUserName=Super"))["list"].Single(x => (long)x["id"] == r.Id);
         Assert.Equal("SuperAdmin", (string)all["applicationUser"]["role"]);
         Assert.Equal(new[] { r.DeviceCustomParameterId }, all["deviceCustomParameters"].Select(x => (long)x));
         Assert.Equal("g", (string)(await api.Get($"AnalyticalReport/GetAnalyticalReportList?AnalyticalReportDeviceId={r.ReportDeviceId}"))["models"].Single()["DeviceParameterUomSymbol"]);
         Assert.Equal(r.Id, (long)(await api.Get($"AnalyticalReport/AnalyticalReportLiveData?name={name}"))["Data"].Single()["Id"]);
-        Assert.Equal(r.Id, (long)(await api.Get($"AnalyticalReport/GetListData?ApplicationUserId={AdminId}&name={name}"))["analyticalReportList"].Single()["Id"]);
+        Assert.Equal(r.Id, (long)(await api.Get($"AnalyticalReport/GetListData?ApplicationUserId={api.AdminId}&name={name}"))["analyticalReportList"].Single()["Id"]);
         Assert.Equal("Invalid Credential", (string)(await api.Get("AnalyticalReport/GetListData"))["message"]);
         Assert.Equal(data.DeviceId, (long)(await api.Get($"AnalyticalReport/GetForOptions?AnalyticalReportId={r.Id}"))["Response"].Single()["DeviceId"]);
         Assert.Equal("kg", (string)(await api.Get($"AnalyticalReport/getallanalyticalreportdevicecustomparameterpagination?AnalyticalReportDeviceId={r.ReportDeviceId}"))["analyticalReportDeviceCustomParametersPagginated"].Single()["DeviceCustomParameterUomSymbol"]);
@@ -83,8 +82,8 @@ public class AnalyticalReportTests
     [Fact]
     public async Task Definitions_CheckInputRolesAndActionIds()
     {
-        Assert.Equal("Report Name Is Required", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { ApplicationUserId = AdminId, GraphType = "Line" }))["message"]);
-        Assert.Equal("Invalid Credential", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { Id = long.MaxValue, ApplicationUserId = AdminId, Name = "x", GraphType = "Line" }))["message"]);
+        Assert.Equal("Report Name Is Required", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { ApplicationUserId = api.AdminId, GraphType = "Line" }))["message"]);
+        Assert.Equal("Invalid Credential", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { Id = long.MaxValue, ApplicationUserId = api.AdminId, Name = "x", GraphType = "Line" }))["message"]);
         var data = await TestData.Create(api);
         // A digital parameter needs no unit; an analog one does.
         var digital = await data.AddDeviceParameter(digital: true);
@@ -92,7 +91,7 @@ public class AnalyticalReportTests
         Assert.Equal("Uom Is Required", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, DeviceParameterId = await data.AddDeviceParameter() }))["message"]);
         Assert.Equal("Analytical Report Device Parameter Created", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, DeviceParameterId = digital }))["message"]);
 
-        var body = new { ApplicationUserId = AdminId, Name = ApiFixture.Unique("Analytical"), GraphType = "Line" };
+        var body = new { ApplicationUserId = api.AdminId, Name = ApiFixture.Unique("Analytical"), GraphType = "Line" };
         var (_, monitoring) = await api.CreateUser("Monitoring System", 71);
         Assert.Equal("You Don't Have The Right To Access", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", body, monitoring))["message"]);
         var (_, viewer) = await api.CreateUser("Digital Monitoring And Analytics", 74);

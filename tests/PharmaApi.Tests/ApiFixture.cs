@@ -1,3 +1,5 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Linq.Expressions;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -5,6 +7,7 @@ using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -25,6 +28,7 @@ public class ApiFixture : IAsyncLifetime
         .WithWebHostBuilder(builder => builder.UseSetting("MongoDb:DatabaseName", "PharmaApiTest" + DateTime.UtcNow.Ticks));
     public HttpClient Client { get; private set; }
     public string AdminToken { get; private set; }
+    public string AdminId => new JwtSecurityTokenHandler().ReadJwtToken(AdminToken).Claims.First(c => c.Type == "sub").Value;
 
     public async Task InitializeAsync()
     {
@@ -90,6 +94,10 @@ public class ApiFixture : IAsyncLifetime
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(keys)))).ToLowerInvariant();
 
     public IServiceScope Scope() => Factory.Services.CreateScope();
+
+    /// <summary>Reads documents back through the program's own IMongoDatabase.</summary>
+    public List<T> Read<T>(string name, Expression<Func<T, bool>> filter) =>
+        Factory.Services.GetRequiredService<IMongoDatabase>().GetCollection<T>(name).Find(filter).ToList();
 }
 
 [CollectionDefinition("api")]

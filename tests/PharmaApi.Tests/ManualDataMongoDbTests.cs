@@ -21,7 +21,6 @@ public class ManualDataMongoDbTests
     private Task<JObject> Generate(string route, long id) =>
         api.Get($"ManualDataMongoDb/{route}?DeviceParameterId={id}&DeviceCustomParameterId={id}");
 
-    private List<T> Read<T>(string name, Expression<Func<T, bool>> filter) => Mongo.GetCollection<T>(name).Find(filter).ToList();
 
     private async Task<(TestData Data, long Analog, long Digital, long Custom)> Parameters()
     {
@@ -78,35 +77,35 @@ public class ManualDataMongoDbTests
         var after = DateTime.UtcNow;
 
         // Raw readings: one a minute over the last 24 hours, as invariant strings; digital ones 0 or 1.
-        var raw = Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog);
+        var raw = api.Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog);
         Assert.Equal(1440, raw.Count);
         Assert.All(raw, r => Assert.InRange(r.DateTime.Value, before.AddDays(-1).AddMinutes(-1), after));
         Assert.All(raw, r => double.Parse(r.Value, CultureInfo.InvariantCulture));
-        var rawDigital = Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == digital);
+        var rawDigital = api.Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == digital);
         Assert.Equal(raw.Count, rawDigital.Count);
         Assert.All(rawDigital, r => Assert.Contains(r.Value, new[] { "0", "1" }));
 
-        double.Parse(Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == analog).Single().Value, CultureInfo.InvariantCulture);
-        Assert.Contains(Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == digital).Single().Value, new[] { "0", "1" });
-        double.Parse(Read<CustomParameterCurrent>("CustomParameterCurrent", x => x.DeviceCustomParameterId == custom).Single().Value, CultureInfo.InvariantCulture);
+        double.Parse(api.Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == analog).Single().Value, CultureInfo.InvariantCulture);
+        Assert.Contains(api.Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == digital).Single().Value, new[] { "0", "1" });
+        double.Parse(api.Read<CustomParameterCurrent>("CustomParameterCurrent", x => x.DeviceCustomParameterId == custom).Single().Value, CultureInfo.InvariantCulture);
 
         Func<dynamic, DateTime> hour = d => new DateTime(d.Year, d.Month, d.Day, d.Hour, 0, 0);
         Func<dynamic, DateTime> day = d => new DateTime(d.Year, d.Month, d.Day);
         Func<dynamic, DateTime> month = d => new DateTime(d.Year, d.Month, 1);
         Func<dynamic, DateTime> year = d => new DateTime(d.Year, 1, 1);
-        var hourly = Read<Hourly>("Hourly", x => x.DeviceParameterId == analog);
-        var daily = Read<Daily>("Daily", x => x.DeviceParameterId == analog);
+        var hourly = api.Read<Hourly>("Hourly", x => x.DeviceParameterId == analog);
+        var daily = api.Read<Daily>("Daily", x => x.DeviceParameterId == analog);
         foreach (var (id, digitalRoute) in new[] { (analog, false), (digital, true) })
         {
-            AssertStatistics(Read<Hourly>("Hourly", x => x.DeviceParameterId == id), 720, digitalRoute, hour, t => t.AddHours(1), before, after);
-            AssertStatistics(Read<Daily>("Daily", x => x.DeviceParameterId == id), 90, digitalRoute, day, t => t.AddDays(1), before, after);
-            AssertStatistics(Read<Monthly>("Monthly", x => x.DeviceParameterId == id), 24, digitalRoute, month, t => t.AddMonths(1), before, after);
-            AssertStatistics(Read<Yearly>("Yearly", x => x.DeviceParameterId == id), 5, digitalRoute, year, t => t.AddYears(1), before, after);
+            AssertStatistics(api.Read<Hourly>("Hourly", x => x.DeviceParameterId == id), 720, digitalRoute, hour, t => t.AddHours(1), before, after);
+            AssertStatistics(api.Read<Daily>("Daily", x => x.DeviceParameterId == id), 90, digitalRoute, day, t => t.AddDays(1), before, after);
+            AssertStatistics(api.Read<Monthly>("Monthly", x => x.DeviceParameterId == id), 24, digitalRoute, month, t => t.AddMonths(1), before, after);
+            AssertStatistics(api.Read<Yearly>("Yearly", x => x.DeviceParameterId == id), 5, digitalRoute, year, t => t.AddYears(1), before, after);
         }
-        AssertStatistics(Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom), 720, false, hour, t => t.AddHours(1), before, after);
-        AssertStatistics(Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom), 90, false, day, t => t.AddDays(1), before, after);
-        AssertStatistics(Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom), 24, false, month, t => t.AddMonths(1), before, after);
-        AssertStatistics(Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom), 5, false, year, t => t.AddYears(1), before, after);
+        AssertStatistics(api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom), 720, false, hour, t => t.AddHours(1), before, after);
+        AssertStatistics(api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom), 90, false, day, t => t.AddDays(1), before, after);
+        AssertStatistics(api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom), 24, false, month, t => t.AddMonths(1), before, after);
+        AssertStatistics(api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom), 5, false, year, t => t.AddYears(1), before, after);
 
         // The levels agree: a full past hour sums its raw readings, a full past day its hours, and
         // complete periods count one reading a minute.
@@ -121,14 +120,14 @@ public class ManualDataMongoDbTests
         Assert.Equal(hours.Sum(h => h.Sum.Value), pastDay.Sum.Value, 1e-6);
         Assert.Equal(hours.Min(h => h.Min), pastDay.Min);
         Assert.Equal(hours.Max(h => h.Max), pastDay.Max);
-        var pastYear = Read<Yearly>("Yearly", x => x.DeviceParameterId == analog)[0];
+        var pastYear = api.Read<Yearly>("Yearly", x => x.DeviceParameterId == analog)[0];
         Assert.Equal((DateTime.IsLeapYear(pastYear.Year.Value) ? 366 : 365) * 1440, pastYear.Count);
 
         // Predictions: 48 hours from today 00:00 UTC for analog parameters only, once however often run.
-        var predictions = Read<HourlyPredictions>("HourlyPredictions", x => x.DeviceParameterId == analog);
+        var predictions = api.Read<HourlyPredictions>("HourlyPredictions", x => x.DeviceParameterId == analog);
         Assert.Equal(Enumerable.Range(0, 48).Select(h => after.Date.AddHours(h)), predictions.Select(p => hour(p)));
         Assert.All(predictions, p => Assert.NotNull(p.Avg));
-        Assert.Empty(Read<HourlyPredictions>("HourlyPredictions", x => x.DeviceParameterId == digital));
+        Assert.Empty(api.Read<HourlyPredictions>("HourlyPredictions", x => x.DeviceParameterId == digital));
     }
 
     [Fact]
@@ -141,12 +140,12 @@ public class ManualDataMongoDbTests
             Assert.True((bool)(await Generate(route, id))["succeeded"]);
         }
         await Generate("CustomParameterMonthly", unknown);
-        Assert.Empty(Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog));
-        Assert.Empty(Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == digital));
-        Assert.Empty(Read<Hourly>("Hourly", x => x.DeviceParameterId == analog));
-        Assert.Empty(Read<Yearly>("Yearly", x => x.DeviceParameterId == digital));
-        Assert.Empty(Read<Daily>("Daily", x => x.DeviceParameterId == unknown));
-        Assert.Empty(Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == unknown));
+        Assert.Empty(api.Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog));
+        Assert.Empty(api.Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == digital));
+        Assert.Empty(api.Read<Hourly>("Hourly", x => x.DeviceParameterId == analog));
+        Assert.Empty(api.Read<Yearly>("Yearly", x => x.DeviceParameterId == digital));
+        Assert.Empty(api.Read<Daily>("Daily", x => x.DeviceParameterId == unknown));
+        Assert.Empty(api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == unknown));
     }
 
     // The query shapes the dashboards and reports send, through the program's driver to the stand-in.
@@ -157,8 +156,8 @@ public class ManualDataMongoDbTests
         await Generate("AnalogParameterDaily", analog);
         await Generate("AnalogMqttReceive", analog);
         await Generate("DigitalMqttReceive", digital);
-        var daily = Read<Daily>("Daily", x => x.DeviceParameterId == analog);
-        var raw = Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog);
+        var daily = api.Read<Daily>("Daily", x => x.DeviceParameterId == analog);
+        var raw = api.Read<MqttReceive>("MqttReceive", x => x.DeviceParameterId == analog);
 
         // Find with a projection and limit 1, and the whole first document.
         var d = daily[10];

@@ -98,7 +98,7 @@ public class MasterDataTests
     [Fact]
     public async Task Brokers_CreateWithCertificateListViewUpdateDelete()
     {
-        var userId = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(api.AdminToken).Claims.First(c => c.Type == "sub").Value;
+        var userId = api.AdminId;
         var name = ApiFixture.Unique("Broker");
         var id = (long)(await api.Post("Broker/BrokerCreateUpdate", new { Name = name, Address = "127.0.0.1", Port = "1883", ApplicationUserId = userId, CAFileName = "ca.crt", CAFile = new byte[] { 1, 2, 3 } }))["Id"];
         Assert.Equal(id, (long)(await api.Get($"Broker/BrokerList?globalSearch={name}"))["BrokerList"].Single()["Id"]);

@@ -22,8 +22,6 @@ public class RealDashboardTests
 
     private static string Message(JObject body) => (string)body["Message"];
 
-    private List<T> Read<T>(string name, Expression<Func<T, bool>> filter) =>
-        api.Factory.Services.GetRequiredService<IMongoDatabase>().GetCollection<T>(name).Find(filter).ToList();
 
     private Task<(TestData Data, long Parameter, long Custom)> Readings() => readings ??= Generate();
 
@@ -134,11 +132,11 @@ public class RealDashboardTests
     public async Task Cards_ReturnCurrentAndPeriodValuesInTheRequestedUnit()
     {
         var (data, parameter, custom) = await Readings();
-        var current = double.Parse(Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == parameter).Single().Value, CultureInfo.InvariantCulture);
-        var hour = Read<Hourly>("Hourly", x => x.DeviceParameterId == parameter)[^2];
-        var day = Read<Daily>("Daily", x => x.DeviceParameterId == parameter)[^2];
-        var month = Read<Monthly>("Monthly", x => x.DeviceParameterId == parameter)[^2];
-        var year = Read<Yearly>("Yearly", x => x.DeviceParameterId == parameter)[^2];
+        var current = double.Parse(api.Read<CurrentValue>("CurrentValue", x => x.DeviceParameterId == parameter).Single().Value, CultureInfo.InvariantCulture);
+        var hour = api.Read<Hourly>("Hourly", x => x.DeviceParameterId == parameter)[^2];
+        var day = api.Read<Daily>("Daily", x => x.DeviceParameterId == parameter)[^2];
+        var month = api.Read<Monthly>("Monthly", x => x.DeviceParameterId == parameter)[^2];
+        var year = api.Read<Yearly>("Yearly", x => x.DeviceParameterId == parameter)[^2];
         var cases = new (string Query, double? Kg)[]
         {
             ("IsCurrent=true", current),
@@ -156,11 +154,11 @@ public class RealDashboardTests
         var inKg = await api.Get($"RealDashboard/GetRealDashboardCardDataForDeviceParameter/{parameter}?DeviceParameterUomId={data.KgId}&IsCurrent=true");
         Assert.Equal(current, double.Parse((string)inKg["Data"]), 6);
 
-        var customCurrent = double.Parse(Read<CustomParameterCurrent>("CustomParameterCurrent", x => x.DeviceCustomParameterId == custom).Single().Value, CultureInfo.InvariantCulture);
-        var customHour = Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom)[^2];
-        var customDay = Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom)[^2];
-        var customMonth = Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom)[^2];
-        var customYear = Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom)[^2];
+        var customCurrent = double.Parse(api.Read<CustomParameterCurrent>("CustomParameterCurrent", x => x.DeviceCustomParameterId == custom).Single().Value, CultureInfo.InvariantCulture);
+        var customHour = api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom)[^2];
+        var customDay = api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom)[^2];
+        var customMonth = api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom)[^2];
+        var customYear = api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom)[^2];
         cases = new (string, double?)[]
         {
             ("IsCurrent=true", customCurrent),
@@ -190,14 +188,14 @@ public class RealDashboardTests
         var (data, parameter, custom) = await Readings();
         var periods = new (string GroupBy, List<(DateTime Key, double? Avg)> Parameter, List<(DateTime Key, double? Avg)> Custom)[]
         {
-            ("Hourly", Read<Hourly>("Hourly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Avg)).ToList(),
-                Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Avg)).ToList()),
-            ("Daily", Read<Daily>("Daily", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Avg)).ToList(),
-                Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Avg)).ToList()),
-            ("Monthly", Read<Monthly>("Monthly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, 1), x.Avg)).ToList(),
-                Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, 1), x.Avg)).ToList()),
-            ("Yearly", Read<Yearly>("Yearly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, 1, 1), x.Avg)).ToList(),
-                Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, 1, 1), x.Avg)).ToList()),
+            ("Hourly", api.Read<Hourly>("Hourly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Avg)).ToList(),
+                api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Avg)).ToList()),
+            ("Daily", api.Read<Daily>("Daily", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Avg)).ToList(),
+                api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Avg)).ToList()),
+            ("Monthly", api.Read<Monthly>("Monthly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, x.Month.Value, 1), x.Avg)).ToList(),
+                api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, x.Month.Value, 1), x.Avg)).ToList()),
+            ("Yearly", api.Read<Yearly>("Yearly", x => x.DeviceParameterId == parameter).Select(x => (new DateTime(x.Year.Value, 1, 1), x.Avg)).ToList(),
+                api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom).Select(x => (new DateTime(x.Year.Value, 1, 1), x.Avg)).ToList()),
         };
         var body = new
         {

@@ -26,8 +26,7 @@ public class TestData
         await Id(api.Post("UomConversion/UomConversionCreateUpdate", new { FromUomId = data.KgId, ToUomId = data.GramId, BaseRate = 1.0, ConversionRate = 1000.0 }), "id");
         data.ParameterId = await Id(api.Post("Parameter/ParameterCreateUpdate", new { Name = ApiFixture.Unique("Weight"), ParameterTypeId = 2, FromUomId = data.KgId, ParameterUomDtos = new[] { new { ToUomId = data.GramId } } }), "ParameterId");
         data.DigitalParameterId = await Id(api.Post("Parameter/ParameterCreateUpdate", new { Name = ApiFixture.Unique("Switch"), ParameterTypeId = 1 }), "ParameterId");
-        var adminId = (string)new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(api.AdminToken).Claims.First(c => c.Type == "sub").Value;
-        data.BrokerId = await Id(api.Post("Broker/BrokerCreateUpdate", new { Name = ApiFixture.Unique("Broker"), Address = "127.0.0.1", Port = "1883", ApplicationUserId = adminId }), "Id");
+        data.BrokerId = await Id(api.Post("Broker/BrokerCreateUpdate", new { Name = ApiFixture.Unique("Broker"), Address = "127.0.0.1", Port = "1883", ApplicationUserId = api.AdminId }), "Id");
         data.DeviceId = await Id(api.Post("Device/DeviceCreateUpdate", new { Name = ApiFixture.Unique("Device"), BrokerId = data.BrokerId }), "Id");
         return data;
     }
