@@ -1,5 +1,6 @@
 using System.Globalization;
 using Newtonsoft.Json.Linq;
+using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 
 namespace PharmaApi.Tests;
 
@@ -60,23 +61,32 @@ public class CustomParameterTests
         }
         var earlier = $"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}?IsCurrent=false{Period(now.AddHours(-1), 4)}";
         var sampleEarlier = await Card(earlier);
+        // The sample values follow the expression over the device parameters' sample values.
+        Assert.Equal(await Card($"GetRealDashboardCardDataForDeviceParameter/{a}?IsCurrent=false{Period(now.AddHours(-1), 4)}&DeviceParameterUomId={data.KgId}")
+            + await Card($"GetRealDashboardCardDataForDeviceParameter/{b}?IsCurrent=false{Period(now.AddHours(-1), 4)}&DeviceParameterUomId={data.KgId}"), sampleEarlier, 1e-6);
         var sampleCurrent = await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}?IsCurrent=true");
 
-        Assert.Equal("Custom Parameter Updated", (string)(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Id = id, Name = name, Expression = $"{{{a}}}*{{{b}}}/2", UomId = data.KgId }))["message"]);
+        Assert.Equal("Custom Parameter Updated", (string)(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Id = id, Name = name, Expression = $"{{{a}}}-{{{b}}}", UomId = data.KgId }))["message"]);
         var current = await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}?IsCurrent=true");
         Assert.NotEqual(sampleCurrent, current);
-        Assert.Equal(await Card($"GetRealDashboardCardDataForDeviceParameter/{a}?DeviceParameterUomId={data.KgId}&IsCurrent=true") * await Card($"GetRealDashboardCardDataForDeviceParameter/{b}?DeviceParameterUomId={data.KgId}&IsCurrent=true") / 2, current, 1e-6);
+        Assert.Equal(await Card($"GetRealDashboardCardDataForDeviceParameter/{a}?DeviceParameterUomId={data.KgId}&IsCurrent=true") - await Card($"GetRealDashboardCardDataForDeviceParameter/{b}?DeviceParameterUomId={data.KgId}&IsCurrent=true"), current, 1e-6);
         for (var parts = 1; parts <= 4; parts++)
         {
             var period = "?IsCurrent=false" + Period(now, parts);
             var avgA = await Card($"GetRealDashboardCardDataForDeviceParameter/{a}{period}&DeviceParameterUomId={data.KgId}");
             var avgB = await Card($"GetRealDashboardCardDataForDeviceParameter/{b}{period}&DeviceParameterUomId={data.KgId}");
-            Assert.Equal(avgA * avgB / 2, await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}{period}"), 1e-6);
+            Assert.Equal(avgA - avgB, await Card($"GetRealDashboardCardDataForDeviceCustomParameter/{dcp}{period}"), 1e-6);
         }
         Assert.Equal(sampleEarlier, await Card(earlier));
+        // Minimum and maximum bound the average, though a device parameter is subtracted.
+        var recomputed = api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == dcp).Select(x => (x.Min, x.Avg, x.Max))
+            .Concat(api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == dcp).Select(x => (x.Min, x.Avg, x.Max)))
+            .Concat(api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == dcp).Select(x => (x.Min, x.Avg, x.Max)))
+            .Concat(api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == dcp).Select(x => (x.Min, x.Avg, x.Max)));
+        Assert.All(recomputed, x => Assert.True(x.Min <= x.Avg && x.Avg <= x.Max, x.ToString()));
 
         var view = (await api.Get($"CustomParameter/CustomParameterView/{id}"))["customparameterlist"];
-        Assert.Equal($"{{{a}}}*{{{b}}}/2", (string)view["Expression"]);
+        Assert.Equal($"{{{a}}}-{{{b}}}", (string)view["Expression"]);
         Assert.Equal(2, view["AssociateParameters"].Count());
 
         // A custom parameter still used by a device cannot go; once the device's is deleted it can.

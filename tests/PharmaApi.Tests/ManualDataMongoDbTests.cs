@@ -27,14 +27,15 @@ public class ManualDataMongoDbTests
         var data = await TestData.Create(api);
         var analog = await data.AddDeviceParameter();
         var digital = await data.AddDeviceParameter(digital: true);
-        var customParameter = (long)(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Name = ApiFixture.Unique("Double"), Expression = "{" + analog + "}*2", UomId = data.KgId }))["CustomParameterId"];
+        var customParameter = (long)(await api.Post("CustomParameter/CustomParameterCreateUpdate", new { Name = ApiFixture.Unique("Double"), Expression = "{" + analog + "}*2-{" + digital + "}", UomId = data.KgId }))["CustomParameterId"];
         var custom = (long)(await api.Post("Device/DeviceCustomParameterCreateUpdate", new { data.DeviceId, Name = ApiFixture.Unique("Doubled"), CustomParameterId = customParameter }))["Id"];
         return (data, analog, digital, custom);
     }
 
     // Statistics documents: `expected` consecutive periods (start of each given by `key`, the next by
-    // `step`), the last one holding the time of generation, with consistent values.
-    private static void AssertStatistics(IEnumerable<dynamic> documents, int expected, bool digital, Func<dynamic, DateTime> key, Func<DateTime, DateTime> step, DateTime before, DateTime after)
+    // `step`), the last one holding the time of generation, with consistent values; a custom
+    // parameter's without variance.
+    private static void AssertStatistics(IEnumerable<dynamic> documents, int expected, bool digital, Func<dynamic, DateTime> key, Func<DateTime, DateTime> step, DateTime before, DateTime after, bool custom = false)
     {
         Assert.Equal(expected, documents.Count());
         var keys = documents.Select(key).ToList();
@@ -42,10 +43,16 @@ public class ManualDataMongoDbTests
         Assert.True(keys[^1] <= after && step(keys[^1]) > before);
         foreach (var d in documents)
         {
-            double avg = d.Avg, min = d.Min, max = d.Max, sum = d.Sum, variance = d.Variance, sd = d.StandardDeviation;
+            double avg = d.Avg, min = d.Min, max = d.Max, sum = d.Sum;
             long count = d.Count;
             Assert.True(count > 0 && min <= avg && avg <= max, $"{count} {min} {avg} {max}");
-            Assert.Equal(avg * count, sum, sum * 1e-12);
+            Assert.Equal(avg * count, sum, Math.Abs(sum) * 1e-12);
+            if (custom)
+            {
+                Assert.Null(d.Variance);
+                continue;
+            }
+            double variance = d.Variance, sd = d.StandardDeviation;
             Assert.Equal(variance, sd * sd, 1e-9);
             if (digital)
             {
@@ -102,10 +109,16 @@ public class ManualDataMongoDbTests
             AssertStatistics(api.Read<Monthly>("Monthly", x => x.DeviceParameterId == id), 24, digitalRoute, month, t => t.AddMonths(1), before, after);
             AssertStatistics(api.Read<Yearly>("Yearly", x => x.DeviceParameterId == id), 5, digitalRoute, year, t => t.AddYears(1), before, after);
         }
-        AssertStatistics(api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom), 720, false, hour, t => t.AddHours(1), before, after);
-        AssertStatistics(api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom), 90, false, day, t => t.AddDays(1), before, after);
-        AssertStatistics(api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom), 24, false, month, t => t.AddMonths(1), before, after);
-        AssertStatistics(api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom), 5, false, year, t => t.AddYears(1), before, after);
+        AssertStatistics(api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom), 720, false, hour, t => t.AddHours(1), before, after, custom: true);
+        AssertStatistics(api.Read<CustomParameterDaily>("CustomParameterDaily", x => x.DeviceCustomParameterId == custom), 90, false, day, t => t.AddDays(1), before, after, custom: true);
+        AssertStatistics(api.Read<CustomParameterMonthly>("CustomParameterMonthly", x => x.DeviceCustomParameterId == custom), 24, false, month, t => t.AddMonths(1), before, after, custom: true);
+        AssertStatistics(api.Read<CustomParameterYearly>("CustomParameterYearly", x => x.DeviceCustomParameterId == custom), 5, false, year, t => t.AddYears(1), before, after, custom: true);
+
+        // The custom parameter follows its expression: a past hour's average is the expression
+        // over the device parameters' averages of that hour.
+        var customHour = api.Read<CustomParameterHourly>("CustomParameterHourly", x => x.DeviceCustomParameterId == custom)[^3];
+        double HourAvg(long id) => api.Read<Hourly>("Hourly", x => x.DeviceParameterId == id).Single(h => hour(h) == hour(customHour)).Avg.Value;
+        Assert.Equal(2 * HourAvg(analog) - HourAvg(digital), customHour.Avg.Value, 1e-9);
 
         // The levels agree: a full past hour sums its raw readings, a full past day its hours, and
         // complete periods count one reading a minute.

@@ -6,13 +6,18 @@ using PharmaCommon.Data;
 using PharmaCommon.Models.MongoDb;
 using PharmaCommon.Models.MongoDb.DeviceCustomParamter;
 using PharmaCommon.Models.MongoDb.DeviceParamter;
+using PharmaCommon.Services.CustomParameterServices;
 
 namespace PharmaCommon.Services
 {
     // Generates sample readings for a device parameter or device custom parameter and saves them
-    // to MongoDB in the collections the dashboards and reports read. Every value comes from one
-    // reading per minute of a made-up signal fixed by the id and the minute (UTC), so raw readings,
-    // current values and the hourly, daily, monthly and yearly statistics agree with each other.
+    // to MongoDB in the collections the dashboards and reports read. Every value of a device
+    // parameter comes from one reading per minute of a made-up signal fixed by the id and the
+    // minute (UTC), so raw readings, current values and the hourly, daily, monthly and yearly
+    // statistics agree with each other. A device custom parameter's values follow its expression:
+    // the current value is the expression over the device parameters' readings of that minute,
+    // and each period's statistics combine theirs as CalculateDeviceCustomParameterUpdateService
+    // does.
     // Each run first deletes the id's documents from the collection it writes, so running a route
     // again replaces what it generated before.
     public class ManualDataMongoDbService
@@ -88,19 +93,21 @@ namespace PharmaCommon.Services
 
         public async Task AddCurrentCustomParameterData(long DeviceCustomParameterId)
         {
-            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            var custom = await CustomExpression(DeviceCustomParameterId);
+            if (custom == null)
             {
                 return;
             }
             var now = DateTime.UtcNow;
-            var value = Sample(CustomSeed(DeviceCustomParameterId), false, now);
+            var value = CalculateDeviceCustomParameterUpdateService.Evaluate(custom.Value.Expression, custom.Value.Ids, id => Sample(id, custom.Value.Digital[id], now))!.Value;
             await Save("CustomParameterCurrent", x => x.DeviceCustomParameterId == DeviceCustomParameterId,
                 new List<CustomParameterCurrent> { new CustomParameterCurrent { DeviceCustomParameterId = DeviceCustomParameterId, Value = value.ToString(CultureInfo.InvariantCulture), DateTime = now } });
         }
 
         public async Task AddHourlyCustomParameterData(long DeviceCustomParameterId)
         {
-            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            var custom = await CustomExpression(DeviceCustomParameterId);
+            if (custom == null)
             {
                 return;
             }
@@ -109,15 +116,16 @@ namespace PharmaCommon.Services
             var documents = new List<CustomParameterHourly>();
             for (var start = first; start <= now; start = start.AddHours(1))
             {
-                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddHours(1), now);
-                documents.Add(new CustomParameterHourly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+                var s = CustomStatistics(custom.Value, start, start.AddHours(1), now);
+                documents.Add(new CustomParameterHourly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
             }
             await Save("CustomParameterHourly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
         public async Task AddDailyCustomParameterData(long DeviceCustomParameterId)
         {
-            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            var custom = await CustomExpression(DeviceCustomParameterId);
+            if (custom == null)
             {
                 return;
             }
@@ -126,15 +134,16 @@ namespace PharmaCommon.Services
             var documents = new List<CustomParameterDaily>();
             for (var start = first; start <= now; start = start.AddDays(1))
             {
-                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddDays(1), now);
-                documents.Add(new CustomParameterDaily { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+                var s = CustomStatistics(custom.Value, start, start.AddDays(1), now);
+                documents.Add(new CustomParameterDaily { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
             }
             await Save("CustomParameterDaily", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
         public async Task AddMonthlyCustomParameterData(long DeviceCustomParameterId)
         {
-            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            var custom = await CustomExpression(DeviceCustomParameterId);
+            if (custom == null)
             {
                 return;
             }
@@ -143,15 +152,16 @@ namespace PharmaCommon.Services
             var documents = new List<CustomParameterMonthly>();
             for (var start = first; start <= now; start = start.AddMonths(1))
             {
-                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddMonths(1), now);
-                documents.Add(new CustomParameterMonthly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+                var s = CustomStatistics(custom.Value, start, start.AddMonths(1), now);
+                documents.Add(new CustomParameterMonthly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
             }
             await Save("CustomParameterMonthly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
         public async Task AddYearlyCustomParameterData(long DeviceCustomParameterId)
         {
-            if (!await context.DeviceCustomParameters.AnyAsync(x => x.Id == DeviceCustomParameterId))
+            var custom = await CustomExpression(DeviceCustomParameterId);
+            if (custom == null)
             {
                 return;
             }
@@ -160,8 +170,8 @@ namespace PharmaCommon.Services
             var documents = new List<CustomParameterYearly>();
             for (var start = first; start <= now; start = start.AddYears(1))
             {
-                var s = Statistics(CustomSeed(DeviceCustomParameterId), false, start, start.AddYears(1), now);
-                documents.Add(new CustomParameterYearly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
+                var s = CustomStatistics(custom.Value, start, start.AddYears(1), now);
+                documents.Add(new CustomParameterYearly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
             }
             await Save("CustomParameterYearly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
@@ -345,10 +355,29 @@ namespace PharmaCommon.Services
             return (z >> 11) / (double)(1UL << 53);
         }
 
-        // Custom parameters take their own signals, apart from the device parameters of equal id.
-        private static long CustomSeed(long DeviceCustomParameterId)
+        // The expression of the device custom parameter's custom parameter, the device parameters
+        // it names and whether each is digital; null when the device custom parameter, its custom
+        // parameter or one of those device parameters does not exist.
+        private async Task<(string Expression, List<long> Ids, Dictionary<long, bool> Digital)?> CustomExpression(long DeviceCustomParameterId)
         {
-            return -DeviceCustomParameterId;
+            var expression = await context.DeviceCustomParameters.Where(x => x.Id == DeviceCustomParameterId).Select(x => x.CustomParameters.Expression).FirstOrDefaultAsync();
+            if (expression == null)
+            {
+                return null;
+            }
+            var ids = CalculateDeviceCustomParameterUpdateService.DeviceParameterIdsOf(expression);
+            var digital = await context.DeviceParameters.Where(x => ids.Contains(x.Id)).Select(x => new { x.Id, Digital = x.Parameters.ParameterTypeId == 1 }).ToDictionaryAsync(x => x.Id, x => x.Digital);
+            return ids.All(digital.ContainsKey) ? (expression, ids, digital) : null;
+        }
+
+        // The custom parameter's statistics from start up to end, from the device parameters'.
+        private static CalculateDeviceCustomParameterUpdateService.ParameterStatistics CustomStatistics((string Expression, List<long> Ids, Dictionary<long, bool> Digital) custom, DateTime start, DateTime end, DateTime now)
+        {
+            return CalculateDeviceCustomParameterUpdateService.Combine(custom.Expression, custom.Ids, id =>
+            {
+                var s = Statistics(id, custom.Digital[id], start, end, now);
+                return new CalculateDeviceCustomParameterUpdateService.ParameterStatistics(s.Count, s.Avg, s.Min, s.Max);
+            });
         }
     }
 }

@@ -15,10 +15,8 @@ namespace PharmaCommon.Services.CustomParameterServices
     // parameter, after its expression or unit changed. The expression names device parameters by
     // id in braces ("{12}*{7}"). The current value is the expression over the device parameters'
     // current values. For every hour, day, month and year from the custom parameter's creation on
-    // in which all of those device parameters have statistics, the average is the expression over
-    // their averages, the minimum and maximum are the expression over their minimums and over
-    // their maximums (the smaller one is the minimum), the count is the smallest count and the sum
-    // is average times count. Expressions are evaluated with DataTable.Compute, as unit conversion
+    // in which all of those device parameters have statistics, Combine gives the custom
+    // parameter's. Expressions are evaluated with DataTable.Compute, as unit conversion
     // expressions are.
     public class CalculateDeviceCustomParameterUpdateService
     {
@@ -39,7 +37,7 @@ namespace PharmaCommon.Services.CustomParameterServices
             {
                 return;
             }
-            var DeviceParameterIds = Regex.Matches(expression, @"\{(\d+)\}").Select(x => long.Parse(x.Groups[1].Value)).Distinct().ToList();
+            var DeviceParameterIds = DeviceParameterIdsOf(expression);
             var since = createdDatetime ?? DateTime.MinValue;
             var firstHour = new DateTime(since.Year, since.Month, since.Day, since.Hour, 0, 0);
             var firstDay = since.Date;
@@ -81,6 +79,9 @@ namespace PharmaCommon.Services.CustomParameterServices
                 DeviceCustomParameterIds.SelectMany(id => yearly.Select(s => new CustomParameterYearly { DeviceCustomParameterId = id, Year = s.Period.Year, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max })).ToList());
         }
 
+        // The statistics of a device parameter or a custom parameter in one period.
+        public record ParameterStatistics(long? Count, double? Avg, double? Min, double? Max);
+
         // The statistics of one device parameter in the period that starts at Period.
         private record Reading(long DeviceParameterId, DateTime Period, long? Count, double? Avg, double? Min, double? Max);
 
@@ -99,20 +100,36 @@ namespace PharmaCommon.Services.CustomParameterServices
                 {
                     continue;
                 }
-                var avg = Evaluate(expression, DeviceParameterIds, id => byId[id].Avg);
-                var atMin = Evaluate(expression, DeviceParameterIds, id => byId[id].Min);
-                var atMax = Evaluate(expression, DeviceParameterIds, id => byId[id].Max);
-                var count = DeviceParameterIds.Min(id => byId[id].Count);
-                results.Add(new Result(period.Key, count, avg,
-                    atMin == null || atMax == null ? null : Math.Min(atMin.Value, atMax.Value),
-                    atMin == null || atMax == null ? null : Math.Max(atMin.Value, atMax.Value)));
+                var s = Combine(expression, DeviceParameterIds, id => new ParameterStatistics(byId[id].Count, byId[id].Avg, byId[id].Min, byId[id].Max));
+                results.Add(new Result(period.Key, s.Count, s.Avg, s.Min, s.Max));
             }
             return results;
         }
 
+        // The custom parameter's statistics in a period from those of the device parameters of its
+        // expression there: the average is the expression over their averages; the minimum and
+        // maximum are the smallest and largest value of the expression over every choice of each
+        // device parameter's minimum or maximum; the count is the smallest count. The sum is
+        // average times count.
+        public static ParameterStatistics Combine(string expression, List<long> DeviceParameterIds, Func<long, ParameterStatistics> statisticsOf)
+        {
+            var byId = DeviceParameterIds.ToDictionary(id => id, statisticsOf);
+            var corners = Enumerable.Range(0, 1 << DeviceParameterIds.Count)
+                .Select(choice => Evaluate(expression, DeviceParameterIds, id => (choice >> DeviceParameterIds.IndexOf(id) & 1) == 1 ? byId[id].Max : byId[id].Min)).ToList();
+            var bounded = corners.All(x => x != null);
+            return new ParameterStatistics(DeviceParameterIds.Min(id => byId[id].Count), Evaluate(expression, DeviceParameterIds, id => byId[id].Avg),
+                bounded ? corners.Min() : null, bounded ? corners.Max() : null);
+        }
+
+        // The ids of the device parameters the expression names, each once.
+        public static List<long> DeviceParameterIdsOf(string expression)
+        {
+            return Regex.Matches(expression, @"\{(\d+)\}").Select(x => long.Parse(x.Groups[1].Value)).Distinct().ToList();
+        }
+
         // Puts each device parameter's value in place of its "{id}" and evaluates the expression;
         // null when a value is missing.
-        private static double? Evaluate(string expression, List<long> DeviceParameterIds, Func<long, double?> valueOf)
+        public static double? Evaluate(string expression, List<long> DeviceParameterIds, Func<long, double?> valueOf)
         {
             var values = DeviceParameterIds.ToDictionary(id => id, valueOf);
             if (values.Values.Any(x => x == null))
