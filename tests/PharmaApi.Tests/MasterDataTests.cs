@@ -108,6 +108,11 @@ public class MasterDataTests
         Assert.Equal("1884", (string)(await api.Get($"Broker/BrokerView/{id}"))["Broker"]["Port"]);
         Assert.Equal("Broker Deleted", (string)(await api.Get($"Broker/BrokerDelete/{id}"))["Message"]);
         Assert.Equal("0", (string)(await api.Get($"Broker/BrokerView/{id}"))["Code"]);
+
+        // The owner is optional.
+        var ownerless = (long)(await api.Post("Broker/BrokerCreateUpdate", new { Name = name, Address = "127.0.0.1", Port = "1883" }))["Id"];
+        Assert.Equal(ownerless, (long)(await api.Get($"Broker/BrokerList?globalSearch={name}"))["BrokerList"].Single()["Id"]);
+        Assert.Null((string)(await api.Get($"Broker/BrokerView/{ownerless}"))["Broker"]["ApplicationUserId"]);
     }
 
     [Fact]

@@ -120,6 +120,8 @@ public class ProcessDashboardTests
 
         var view = (await api.Get($"ProcessDashboard/ProcessDashboardView/{id}"))["responseData"];
         Assert.Equal(Sorted(analog, digital), Ids(view["ProcessDashboardDeviceParameter"], "DeviceParameterId"));
+        var analogRow = view["ProcessDashboardDeviceParameter"].Single(x => (long)x["DeviceParameterId"] == analog);
+        Assert.Equal((d.GramId, "g"), ((long)analogRow["UomId"], (string)analogRow["UomSymbol"]));
         Assert.Equal(new[] { custom }, Ids(view["ProcessDashboardDeviceCustomParameter"], "DeviceCustomParameterId"));
 
         // An update replaces the links.

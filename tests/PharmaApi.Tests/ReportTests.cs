@@ -107,20 +107,25 @@ public class ReportTests
     public async Task ReportDefinitions_PagesFiltersDuplicatesAndGates()
     {
         var s = await CreateReport();
-        // A second page holds the next rows.
-        var pages = new List<long>();
-        for (var skip = 0; skip < 2; skip++)
-        {
-            pages.Add((long)(await api.Get($"Report/ReportDeviceParameterList?ReportDeviceId={s.ReportDeviceId}&skip={skip}&take=1"))["response"]["Records"].Single()["Id"]);
-        }
-        Assert.Equal(new[] { s.Rdp1, s.Rdp2 }, pages.OrderBy(x => x));
+        // After rows are saved again, lists paged one row at a time return every row once.
+        var device2 = Id(await api.Post("Device/DeviceCreateUpdate", new { Name = ApiFixture.Unique("Device"), BrokerId = s.Data.BrokerId }), "Id");
+        var rd2 = Id(await api.Post("Report/ReportDeviceCreateUpdate", new { ReportId = s.ReportId, DeviceId = device2 }), "Identity");
         var second = Id(await api.Post("Report/ReportCreateUpdate", new { ApplicationUserId = s.UserId, Name = ApiFixture.Unique("Report") }), "Identity");
-        var reports = new List<long>();
-        for (var skip = 0; skip < 2; skip++)
+        Id(await api.Post("Report/ReportDeviceCreateUpdate", new { Id = s.ReportDeviceId, ReportId = s.ReportId, DeviceId = s.Data.DeviceId }), "Identity");
+        Id(await api.Post("Report/ReportDeviceParameterCreateUpdate", new { Id = s.Rdp1, ReportDeviceId = s.ReportDeviceId, DeviceParameterId = s.Dp1 }), "Id");
+        Assert.Equal("Report Updated", (string)(await api.Post("Report/ReportCreateUpdate", new { Id = s.ReportId, ApplicationUserId = s.UserId, Name = ApiFixture.Unique("Report") }))["response"]);
+        async Task<IEnumerable<long>> Paged(string list, Func<JObject, JToken> records, string id)
         {
-            reports.Add((long)(await api.Get($"Report/UserReportList/{s.UserId}?skip={skip}&take=1"))["response"]["records"].Single()["id"]);
+            var ids = new List<long>();
+            for (var skip = 0; skip < 2; skip++)
+            {
+                ids.Add((long)records(await api.Get($"{list}skip={skip}&take=1")).Single()[id]);
+            }
+            return ids.OrderBy(x => x);
         }
-        Assert.Equal(new[] { s.ReportId, second }, reports.OrderBy(x => x));
+        Assert.Equal(new[] { s.ReportDeviceId, rd2 }, await Paged($"Report/ReportDeviceList?ReportId={s.ReportId}&", x => x["response"]["records"], "id"));
+        Assert.Equal(new[] { s.Rdp1, s.Rdp2 }, await Paged($"Report/ReportDeviceParameterList?ReportDeviceId={s.ReportDeviceId}&", x => x["response"]["Records"], "Id"));
+        Assert.Equal(new[] { s.ReportId, second }, await Paged($"Report/UserReportList/{s.UserId}?", x => x["response"]["records"], "id"));
 
         // Custom parameters are this report device's rows, filtered by name; units of a report parameter filtered by name.
         var tripled = ApiFixture.Unique("Tripled");

@@ -78,11 +78,12 @@ namespace PharmaApi.Controllers.Dashboard
                             return BadRequest(errorMessageResultDataJson);
                         }
 
-                        // The Include calls load the parameter and user collections in the same
-                        // query. Without them, the projections below would see unloaded navigation
-                        // collections.
+                        // The Include calls load the parameter collections with their units and the
+                        // user collections in the same query. Without them, the projections below
+                        // would see unloaded navigation collections.
                         var data = context.ProcessDashboards
                                 .Include(x => x.ProcessDashboardDeviceParameters)
+                                .ThenInclude(x => x.Uoms)
                                 .Include(x => x.ProcessDashboardDeviceCustomParameters)
                                 .Include(x => x.ApplicationUserProcessDashboards)
                                 .ThenInclude(x => x.ApplicationUsers)

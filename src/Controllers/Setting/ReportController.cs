@@ -139,7 +139,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -152,7 +152,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
+                            Ids = newId.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -242,7 +242,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
 
                         UomList = context.Uoms.Where(x => UomsSearchFilter.Ids.Contains(x.Id)).ToList();
@@ -257,7 +257,7 @@ namespace PharmaApi.Controllers.Setting
                         select re;
                         var totalRecordNew = queryNew.Count();
 
-                        var re11 = queryNew.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList();
+                        var re11 = queryNew.OrderBy(x => x.Id).Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList();
                         UomList = re11;
 
                         // In the name branch, the id filter is rebuilt from the units already
@@ -363,7 +363,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -382,7 +382,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
+                            Ids = newId.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -484,7 +484,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -503,7 +503,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = newId.Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
+                            Ids = newId.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecordNew).ToList(),
                         };
                     }
 
@@ -606,7 +606,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -727,7 +727,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else
@@ -839,7 +839,7 @@ namespace PharmaApi.Controllers.Setting
                             SortDesc = (bool)sortDesc!,
                             PageNumber = skip ?? 0,
                             PageSize = take ?? 0,
-                            Ids = query.Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
+                            Ids = query.OrderBy(x => x).Skip(skip ?? 0).Take(take ?? totalRecord).ToList(),
                         };
                     }
                     else

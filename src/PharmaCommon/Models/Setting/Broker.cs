@@ -8,7 +8,7 @@ namespace PharmaCommon.Models.Setting
         public string Name { get; set; }
         public string Address { get; set; }
         public string Port { get; set; }
-        public string ApplicationUserId { get; set; }
+        public string? ApplicationUserId { get; set; }
         public string? Password { get; set; }
         public string? CAFileName { get; set; }
         public byte[]? CAFile { get; set; }
@@ -16,6 +16,6 @@ namespace PharmaCommon.Models.Setting
         public byte[]? RootCertificateFile { get; set; }
         public string? PrivateKeyFileName { get; set; }
         public byte[]? PrivateKeyFile { get; set; }
-        public ApplicationUser ApplicationUsers { get; set; }
+        public ApplicationUser? ApplicationUsers { get; set; }
     }
 }
