@@ -112,13 +112,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-(HourlyHours - 1));
-            var documents = new List<CustomParameterHourly>();
-            for (var start = first; start <= now; start = start.AddHours(1))
+            var documents = Hours(now).Select(p =>
             {
-                var s = CustomStatistics(custom.Value, start, start.AddHours(1), now);
-                documents.Add(new CustomParameterHourly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
-            }
+                var s = CustomStatistics(custom.Value, p.Start, p.End, now);
+                return new CustomParameterHourly { DeviceCustomParameterId = DeviceCustomParameterId, Year = p.Start.Year, Month = p.Start.Month, Day = p.Start.Day, Hour = p.Start.Hour, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max };
+            }).ToList();
             await Save("CustomParameterHourly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
@@ -130,13 +128,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = now.Date.AddDays(-(DailyDays - 1));
-            var documents = new List<CustomParameterDaily>();
-            for (var start = first; start <= now; start = start.AddDays(1))
+            var documents = Days(now).Select(p =>
             {
-                var s = CustomStatistics(custom.Value, start, start.AddDays(1), now);
-                documents.Add(new CustomParameterDaily { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
-            }
+                var s = CustomStatistics(custom.Value, p.Start, p.End, now);
+                return new CustomParameterDaily { DeviceCustomParameterId = DeviceCustomParameterId, Year = p.Start.Year, Month = p.Start.Month, Day = p.Start.Day, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max };
+            }).ToList();
             await Save("CustomParameterDaily", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
@@ -148,13 +144,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-(MonthlyMonths - 1));
-            var documents = new List<CustomParameterMonthly>();
-            for (var start = first; start <= now; start = start.AddMonths(1))
+            var documents = Months(now).Select(p =>
             {
-                var s = CustomStatistics(custom.Value, start, start.AddMonths(1), now);
-                documents.Add(new CustomParameterMonthly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
-            }
+                var s = CustomStatistics(custom.Value, p.Start, p.End, now);
+                return new CustomParameterMonthly { DeviceCustomParameterId = DeviceCustomParameterId, Year = p.Start.Year, Month = p.Start.Month, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max };
+            }).ToList();
             await Save("CustomParameterMonthly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
@@ -166,13 +160,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year - (YearlyYears - 1), 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var documents = new List<CustomParameterYearly>();
-            for (var start = first; start <= now; start = start.AddYears(1))
+            var documents = Years(now).Select(p =>
             {
-                var s = CustomStatistics(custom.Value, start, start.AddYears(1), now);
-                documents.Add(new CustomParameterYearly { DeviceCustomParameterId = DeviceCustomParameterId, Year = start.Year, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max });
-            }
+                var s = CustomStatistics(custom.Value, p.Start, p.End, now);
+                return new CustomParameterYearly { DeviceCustomParameterId = DeviceCustomParameterId, Year = p.Start.Year, Count = s.Count, Sum = s.Avg * s.Count, Avg = s.Avg, Min = s.Min, Max = s.Max };
+            }).ToList();
             await Save("CustomParameterYearly", x => x.DeviceCustomParameterId == DeviceCustomParameterId, documents);
         }
 
@@ -194,6 +186,38 @@ namespace PharmaCommon.Services
         }
 
         private const int HourlyHours = 30 * 24, DailyDays = 90, MonthlyMonths = 24, YearlyYears = 5;
+
+        // The hours, days, months and years the statistics routes fill, oldest first; the last one
+        // holds now.
+        private static List<(DateTime Start, DateTime End)> Hours(DateTime now)
+        {
+            return Periods(new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-(HourlyHours - 1)), x => x.AddHours(1), now);
+        }
+
+        private static List<(DateTime Start, DateTime End)> Days(DateTime now)
+        {
+            return Periods(now.Date.AddDays(-(DailyDays - 1)), x => x.AddDays(1), now);
+        }
+
+        private static List<(DateTime Start, DateTime End)> Months(DateTime now)
+        {
+            return Periods(new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-(MonthlyMonths - 1)), x => x.AddMonths(1), now);
+        }
+
+        private static List<(DateTime Start, DateTime End)> Years(DateTime now)
+        {
+            return Periods(new DateTime(now.Year - (YearlyYears - 1), 1, 1, 0, 0, 0, DateTimeKind.Utc), x => x.AddYears(1), now);
+        }
+
+        private static List<(DateTime Start, DateTime End)> Periods(DateTime first, Func<DateTime, DateTime> next, DateTime now)
+        {
+            var periods = new List<(DateTime Start, DateTime End)>();
+            for (var start = first; start <= now; start = next(start))
+            {
+                periods.Add((start, next(start)));
+            }
+            return periods;
+        }
 
         // True when the device parameter exists and is digital (parameter type 1) exactly when the
         // route is a digital one.
@@ -238,13 +262,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(-(HourlyHours - 1));
-            var documents = new List<Hourly>();
-            for (var start = first; start <= now; start = start.AddHours(1))
+            var documents = Hours(now).Select(p =>
             {
-                var s = Statistics(DeviceParameterId, digital, start, start.AddHours(1), now);
-                documents.Add(new Hourly { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Hour = start.Hour, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
-            }
+                var s = Statistics(DeviceParameterId, digital, p.Start, p.End, now);
+                return new Hourly { DeviceParameterId = DeviceParameterId, Year = p.Start.Year, Month = p.Start.Month, Day = p.Start.Day, Hour = p.Start.Hour, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation };
+            }).ToList();
             await Save("Hourly", x => x.DeviceParameterId == DeviceParameterId, documents);
         }
 
@@ -255,13 +277,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = now.Date.AddDays(-(DailyDays - 1));
-            var documents = new List<Daily>();
-            for (var start = first; start <= now; start = start.AddDays(1))
+            var documents = Days(now).Select(p =>
             {
-                var s = Statistics(DeviceParameterId, digital, start, start.AddDays(1), now);
-                documents.Add(new Daily { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Day = start.Day, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
-            }
+                var s = Statistics(DeviceParameterId, digital, p.Start, p.End, now);
+                return new Daily { DeviceParameterId = DeviceParameterId, Year = p.Start.Year, Month = p.Start.Month, Day = p.Start.Day, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation };
+            }).ToList();
             await Save("Daily", x => x.DeviceParameterId == DeviceParameterId, documents);
         }
 
@@ -272,13 +292,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-(MonthlyMonths - 1));
-            var documents = new List<Monthly>();
-            for (var start = first; start <= now; start = start.AddMonths(1))
+            var documents = Months(now).Select(p =>
             {
-                var s = Statistics(DeviceParameterId, digital, start, start.AddMonths(1), now);
-                documents.Add(new Monthly { DeviceParameterId = DeviceParameterId, Year = start.Year, Month = start.Month, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
-            }
+                var s = Statistics(DeviceParameterId, digital, p.Start, p.End, now);
+                return new Monthly { DeviceParameterId = DeviceParameterId, Year = p.Start.Year, Month = p.Start.Month, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation };
+            }).ToList();
             await Save("Monthly", x => x.DeviceParameterId == DeviceParameterId, documents);
         }
 
@@ -289,13 +307,11 @@ namespace PharmaCommon.Services
                 return;
             }
             var now = DateTime.UtcNow;
-            var first = new DateTime(now.Year - (YearlyYears - 1), 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var documents = new List<Yearly>();
-            for (var start = first; start <= now; start = start.AddYears(1))
+            var documents = Years(now).Select(p =>
             {
-                var s = Statistics(DeviceParameterId, digital, start, start.AddYears(1), now);
-                documents.Add(new Yearly { DeviceParameterId = DeviceParameterId, Year = start.Year, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation });
-            }
+                var s = Statistics(DeviceParameterId, digital, p.Start, p.End, now);
+                return new Yearly { DeviceParameterId = DeviceParameterId, Year = p.Start.Year, Count = s.Count, Sum = s.Sum, Avg = s.Avg, Min = s.Min, Max = s.Max, Variance = s.Variance, StandardDeviation = s.StandardDeviation };
+            }).ToList();
             await Save("Yearly", x => x.DeviceParameterId == DeviceParameterId, documents);
         }
 

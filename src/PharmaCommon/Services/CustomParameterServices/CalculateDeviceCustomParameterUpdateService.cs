@@ -51,16 +51,16 @@ namespace PharmaCommon.Services.CustomParameterServices
 
             var hourly = Combine(expression, DeviceParameterIds, firstHour, database.GetCollection<Hourly>("Hourly")
                 .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
-                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), x.Count, x.Avg, x.Min, x.Max)));
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value, x.Hour.Value, 0, 0), new ParameterStatistics(x.Count, x.Avg, x.Min, x.Max))));
             var daily = Combine(expression, DeviceParameterIds, firstDay, database.GetCollection<Daily>("Daily")
                 .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
-                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), x.Count, x.Avg, x.Min, x.Max)));
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, x.Day.Value), new ParameterStatistics(x.Count, x.Avg, x.Min, x.Max))));
             var monthly = Combine(expression, DeviceParameterIds, firstMonth, database.GetCollection<Monthly>("Monthly")
                 .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
-                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, 1), x.Count, x.Avg, x.Min, x.Max)));
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, x.Month.Value, 1), new ParameterStatistics(x.Count, x.Avg, x.Min, x.Max))));
             var yearly = Combine(expression, DeviceParameterIds, firstYear, database.GetCollection<Yearly>("Yearly")
                 .Find(x => DeviceParameterIds.Contains(x.DeviceParameterId) && x.Year >= since.Year).ToList()
-                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, 1, 1), x.Count, x.Avg, x.Min, x.Max)));
+                .Select(x => new Reading(x.DeviceParameterId, new DateTime(x.Year.Value, 1, 1), new ParameterStatistics(x.Count, x.Avg, x.Min, x.Max))));
 
             var now = DateTime.Now;
             Save("CustomParameterCurrent", x => DeviceCustomParameterIds.Contains(x.DeviceCustomParameterId), x => true, x => x.Id,
@@ -83,7 +83,7 @@ namespace PharmaCommon.Services.CustomParameterServices
         public record ParameterStatistics(long? Count, double? Avg, double? Min, double? Max);
 
         // The statistics of one device parameter in the period that starts at Period.
-        private record Reading(long DeviceParameterId, DateTime Period, long? Count, double? Avg, double? Min, double? Max);
+        private record Reading(long DeviceParameterId, DateTime Period, ParameterStatistics Statistics);
 
         // The custom parameter's statistics in the period that starts at Period.
         private record Result(DateTime Period, long? Count, double? Avg, double? Min, double? Max);
@@ -100,7 +100,7 @@ namespace PharmaCommon.Services.CustomParameterServices
                 {
                     continue;
                 }
-                var s = Combine(expression, DeviceParameterIds, id => new ParameterStatistics(byId[id].Count, byId[id].Avg, byId[id].Min, byId[id].Max));
+                var s = Combine(expression, DeviceParameterIds, id => byId[id].Statistics);
                 results.Add(new Result(period.Key, s.Count, s.Avg, s.Min, s.Max));
             }
             return results;
