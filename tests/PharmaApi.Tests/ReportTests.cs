@@ -86,7 +86,7 @@ public class ReportTests
         Assert.Equal(s.Data.GramId, (long)(await api.Get($"Report/ReportDeviceParameterUomList?ReportDeviceParameterId={s.Rdp1}"))["response"]["UomData"].Single()["Id"]);
 
         Assert.Equal(s.ReportId, (long)(await api.Get($"Report/UserReportList/{s.UserId}"))["response"]["records"].Single()["id"]);
-        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/AllReportList?name={Uri.EscapeDataString(name.ToLower())}"))["response"]["records"].Single()["id"]);
+        Assert.Equal(s.ReportId, (long)(await api.Get($"Report/AllReportList?name={Uri.EscapeDataString(name.ToUpper())}"))["response"]["records"].Single()["id"]);
         Assert.Equal(s.ReportId, (long)(await api.Get($"Report/GetReports?name={Uri.EscapeDataString(name)}"))["Reports"].Single()["Id"]);
         Assert.Equal(s.ReportId, (long)(await api.Get($"Report/GetMethodForReportAsigning?ApplicationUserId={s.UserId}"))["Data"].Single()["Id"]);
         Assert.Equal(s.Data.DeviceId, (long)(await api.Get($"Report/GetReportDevices?ReportId={s.ReportId}"))["List"].Single()["DeviceId"]);

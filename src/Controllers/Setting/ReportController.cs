@@ -130,7 +130,7 @@ namespace PharmaApi.Controllers.Setting
                     UomsSearchFilter UomsSearchFilter;
 
                     // With no name, paging runs over the unit ids directly. With a name, it runs
-                    // over the units whose lowercased name contains the given text.
+                    // over the units whose name contains the given text, in any case.
                     if (string.IsNullOrEmpty(name))
                     {
                         // PageNumber and PageSize default to 0 when absent and only echo the
@@ -145,7 +145,7 @@ namespace PharmaApi.Controllers.Setting
                     else
                     {
                         var newId = from re in context.Uoms
-                        where query.Contains(re.Id) && re.Name.ToLower().Contains(name)
+                        where query.Contains(re.Id) && re.Name.ToLower().Contains(name.ToLower())
                         select re.Id;
                         var totalRecordNew = newId.Count();
                         UomsSearchFilter = new UomsSearchFilter
@@ -250,10 +250,10 @@ namespace PharmaApi.Controllers.Setting
                     else
                     {
                         // With a name, the units of this parameter whose lowercased name contains
-                        // the text are selected.
+                        // the text, in any case, are selected.
                         var queryNew =
                         from re in context.Uoms
-                        where re.Name.ToLower().Contains(name) && query.Contains(re.Id)
+                        where re.Name.ToLower().Contains(name.ToLower()) && query.Contains(re.Id)
                         select re;
                         var totalRecordNew = queryNew.Count();
 
@@ -372,7 +372,7 @@ namespace PharmaApi.Controllers.Setting
                         // lives on the template parameter, not on the report device parameter.
                         var newId = from re in context.ReportDeviceParameters
                         join x1 in context.DeviceParameters on re.DeviceParameterId equals x1.Id
-                        where query.Contains(re.Id) && x1.Name.ToLower().Contains((string)name)
+                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(((string)name).ToLower())
                         select re.Id;
                         var totalRecordNew = newId.Count();
                         ReportDeviceParameterSearchFilter = new ReportDeviceParameterSearchFilter
@@ -490,10 +490,10 @@ namespace PharmaApi.Controllers.Setting
                     else
                     {
                         // The page is taken from the custom parameters whose lowercased name
-                        // contains the search text.
+                        // contains the search text, in any case.
                         var newId =
                         from re in context.DeviceCustomParameters
-                        where re.Name.ToLower().Contains(name) && query.Contains(re.Id)
+                        where re.Name.ToLower().Contains(name.ToLower()) && query.Contains(re.Id)
                         select re.Id;
                         var totalRecordNew = newId.Count();
                         ReportDeviceCustomParameterSearchFilter = new ReportDeviceCustomParameterSearchFilter
@@ -615,7 +615,7 @@ namespace PharmaApi.Controllers.Setting
                         // there. The matching ids come back in ascending device name order.
                         var newId = from re in context.ReportDevices
                         join x1 in context.Devices on re.DeviceId equals x1.Id
-                        where query.Contains(re.Id) && x1.Name.ToLower().Contains((string)name)
+                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(((string)name).ToLower())
                         orderby x1.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
@@ -732,10 +732,10 @@ namespace PharmaApi.Controllers.Setting
                     }
                     else
                     {
-                        // Name matching compares the lowercased report name with the text as
-                        // given.
+                        // Name matching compares the lowercased report name with the text
+                        // lowercased too, so case does not matter.
                         var newId = from re in context.Reports
-                        where query.Contains(re.Id) && re.Name.ToLower().Contains((string)name)
+                        where query.Contains(re.Id) && re.Name.ToLower().Contains(((string)name).ToLower())
                         orderby re.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
@@ -845,7 +845,7 @@ namespace PharmaApi.Controllers.Setting
                     else
                     {
                         var newId = from re in context.Reports
-                        where query.Contains(re.Id) && re.Name.ToLower().Contains((string)name)
+                        where query.Contains(re.Id) && re.Name.ToLower().Contains(((string)name).ToLower())
                         orderby re.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
