@@ -124,6 +124,7 @@ public class ProcessDashboardTests
         Assert.Equal((d.GramId, "g"), ((long)analogRow["UomId"], (string)analogRow["UomSymbol"]));
         Assert.Equal(new[] { custom }, Ids(view["ProcessDashboardDeviceCustomParameter"], "DeviceCustomParameterId"));
 
+        Assert.Equal("Invalid Credential", (string)(await api.Post("ProcessDashboard/ProcessDashboardCreateUpdate", Dashboard(name, new object[] { new { DeviceParameterId = digital } }, new object[0], int.MaxValue)))["Message"]);
         // An update replaces the links.
         var updated = await api.Post("ProcessDashboard/ProcessDashboardCreateUpdate", Dashboard(name + " 2", new object[] { new { DeviceParameterId = digital } }, new object[0], id));
         Assert.Equal("Process Dashboard Updated", (string)updated["Message"]);

@@ -162,9 +162,8 @@ namespace PharmaApi.Controllers.Dashboard
                                 if (role == "SuperAdmin" || actionIds.Contains(78L))
                                 {
                                     Operation = "Updated";
-                                    // If no dashboard has this Id, nothing is updated and the
-                                    // request still continues through the link replacement and
-                                    // reports "Process Dashboard Updated".
+                                    // If no dashboard has this Id, the request is rejected before
+                                    // any link rows are changed.
                                     ProcessDashboard? ProcessDashboard = context.ProcessDashboards.Where(x => x.Id == ProcessDashboardDto.Id).FirstOrDefault();
                                     if (ProcessDashboard != null)
                                     {
@@ -175,6 +174,12 @@ namespace PharmaApi.Controllers.Dashboard
                                         ProcessDashboard.Layout = ProcessDashboardDto.Layout;
 
                                         context.ProcessDashboards.Update(ProcessDashboard);
+                                    }
+                                    else
+                                    {
+                                        var objt = new { StatusText = "0", Message = "Invalid Credential" };
+                                        string error = JsonConvert.SerializeObject(objt);
+                                        return BadRequest(error);
                                     }
                                 }
                                 else
@@ -194,9 +199,8 @@ namespace PharmaApi.Controllers.Dashboard
 
                         // The link rows are replaced wholesale: every existing device parameter
                         // row for this dashboard is deleted, then the request's list is inserted,
-                        // so an empty list clears them all. If an update Id matched no dashboard,
-                        // ProcessDashboardId is still null here and the query matches rows whose
-                        // ProcessDashboardId is null.
+                        // so an empty list clears them all. By this point ProcessDashboardId holds
+                        // the Id of the created or matched dashboard.
                         var ProcessDashboardDeviceParameters = context.ProcessDashboardDeviceParameters.Where(x => x.ProcessDashboardId == ProcessDashboardId).ToList();
                         context.ProcessDashboardDeviceParameters.RemoveRange(ProcessDashboardDeviceParameters);
                         // Changes are detected before the operations log is built, so the log sees
