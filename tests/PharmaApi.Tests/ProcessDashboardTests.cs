@@ -70,13 +70,13 @@ public class ProcessDashboardTests
 
         Assert.Equal(Sorted(a2, a3), Ids((await api.Get($"ProcessDashboard/GetAllDeviceParameters?globalSearch={t}"))["records"], "id"));
         Assert.Equal(Sorted(a1, a3), Ids((await api.Get($"ProcessDashboard/GetAllBatchParameters?globalSearch={t}"))["records"], "id"));
-        Assert.Equal(Sorted(a1, a2, a3, d3), Ids((await api.Get($"ProcessDashboard/GetAllResultParameters?globalSearch={t}"))["records"], "id"));
+        Assert.Equal(new[] { a3 }, Ids((await api.Get($"ProcessDashboard/GetAllResultParameters?globalSearch={t}"))["records"], "id"));
         Assert.Equal(Sorted(a2, a3, v2), Ids((await api.Get($"ProcessDashboard/parameterList/{t}"))["Data"], "Id"));
         Assert.Equal(new[] { v2 }, Ids((await api.Get($"ProcessDashboard/digitalInputList/{t}"))["Data"], "Id"));
         Assert.Equal(Sorted(d2, d3), Ids((await api.Get($"ProcessDashboard/GetDeviceParameterDashBoard?globalSearch={t}"))["Result"], "Id"));
         Assert.Equal(Sorted(d1, d3), Ids((await api.Get($"ProcessDashboard/GetDeviceParameterForDropDown?globalSearch={t}"))["Result"], "Id"));
-        var page = await api.Get($"ProcessDashboard/GetAllResultParameters?globalSearch={t}&skip=3&take=2");
-        Assert.Equal(4, (int)page["totalRecords"]);
+        var page = await api.Get($"ProcessDashboard/GetAllDeviceParameters?globalSearch={t}&skip=1&take=2");
+        Assert.Equal(2, (int)page["totalRecords"]);
         Assert.Single(page["records"]);
         Assert.Equal("No Data Found", (string)(await api.Get($"ProcessDashboard/digitalInputList/{t}?skip=1"))["Message"]);
 

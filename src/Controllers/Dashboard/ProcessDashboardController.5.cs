@@ -174,7 +174,7 @@ namespace PharmaApi.Controllers.Dashboard
         }
         /// <summary>
         /// Result view listing with the same response shape. It keeps rows where TopicTypeId is 3
-        /// or the parameter type id is 2.
+        /// and the parameter type id is 2.
         /// </summary>
         [HttpGet("GetAllResultParameters")]
         public async Task<IActionResult> GetAllResultParameters(string? globalSearch, int? page, int? perPage, int? skip, int? take)
@@ -185,7 +185,7 @@ namespace PharmaApi.Controllers.Dashboard
                                .Include(x => x.Parameters)
                                .Include(x => x.Uoms)
                                .Include(x => x.Devices).ThenInclude(x => x.Groups)
-                               .Where(x => x.TopicTypeId == 3 || x.Parameters.ParameterTypes.Id == 2)
+                               .Where(x => x.TopicTypeId == 3 && x.Parameters.ParameterTypes.Id == 2)
                                .AsQueryable();
                 if (!string.IsNullOrEmpty(globalSearch))
                 {
