@@ -912,7 +912,7 @@ namespace PharmaApi.Controllers.Dashboard
                         var DeviceParameter = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameterId).FirstOrDefault();
                         if (DeviceParameter != null)
                         {
-                            var FromUom = DeviceParameter.Uoms; var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterUomId).FirstOrDefault();
+                            var FromUom = DeviceParameter.Uoms; var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterUomId).FirstOrDefault() ?? FromUom;
 
                             string? DeviceParameterValue = null;
 
@@ -995,7 +995,7 @@ namespace PharmaApi.Controllers.Dashboard
                                     DeviceParameterValue = value.ToString();
                                 }
                             }
-                            var Message = new { Result = "1", DeviceParameter.Id, DeviceParameter.Name, UomId = ToUom.Id, UomName = ToUom.Name, UomSymbol = ToUom.Symbol, Data = DeviceParameterValue };
+                            var Message = new { Result = "1", DeviceParameter.Id, DeviceParameter.Name, UomId = ToUom?.Id, UomName = ToUom?.Name, UomSymbol = ToUom?.Symbol, Data = DeviceParameterValue };
                             var SuccessMessage = JsonConvert.SerializeObject(Message);
                             return Ok(SuccessMessage);
                         }
@@ -1276,6 +1276,8 @@ namespace PharmaApi.Controllers.Dashboard
 
                         var StartDate = DateTimeOffset.FromUnixTimeMilliseconds((long)StartDateTime).DateTime;
                         var EndDate = DateTimeOffset.FromUnixTimeMilliseconds((long)EndDateTime).DateTime;
+                        ParameterIdWithUomId.DeviceParameterIdsWithUomId ??= new List<DeviceParameterIdsWithUomId>();
+                        ParameterIdWithUomId.DeviceCustomParameterIdsWithUomId ??= new List<DeviceCustomParameterIdsWithUomId>();
 
                         int? Count = 0;
                         var GraphParameterList = new List<GraphParameter>();
@@ -1284,9 +1286,9 @@ namespace PharmaApi.Controllers.Dashboard
                         {
                             List<string> RequestedDates = new();
 
-                            for (; StartDate <= EndDate; StartDate = StartDate.AddHours(1))
+                            for (; StartDateTime <= EndDateTime && StartDate.Ticks / TimeSpan.TicksPerHour <= EndDate.Ticks / TimeSpan.TicksPerHour; StartDate = StartDate.AddHours(1))
                             {
-                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
                             Count = RequestedDates.Count();
                             var Requesteds = RequestedDates.Skip(skip ?? 0).Take(take ?? 10);
@@ -1297,11 +1299,11 @@ namespace PharmaApi.Controllers.Dashboard
                                 var Device = context.DeviceParameters.Include(x => x.Devices).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Devices).FirstOrDefault();
                                 var DeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).FirstOrDefault();
                                 var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
-                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault();
+                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault() ?? FromUom;
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var RequestedHourDay = ParsedDateTime.Day;
@@ -1332,9 +1334,9 @@ namespace PharmaApi.Controllers.Dashboard
                                     DeviceId = Device.Id,
                                     DeviceName = Device.Name,
                                     ParameterName = DeviceParameter.Name,
-                                    UomId = ToUom.Id,
-                                    UomName = ToUom.Name,
-                                    UomSymbol = ToUom.Symbol,
+                                    UomId = ToUom?.Id,
+                                    UomName = ToUom?.Name,
+                                    UomSymbol = ToUom?.Symbol,
                                     GraphParameterData = GraphParameterDataList
                                 };
                                 GraphParameterList.Add(GraphParameter);
@@ -1349,7 +1351,7 @@ namespace PharmaApi.Controllers.Dashboard
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var RequestedHourDay = ParsedDateTime.Day;
@@ -1390,9 +1392,9 @@ namespace PharmaApi.Controllers.Dashboard
                         else if (GroupBy == "Daily")
                         {
                             List<string> RequestedDates = new();
-                            for (; StartDate <= EndDate; StartDate = StartDate.AddDays(1))
+                            for (; StartDateTime <= EndDateTime && StartDate.Date <= EndDate.Date; StartDate = StartDate.AddDays(1))
                             {
-                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
 
                             Count = RequestedDates.Count();
@@ -1404,11 +1406,11 @@ namespace PharmaApi.Controllers.Dashboard
                                 var Device = context.DeviceParameters.Include(x => x.Devices).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Devices).FirstOrDefault();
                                 var DeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).FirstOrDefault();
                                 var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
-                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault();
+                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault() ?? FromUom;
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var RequestedHourDay = ParsedDateTime.Day;
@@ -1437,9 +1439,9 @@ namespace PharmaApi.Controllers.Dashboard
                                     DeviceId = Device.Id,
                                     DeviceName = Device.Name,
                                     ParameterName = DeviceParameter.Name,
-                                    UomId = ToUom.Id,
-                                    UomName = ToUom.Name,
-                                    UomSymbol = ToUom.Symbol,
+                                    UomId = ToUom?.Id,
+                                    UomName = ToUom?.Name,
+                                    UomSymbol = ToUom?.Symbol,
                                     GraphParameterData = GraphParameterDataList
                                 };
                                 GraphParameterList.Add(GraphParameter);
@@ -1454,7 +1456,7 @@ namespace PharmaApi.Controllers.Dashboard
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var RequestedHourDay = ParsedDateTime.Day;
@@ -1494,9 +1496,9 @@ namespace PharmaApi.Controllers.Dashboard
                         else if (GroupBy == "Monthly")
                         {
                             List<string> RequestedDates = new();
-                            for (; StartDate <= EndDate; StartDate = StartDate.AddMonths(1))
+                            for (; StartDateTime <= EndDateTime && StartDate.Year * 12 + StartDate.Month <= EndDate.Year * 12 + EndDate.Month; StartDate = StartDate.AddMonths(1))
                             {
-                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
 
                             Count = RequestedDates.Count();
@@ -1508,11 +1510,11 @@ namespace PharmaApi.Controllers.Dashboard
                                 var Device = context.DeviceParameters.Include(x => x.Devices).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Devices).FirstOrDefault();
                                 var DeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).FirstOrDefault();
                                 var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
-                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault();
+                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault() ?? FromUom;
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var Average = await DeviceParameterMonthlyCollection.Find(x => x.DeviceParameterId == DeviceParameterIdWithUomId.DeviceParameterId && x.Year == RequestedHourYear && x.Month == RequestedHourMonth).Project(x => x.Avg).FirstOrDefaultAsync();
@@ -1540,9 +1542,9 @@ namespace PharmaApi.Controllers.Dashboard
                                     DeviceId = Device.Id,
                                     DeviceName = Device.Name,
                                     ParameterName = DeviceParameter.Name,
-                                    UomId = ToUom.Id,
-                                    UomName = ToUom.Name,
-                                    UomSymbol = ToUom.Symbol,
+                                    UomId = ToUom?.Id,
+                                    UomName = ToUom?.Name,
+                                    UomSymbol = ToUom?.Symbol,
                                     GraphParameterData = GraphParameterDataList
                                 };
                                 GraphParameterList.Add(GraphParameter);
@@ -1557,7 +1559,7 @@ namespace PharmaApi.Controllers.Dashboard
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var RequestedHourMonth = ParsedDateTime.Month;
                                     var Average = await DeviceCustomParameterMonthlyCollection.Find(x => x.DeviceCustomParameterId == DeviceCustomParameterIdWithUomId.DeviceCustomParameterId && x.Year == RequestedHourYear && x.Month == RequestedHourMonth).Project(x => x.Avg).FirstOrDefaultAsync();
@@ -1596,9 +1598,9 @@ namespace PharmaApi.Controllers.Dashboard
                         else if (GroupBy == "Yearly")
                         {
                             List<string> RequestedDates = new();
-                            for (; StartDate <= EndDate; StartDate = StartDate.AddYears(1))
+                            for (; StartDateTime <= EndDateTime && StartDate.Year <= EndDate.Year; StartDate = StartDate.AddYears(1))
                             {
-                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                RequestedDates.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
 
                             Count = RequestedDates.Count();
@@ -1610,11 +1612,11 @@ namespace PharmaApi.Controllers.Dashboard
                                 var Device = context.DeviceParameters.Include(x => x.Devices).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Devices).FirstOrDefault();
                                 var DeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).FirstOrDefault();
                                 var FromUom = context.DeviceParameters.Include(x => x.Uoms).Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterId).Select(x => x.Uoms).FirstOrDefault();
-                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault();
+                                var ToUom = context.Uoms.Where(x => x.Id == DeviceParameterIdWithUomId.DeviceParameterUomId).FirstOrDefault() ?? FromUom;
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var Average = await DeviceParameterYearlyCollection.Find(x => x.DeviceParameterId == DeviceParameterIdWithUomId.DeviceParameterId && x.Year == RequestedHourYear).Project(x => x.Avg).FirstOrDefaultAsync();
                                     double? value = Average != null ? Average : null;
@@ -1640,9 +1642,9 @@ namespace PharmaApi.Controllers.Dashboard
                                     DeviceId = Device.Id,
                                     DeviceName = Device.Name,
                                     ParameterName = DeviceParameter.Name,
-                                    UomId = ToUom.Id,
-                                    UomName = ToUom.Name,
-                                    UomSymbol = ToUom.Symbol,
+                                    UomId = ToUom?.Id,
+                                    UomName = ToUom?.Name,
+                                    UomSymbol = ToUom?.Symbol,
                                     GraphParameterData = GraphParameterDataList
                                 };
                                 GraphParameterList.Add(GraphParameter);
@@ -1657,7 +1659,7 @@ namespace PharmaApi.Controllers.Dashboard
 
                                 foreach (var Requested in Requesteds)
                                 {
-                                    ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                                    ParsedDateTime = DateTime.SpecifyKind(DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Utc);
                                     var RequestedHourYear = ParsedDateTime.Year;
                                     var Average = await DeviceCustomParameterYearlyCollection.Find(x => x.DeviceCustomParameterId == DeviceCustomParameterIdWithUomId.DeviceCustomParameterId && x.Year == RequestedHourYear).Project(x => x.Avg).FirstOrDefaultAsync();
                                     double? value = Average != null ? Average : null;
