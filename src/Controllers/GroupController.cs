@@ -358,9 +358,8 @@ namespace PharmaApi.Controllers
                                 if (RoleName == "SuperAdmin" || idlist.Contains(46))
                                 {
                                     Operation = "Updated";
-                                    // Returns null when the id is unknown. In that case nothing is
-                                    // updated, yet the response still reports "Group Updated",
-                                    // with a null Id.
+                                    // Returns null when the id is unknown. In that case the
+                                    // request is rejected and nothing is changed.
                                     var Group = context.Groups.Where(x => x.Id == GroupDto.Id).FirstOrDefault();
 
                                     if (Group != null)
@@ -371,6 +370,12 @@ namespace PharmaApi.Controllers
                                         Group.Name = GroupDto.Name;
                                         Group.GroupId = GroupDto.GroupId;
                                         context.Groups.Update(Group);
+                                    }
+                                    else
+                                    {
+                                        var VldResponse = new { Result = "0", Message = "Invalid Credential" };
+                                        string VldResult = JsonConvert.SerializeObject(VldResponse);
+                                        return BadRequest(VldResult);
                                     }
                                 }
                                 else
@@ -394,8 +399,8 @@ namespace PharmaApi.Controllers
 
 
                         // Runs after either branch, so GroupId is the new or the updated group's
-                        // id. If an update named an id with no matching row, GroupId stays null
-                        // here and this step acts on devices that have no group.
+                        // id. An update naming an id with no matching row has already returned
+                        // above.
                         var DeviceExist = context.Devices.Where(x => x.GroupId == GroupId).Select(x => x.Id).ToList();
                         var DeviceToUpdate = GroupDto.GroupDeviceDtos.Where(x => x.DeviceId != null).Select(x => x.DeviceId).ToList();
                         // Devices now in the group but missing from the request lose their group.

@@ -130,6 +130,9 @@ public class MasterDataTests
         Assert.Equal(parent, (long)group["ParentGroupId"]);
         Assert.Equal(data.DeviceId, (long)group["Device"].Single()["Id"]);
 
+        // An unknown id changes nothing: the device stays in its group.
+        Assert.Equal("Invalid Credential", (string)(await api.Post("Group/GroupCreateUpdate", new { Id = int.MaxValue, Name = name, GroupDeviceDtos = new[] { new { DeviceId = data.DeviceId } } }))["Message"]);
+        Assert.Equal(data.DeviceId, (long)(await api.Get($"Group/GroupView/{id}"))["Group"]["Device"].Single()["Id"]);
         Assert.Equal("Group Updated", (string)(await api.Post("Group/GroupCreateUpdate", new { Id = id, Name = name, GroupDeviceDtos = new object[0] }))["Message"]);
         var view = await api.Get($"Group/GroupView/{id}");
         Assert.Equal(JTokenType.Null, view["Group"]["ParentGroupId"].Type);
