@@ -34,7 +34,7 @@ namespace PharmaApi.Controllers
 
         [HttpGet("IconList")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> IconList([FromQuery] string? globalSearch, [FromQuery] string? name, [FromQuery] string? color,[FromQuery] int? skip, [FromQuery] int? take, [FromQuery] string sortBy, [FromQuery] bool? sortDesc = null)
+        public async Task<IActionResult> IconList([FromQuery] string? globalSearch, [FromQuery] string? name, [FromQuery] string? color,[FromQuery] int? skip, [FromQuery] int? take, [FromQuery] string? sortBy, [FromQuery] bool? sortDesc = null)
         {
 
             try
