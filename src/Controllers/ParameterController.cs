@@ -448,8 +448,7 @@ namespace PharmaApi.Controllers
                                         #region Update
 
                                         // If no row matches ParameterDto.Id, nothing is changed
-                                        // and ParameterId stays null. The ParameterUom steps below
-                                        // then run with a null ParameterId.
+                                        // and the request is rejected before the ParameterUom steps.
                                         Operation = "Updated";
                                         // Check Exist Data
                                         var ParameterGetBy = context.Parameters.Where(x => x.Id == ParameterDto.Id).FirstOrDefault();
@@ -461,6 +460,12 @@ namespace PharmaApi.Controllers
                                             ParameterGetBy.ParameterTypeId = ParameterDto.ParameterTypeId;
                                             ParameterGetBy.FromUomId = ParameterDto.FromUomId;
                                             context.Parameters.Update(ParameterGetBy);
+                                        }
+                                        else
+                                        {
+                                            var response = new { ReturnFlag = "0", ReturnMessage = "Invalid Credential" };
+                                            var json = JsonConvert.SerializeObject(response);
+                                            return BadRequest(json);
                                         }
                                         #endregion
                                     }

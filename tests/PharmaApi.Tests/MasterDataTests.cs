@@ -78,6 +78,7 @@ public class MasterDataTests
         Assert.Equal(new[] { kg, g, mg }, (await api.Get($"Parameter/GetParameterUom/{id}"))["ParameterUoms"].Select(x => (long)x["Id"]));
 
         Assert.Equal(id, (long)(await api.Get($"Parameter/ParameterList?globalSearch={name}"))["Parameters"].Single()["Id"]);
+        Assert.Equal("Invalid Credential", (string)(await api.Post("Parameter/ParameterCreateUpdate", new { Id = int.MaxValue, Name = name, ParameterTypeId = 2, FromUomId = kg, ParameterUomDtos = new[] { new { ToUomId = g } } }))["ReturnMessage"]);
         Assert.Equal("Parameter Updated", (string)(await api.Post("Parameter/ParameterCreateUpdate", new { Id = id, Name = name, ParameterTypeId = 2, FromUomId = kg, ParameterUomDtos = new[] { new { ToUomId = g } } }))["ReturnMessage"]);
         Assert.Equal(new[] { g }, (await api.Get($"Parameter/ParameterView/{id}"))["Parameters"]["ParameterUomDtos"].Select(x => (long)x["ToUomId"]));
         Assert.Equal("Parameter Deleted", (string)(await api.Get($"Parameter/ParameterDelete/{id}"))["ReturnMessage"]);
