@@ -209,7 +209,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                 };
 
@@ -282,7 +282,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                 };
 
@@ -298,7 +298,7 @@ namespace PharmaApi.Controllers.Setting
                             var dateList = new List<string>();
                             while (startDate <= endDate)
                             {
-                                dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm"));
+                                dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 startDate = startDate.AddMonths(1);
                             }
 
@@ -360,7 +360,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                 };
 
@@ -375,7 +375,7 @@ namespace PharmaApi.Controllers.Setting
                             var dateList = new List<string>();
                             while (startDate <= endDate)
                             {
-                                dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm"));
+                                dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 startDate = startDate.AddYears(1);
                             }
 
@@ -435,7 +435,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                 };
 
@@ -494,7 +494,7 @@ namespace PharmaApi.Controllers.Setting
             var page = new List<string>();
             for (long i = first; i < last; i++)
             {
-                page.Add(startDate.AddTicks(i * stepTicks).ToString("dd/MM/yyyy HH:mm"));
+                page.Add(startDate.AddTicks(i * stepTicks).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             }
             return page;
         }
