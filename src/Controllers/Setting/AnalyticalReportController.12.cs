@@ -152,9 +152,9 @@ namespace PharmaApi.Controllers.Setting
                                                     {
                                                         DeviceParameterValue = DeviceParameterValue * Rate;
                                                     }
-                                                    else if (Rate == null && Expression != null)
+                                                    else if (Rate == null && Expression != null && DeviceParameterValue != null)
                                                     {
-                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.ToString());
+                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         var MathResult = new System.Data.DataTable().Compute(MathExpression, string.Empty);
                                                         DeviceParameterValue = Convert.ToDouble(MathResult);
                                                     }
@@ -191,7 +191,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     AnalyticalReportDateForParameter AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                     };
                                     AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -254,9 +254,9 @@ namespace PharmaApi.Controllers.Setting
                                                     {
                                                         DeviceParameterValue = DeviceParameterValue * Rate;
                                                     }
-                                                    else if (Rate == null && Expression != null)
+                                                    else if (Rate == null && Expression != null && DeviceParameterValue != null)
                                                     {
-                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.ToString());
+                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         var MathResult = new System.Data.DataTable().Compute(MathExpression, string.Empty);
                                                         DeviceParameterValue = Convert.ToDouble(MathResult);
                                                     }
@@ -293,7 +293,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     AnalyticalReportDateForParameter AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                     };
                                     AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -308,7 +308,7 @@ namespace PharmaApi.Controllers.Setting
                                 var MonthPeriodList = new List<string>();
                                 for (DateTime Date = StartDate; Date <= EndDate; Date = Date.AddMonths(1))
                                 {
-                                    MonthPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm"));
+                                    MonthPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 }
                                 Count = MonthPeriodList.Count();
 
@@ -353,9 +353,9 @@ namespace PharmaApi.Controllers.Setting
                                                     {
                                                         DeviceParameterValue = DeviceParameterValue * Rate;
                                                     }
-                                                    else if (Rate == null && Expression != null)
+                                                    else if (Rate == null && Expression != null && DeviceParameterValue != null)
                                                     {
-                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.ToString());
+                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         var MathResult = new System.Data.DataTable().Compute(MathExpression, string.Empty);
                                                         DeviceParameterValue = Convert.ToDouble(MathResult);
                                                     }
@@ -392,7 +392,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     AnalyticalReportDateForParameter AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                     };
                                     AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -407,7 +407,7 @@ namespace PharmaApi.Controllers.Setting
                                 var YearPeriodList = new List<string>();
                                 for (DateTime Date = StartDate; Date <= EndDate; Date = Date.AddYears(1))
                                 {
-                                    YearPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm"));
+                                    YearPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 }
                                 Count = YearPeriodList.Count();
 
@@ -451,9 +451,9 @@ namespace PharmaApi.Controllers.Setting
                                                     {
                                                         DeviceParameterValue = DeviceParameterValue * Rate;
                                                     }
-                                                    else if (Rate == null && Expression != null)
+                                                    else if (Rate == null && Expression != null && DeviceParameterValue != null)
                                                     {
-                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.ToString());
+                                                        var MathExpression = Expression.Replace("@Value", DeviceParameterValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         var MathResult = new System.Data.DataTable().Compute(MathExpression, string.Empty);
                                                         DeviceParameterValue = Convert.ToDouble(MathResult);
                                                     }
@@ -490,7 +490,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     AnalyticalReportDateForParameter AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                     };
                                     AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -550,7 +550,7 @@ namespace PharmaApi.Controllers.Setting
             long Last = First + (take != null ? (int)take : 10);
             for (long Index = First; Index < PeriodCount && Index < Last; Index++)
             {
-                Page.Add(StartDate.AddTicks(Index * Period.Ticks).ToString("dd/MM/yyyy HH:mm"));
+                Page.Add(StartDate.AddTicks(Index * Period.Ticks).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             }
             return Page;
         }
