@@ -146,7 +146,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                     };
                                     AnalyticalReportDateForCustomParameterList.Add(AnalyticalReportDateForCustomParameter);
@@ -201,7 +201,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                     };
                                     AnalyticalReportDateForCustomParameterList.Add(AnalyticalReportDateForCustomParameter);
@@ -213,7 +213,7 @@ namespace PharmaApi.Controllers.Setting
                                 List<string> formattedDates = new List<string>();
                                 for (; RequestedDateTimeStart <= RequestedDateTimeEnd; RequestedDateTimeStart = RequestedDateTimeStart.AddMonths(1))
                                 {
-                                    formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm"));
+                                    formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 }
                                 Count = formattedDates.Count();
                                 IEnumerable<string> DatesRecord = formattedDates.Skip(skip.HasValue ? skip.Value : 0).Take(take.HasValue ? take.Value : 10);
@@ -260,7 +260,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                     };
                                     AnalyticalReportDateForCustomParameterList.Add(AnalyticalReportDateForCustomParameter);
@@ -272,7 +272,7 @@ namespace PharmaApi.Controllers.Setting
                                 List<string> formattedDates = new List<string>();
                                 for (; RequestedDateTimeStart <= RequestedDateTimeEnd; RequestedDateTimeStart = RequestedDateTimeStart.AddYears(1))
                                 {
-                                    formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm"));
+                                    formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 }
                                 Count = formattedDates.Count();
                                 IEnumerable<string> DatesRecord = formattedDates.Skip(skip.HasValue ? skip.Value : 0).Take(take.HasValue ? take.Value : 10);
@@ -318,7 +318,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     var AnalyticalReportDateForCustomParameter = new AnalyticalReportDateForCustomParameter
                                     {
-                                        DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                        DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                         AnalyticalReportDevicesForCustomParameter = AnalyticalReportDevicesForCustomParameterList
                                     };
                                     AnalyticalReportDateForCustomParameterList.Add(AnalyticalReportDateForCustomParameter);
@@ -379,7 +379,7 @@ namespace PharmaApi.Controllers.Setting
             List<string> dates = new List<string>();
             for (long i = first; i < last; i++)
             {
-                dates.Add(start.AddTicks(i * step.Ticks).ToString("dd/MM/yyyy HH:mm"));
+                dates.Add(start.AddTicks(i * step.Ticks).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
             }
             return dates;
         }
