@@ -140,7 +140,7 @@ namespace PharmaApi.Controllers.Setting
 
                 foreach (var deviceData in deviceDatas)
                 {
-                    var filterMqttReceiveDatas = mqttContext.MqttReceives.Where(x => x.DeviceParameterId == deviceData.Id).OrderBy(x => x.CreateDate).ThenBy(x => x.CreateTime).ToList();
+                    var filterMqttReceiveDatas = mqttContext.MqttReceives.Where(x => x.DeviceParameterId == deviceData.Id).OrderByDescending(x => x.CreateDate).ThenByDescending(x => x.CreateTime).ToList();
 
                     if (filterMqttReceiveDatas.Any())
                     {
@@ -244,7 +244,8 @@ namespace PharmaApi.Controllers.Setting
 
                         monthlyDataFilterDatas = monthlyDataFilterDatas.Where(x => x.month == month).ToList();
 
-                        monthlyData.Add(monthlyDataFilterDatas.FirstOrDefault());
+                        if (monthlyDataFilterDatas.Any())
+                            monthlyData.Add(monthlyDataFilterDatas.FirstOrDefault());
                     }
                 }
 
@@ -355,10 +356,10 @@ namespace PharmaApi.Controllers.Setting
                 switch (sortBy?.ToLower())
                 {
                     case "name":
-                        analyticalReportLiveDeviceParametersData = sortOrder ? query.OrderBy(p => p.GraphType).ThenBy(p => p.DeviceName).ThenBy(p => p.DeviceAlias).ToList() : query.OrderByDescending(p => p.GraphType).ThenByDescending(p => p.DeviceName).ThenByDescending(p => p.DeviceAlias).ToList();
+                        analyticalReportLiveDeviceParametersData = !sortOrder ? query.OrderBy(p => p.GraphType).ThenBy(p => p.DeviceName).ThenBy(p => p.DeviceAlias).ToList() : query.OrderByDescending(p => p.GraphType).ThenByDescending(p => p.DeviceName).ThenByDescending(p => p.DeviceAlias).ToList();
                         break;
                     default:
-                        analyticalReportLiveDeviceParametersData = sortOrder ? query.OrderBy(p => p.GraphType).ThenBy(p => p.DeviceName).ThenBy(p => p.DeviceAlias).ToList() : query.OrderByDescending(p => p.GraphType).ThenByDescending(p => p.DeviceName).ThenByDescending(p => p.DeviceAlias).ToList();
+                        analyticalReportLiveDeviceParametersData = !sortOrder ? query.OrderBy(p => p.GraphType).ThenBy(p => p.DeviceName).ThenBy(p => p.DeviceAlias).ToList() : query.OrderByDescending(p => p.GraphType).ThenByDescending(p => p.DeviceName).ThenByDescending(p => p.DeviceAlias).ToList();
                         break;
                 }
 
