@@ -1,3 +1,6 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Net;
+using System.Security.Claims;
 using Newtonsoft.Json.Linq;
 
 namespace PharmaApi.Tests;
@@ -61,6 +64,9 @@ public class AnalyticalReportTests
         Assert.Equal(r.Id, (long)(await api.Get($"AnalyticalReport/GetListData?ApplicationUserId={api.AdminId}&name={name}"))["analyticalReportList"].Single()["Id"]);
         Assert.Equal("Invalid Credential", (string)(await api.Get("AnalyticalReport/GetListData"))["message"]);
         Assert.Equal(data.DeviceId, (long)(await api.Get($"AnalyticalReport/GetForOptions?AnalyticalReportId={r.Id}"))["Response"].Single()["DeviceId"]);
+        // A self-made, unsigned token naming the SuperAdmin is refused.
+        var forged = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: new[] { new Claim("sub", api.AdminId) }));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Get, $"AnalyticalReport/GetForOptions?AnalyticalReportId={r.Id}", null, forged)).Status);
         Assert.Equal("kg", (string)(await api.Get($"AnalyticalReport/getallanalyticalreportdevicecustomparameterpagination?AnalyticalReportDeviceId={r.ReportDeviceId}"))["analyticalReportDeviceCustomParametersPagginated"].Single()["DeviceCustomParameterUomSymbol"]);
 
         var view = (await api.Get($"AnalyticalReport/AnalyticalReportView/{r.Id}"))["AnalyticalReport"];

@@ -14,6 +14,7 @@ namespace PharmaApi.Controllers.Setting
 
 	public partial class AnalyticalReportController : ControllerBase
 	{
+		[Authorize]
 		[HttpGet]
 		[Route("GetForOptions")]
 		public async Task<IActionResult> GetForOptions(string? globalSearch = null, string? name = null, long? AnalyticalReportId = null, bool? sortDesc = null, string? sortBy = null, int? skip = 0, int? take = 40)
