@@ -84,7 +84,7 @@ namespace PharmaApi.Controllers.Setting
                                 var res = query.Select(x => new
                                 {
                                     x.Id,
-                                    AnalyticalReportDeviceId,
+                                    x.AnalyticalReportDeviceId,
                                     DeviceParameterId = x.DeviceParameters.Id,
                                     DeviceParameterName = x.DeviceParameters.Name,
                                     DeviceParameterUomId = (long?)x.Uoms.Id,
