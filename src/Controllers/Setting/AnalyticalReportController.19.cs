@@ -52,8 +52,8 @@ namespace PharmaApi.Controllers.Setting
                             {
                                 if (EndDateTime.HasValue)
                                 {
-                                    DateTime StartTime = DateTimeOffset.FromUnixTimeMilliseconds(StartDateTime.Value).DateTime;
-                                    DateTime EndTime = DateTimeOffset.FromUnixTimeMilliseconds(EndDateTime.Value).DateTime;
+                                    DateTime StartTime = DateTimeOffset.FromUnixTimeMilliseconds(StartDateTime.Value).UtcDateTime;
+                                    DateTime EndTime = DateTimeOffset.FromUnixTimeMilliseconds(EndDateTime.Value).UtcDateTime;
                                     var ReportDeviceParameterIds = LiveRawData.AnalyticalReportLiveDeviceParameters?.Select(x => x.DeviceParameterId).ToArray();
 
                                     var data = MqttReceiveCollection.AsQueryable();
@@ -107,7 +107,7 @@ namespace PharmaApi.Controllers.Setting
                                             }
                                             else if (ConversionRate == null && ConversionExpression != null)
                                             {
-                                                string Expression = ConversionExpression.Replace("@Value", Convertedvalue.ToString());
+                                                string Expression = ConversionExpression.Replace("@Value", Convertedvalue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                                 DataTable dt = new DataTable();
                                                 Convertedvalue = Convert.ToDouble(dt.Compute(Expression, string.Empty));
