@@ -238,6 +238,11 @@ public class AnalyticalReportTests
             Assert.Equal(devices.Select(x => (double)x["Average"]), custom.Select(x => (double)x["Average"]), new Close());
             Assert.All(custom, x => Assert.InRange((double)x["Average"], (double)x["Min"], (double)x["Max"]));
         }
+        // A later page holds the later periods' rows.
+        var page = $"{Window("Daily", 2)}&skip=1";
+        Assert.Equal(2, (await api.Post($"AnalyticalReport/GetStatisticsForParameters?{page}", Selected(r, data.GramId)))["Records"].Count());
+        Assert.Equal(2, (await api.Post($"AnalyticalReport/GetAnalyticalReportDevicesStatistics?AnalyticalReportId={r.Id}&{page}", new { }))["ResultList"].Count());
+        Assert.Equal(2, (await api.Post($"AnalyticalReport/StatisticsForDevice?{page}", new { AnalyticalReportLiveDeviceCustomParameters = new[] { new { r.DeviceCustomParameterId } } }))["Results"].Count());
         var full = (await api.Get($"AnalyticalReport/ReadStatistics?AnalyticalReportId={r.Id}&{Window("Yearly")}"))["StatisticsForParameters"].Last();
         Assert.True((long)full["Count"] > 31 * 1440);
 

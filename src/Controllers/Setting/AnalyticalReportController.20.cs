@@ -84,7 +84,7 @@ namespace PharmaApi.Controllers.Setting
 
                             while (RequestedStartDateTime <= RequestedEndDateTime)
                             {
-                                HoursInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm"));
+                                HoursInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddHours(1);
                             }
                             Total = HoursInterval.Count();
@@ -105,22 +105,22 @@ namespace PharmaApi.Controllers.Setting
                                 }
 
                                 iQueryable = iQueryable.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                iQueryable = iQueryable.Skip(skip ?? 0).Take(take ?? 10);
+                                iQueryable = iQueryable.Take(take ?? 10);
 
                                 var List = iQueryable.ToList();
 
-                                if (Results.Count < (take ?? 10))
+                                if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                 {
                                     foreach (var Mqtt in List)
                                     {
                                         Device? _Device = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                         DeviceCustomParameter? _DeviceCustomParameter = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
 
-                                        if (Results.Count < (take ?? 10))
+                                        if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                         {
                                             StatisticsForCustomParameters StatisticsForCustomParameters = new()
                                             {
-                                                DateTime = new DateTimeOffset(RequestedHourDateTime).ToUnixTimeMilliseconds(),
+                                                DateTime = new DateTimeOffset(RequestedHourDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 DeviceId = _Device!.Id,
                                                 DeviceName = _Device.Name,
                                                 DeviceCustomParameterId = _DeviceCustomParameter!.Id,
@@ -148,7 +148,7 @@ namespace PharmaApi.Controllers.Setting
 
                             while (RequestedStartDateTime <= RequestedEndDateTime)
                             {
-                                DaysInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm"));
+                                DaysInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddDays(1);
                             }
                             Total = DaysInterval.Count();
@@ -168,22 +168,22 @@ namespace PharmaApi.Controllers.Setting
                                 }
 
                                 iQueryable = iQueryable.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                iQueryable = iQueryable.Skip(skip ?? 0).Take(take ?? 10);
+                                iQueryable = iQueryable.Take(take ?? 10);
 
                                 var List = iQueryable.ToList();
 
-                                if (Results.Count < (take ?? 10))
+                                if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                 {
                                     foreach (var Mqtt in List)
                                     {
                                         Device? _Device = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                         DeviceCustomParameter? _DeviceCustomParameter = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
 
-                                        if (Results.Count < (take ?? 10))
+                                        if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                         {
                                             StatisticsForCustomParameters StatisticsForCustomParameters = new()
                                             {
-                                                DateTime = new DateTimeOffset(RequestedDayDateTime).ToUnixTimeMilliseconds(),
+                                                DateTime = new DateTimeOffset(RequestedDayDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 DeviceId = _Device!.Id,
                                                 DeviceName = _Device.Name,
                                                 DeviceCustomParameterId = _DeviceCustomParameter!.Id,
@@ -211,7 +211,7 @@ namespace PharmaApi.Controllers.Setting
 
                             while (RequestedStartDateTime <= RequestedEndDateTime)
                             {
-                                MonthsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm"));
+                                MonthsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddMonths(1);
                             }
                             Total = MonthsInterval.Count();
@@ -230,22 +230,22 @@ namespace PharmaApi.Controllers.Setting
                                 }
 
                                 iQueryable = iQueryable.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                iQueryable = iQueryable.Skip(skip ?? 0).Take(take ?? 10);
+                                iQueryable = iQueryable.Take(take ?? 10);
 
                                 var List = iQueryable.ToList();
 
-                                if (Results.Count < (take ?? 10))
+                                if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                 {
                                     foreach (var Mqtt in List)
                                     {
                                         Device? _Device = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                         DeviceCustomParameter? _DeviceCustomParameter = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
 
-                                        if (Results.Count < (take ?? 10))
+                                        if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                         {
                                             StatisticsForCustomParameters StatisticsForCustomParameters = new()
                                             {
-                                                DateTime = new DateTimeOffset(RequestedMonthDateTime).ToUnixTimeMilliseconds(),
+                                                DateTime = new DateTimeOffset(RequestedMonthDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 DeviceId = _Device!.Id,
                                                 DeviceName = _Device.Name,
                                                 DeviceCustomParameterId = _DeviceCustomParameter!.Id,
@@ -273,7 +273,7 @@ namespace PharmaApi.Controllers.Setting
 
                             while (RequestedStartDateTime <= RequestedEndDateTime)
                             {
-                                YearsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm"));
+                                YearsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddYears(1);
                             }
                             Total = YearsInterval.Count();
@@ -291,22 +291,22 @@ namespace PharmaApi.Controllers.Setting
                                 }
 
                                 iQueryable = iQueryable.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                iQueryable = iQueryable.Skip(skip ?? 0).Take(take ?? 10);
+                                iQueryable = iQueryable.Take(take ?? 10);
 
                                 var List = iQueryable.ToList();
 
-                                if (Results.Count < (take ?? 10))
+                                if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                 {
                                     foreach (var Mqtt in List)
                                     {
                                         Device? _Device = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                         DeviceCustomParameter? _DeviceCustomParameter = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
 
-                                        if (Results.Count < (take ?? 10))
+                                        if (Results.Count < (take ?? 10) * ReportDeviceCustomParameterIds?.Length)
                                         {
                                             StatisticsForCustomParameters StatisticsForCustomParameters = new()
                                             {
-                                                DateTime = new DateTimeOffset(RequestedYearDateTime).ToUnixTimeMilliseconds(),
+                                                DateTime = new DateTimeOffset(RequestedYearDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 DeviceId = _Device!.Id,
                                                 DeviceName = _Device.Name,
                                                 DeviceCustomParameterId = _DeviceCustomParameter!.Id,
