@@ -101,8 +101,8 @@ public partial class AnalyticalReportController : ControllerBase
                     }
                     else
                     {
-                        DateTime StartTime = DateTimeOffset.FromUnixTimeMilliseconds(StartDateTime.Value).DateTime;
-                        DateTime EndTime = DateTimeOffset.FromUnixTimeMilliseconds(EndDateTime.Value).DateTime;
+                        DateTime StartTime = DateTimeOffset.FromUnixTimeMilliseconds(StartDateTime.Value).UtcDateTime;
+                        DateTime EndTime = DateTimeOffset.FromUnixTimeMilliseconds(EndDateTime.Value).UtcDateTime;
                         var report = context.AnalyticalReports.Where(x => x.Id == AnalyticalReportId).FirstOrDefault();
                         if (report == null)
                         {
@@ -157,7 +157,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     .Where(x => x.DeviceParameters.Id == MqttReceive.DeviceParameterId)
                                     .Include(x => x.Uoms)
                                     .Select(x => x.Uoms)
-                                    .FirstOrDefault();
+                                    .FirstOrDefault() ?? FromUom;
 
                                 double Value = 0;
                                 var Val = Convert.ToDouble(MqttReceive.Value);
@@ -172,7 +172,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     }
                                     else if(uomConversionRate == null && uomConversionExpression != null) 
                                     {
-                                        var expression = uomConversionExpression.Replace("@Value", CurrentValue.ToString());
+                                        var expression = uomConversionExpression.Replace("@Value", CurrentValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                         var table = new DataTable();
                                         Value = Convert.ToDouble(table.Compute(expression, string.Empty));
                                         CurrentValue = Value;
@@ -187,9 +187,9 @@ public partial class AnalyticalReportController : ControllerBase
                                     DeviceName = Device.Name,
                                     DeviceParameterId = DeviceParameter.Id,
                                     DeviceParameterName = DeviceParameter.Name,
-                                    DeviceParameterUomId = ToUom.Id,
-                                    DeviceParameterUomName = ToUom.Name,
-                                    DeviceParameterUomSymbol = ToUom.Symbol,
+                                    DeviceParameterUomId = ToUom?.Id,
+                                    DeviceParameterUomName = ToUom?.Name,
+                                    DeviceParameterUomSymbol = ToUom?.Symbol,
                                     Value = CurrentValue.ToString()
                                 };
 
