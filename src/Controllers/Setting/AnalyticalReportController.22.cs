@@ -129,7 +129,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     var Timestamp = new List<string>();
                                     while (StartTime <= EndTime)
                                     {
-                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm"));
+                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddHours(1);
                                     }
                                     Count = Timestamp.Count();
@@ -147,18 +147,18 @@ public partial class AnalyticalReportController : ControllerBase
                                             CustomParamterHourly = CustomParamterHourly.Where(x => x.Year == RequestedHourYear && x.Month == RequestedHourMonth && x.Day == RequestedHourDay && x.Hour == RequestedHourHour);
                                         }
                                         CustomParamterHourly = CustomParamterHourly.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                        CustomParamterHourly = CustomParamterHourly.Skip(skip ?? 0).Take(take ?? 10);
+                                        CustomParamterHourly = CustomParamterHourly.Take(take ?? 10);
                                         var CustomParamterHourlyMqtt = CustomParamterHourly.ToList();
-                                        if (!(AllReportMqtt.Count >= take))
+                                        if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                         {
                                             foreach (var Mqtt in CustomParamterHourlyMqtt)
                                             {
                                                 var Devices = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                                 var DeviceCustomParameters = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
-                                                if (!(AllReportMqtt.Count >= take))
+                                                if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                                 {
                                                     var record = new StatisticsForCustomParameters();
-                                                    record.DateTime = new DateTimeOffset(RequestedHour).ToUnixTimeMilliseconds(); ;
+                                                    record.DateTime = new DateTimeOffset(RequestedHour, TimeSpan.Zero).ToUnixTimeMilliseconds(); ;
                                                     record.DeviceId = Devices.Id;
                                                     record.DeviceName = Devices.Name;
                                                     record.DeviceCustomParameterId = DeviceCustomParameters.Id;
@@ -184,7 +184,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     var Timestamp = new List<string>();
                                     while (StartTime <= EndTime)
                                     {
-                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm"));
+                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddDays(1);
                                     }
                                     Count = Timestamp.Count();
@@ -201,18 +201,18 @@ public partial class AnalyticalReportController : ControllerBase
                                             CustomParamterDaily = CustomParamterDaily.Where(x => x.Year == RequestedHourYear && x.Month == RequestedHourMonth && x.Day == RequestedHourDay);
                                         }
                                         CustomParamterDaily = CustomParamterDaily.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                        CustomParamterDaily = CustomParamterDaily.Skip(skip ?? 0).Take(take ?? 10);
+                                        CustomParamterDaily = CustomParamterDaily.Take(take ?? 10);
                                         var CustomParamterHourlyMqtt = CustomParamterDaily.ToList();
-                                        if (!(AllReportMqtt.Count >= take))
+                                        if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                         {
                                             foreach (var Mqtt in CustomParamterHourlyMqtt)
                                             {
                                                 var Devices = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                                 var DeviceCustomParameters = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
-                                                if (!(AllReportMqtt.Count >= take))
+                                                if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                                 {
                                                     var record = new StatisticsForCustomParameters();
-                                                    record.DateTime = new DateTimeOffset(RequestedHour).ToUnixTimeMilliseconds(); ;
+                                                    record.DateTime = new DateTimeOffset(RequestedHour, TimeSpan.Zero).ToUnixTimeMilliseconds(); ;
                                                     record.DeviceId = Devices.Id;
                                                     record.DeviceName = Devices.Name;
                                                     record.DeviceCustomParameterId = DeviceCustomParameters.Id;
@@ -238,7 +238,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     var Timestamp = new List<string>();
                                     while (StartTime <= EndTime)
                                     {
-                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm"));
+                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddMonths(1);
                                     }
                                     Count = Timestamp.Count();
@@ -254,18 +254,18 @@ public partial class AnalyticalReportController : ControllerBase
                                             CustomParamterMonthly = CustomParamterMonthly.Where(x => x.Year == RequestedHourYear && x.Month == RequestedHourMonth);
                                         }
                                         CustomParamterMonthly = CustomParamterMonthly.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                        CustomParamterMonthly = CustomParamterMonthly.Skip(skip ?? 0).Take(take ?? 10);
+                                        CustomParamterMonthly = CustomParamterMonthly.Take(take ?? 10);
                                         var CustomParamterMonthlyMqtt = CustomParamterMonthly.ToList();
-                                        if (!(AllReportMqtt.Count >= take))
+                                        if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                         {
                                             foreach (var Mqtt in CustomParamterMonthlyMqtt)
                                             {
                                                 var Devices = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                                 var DeviceCustomParameters = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
-                                                if (!(AllReportMqtt.Count >= take))
+                                                if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                                 {
                                                     var record = new StatisticsForCustomParameters();
-                                                    record.DateTime = new DateTimeOffset(RequestedHour).ToUnixTimeMilliseconds(); ;
+                                                    record.DateTime = new DateTimeOffset(RequestedHour, TimeSpan.Zero).ToUnixTimeMilliseconds(); ;
                                                     record.DeviceId = Devices.Id;
                                                     record.DeviceName = Devices.Name;
                                                     record.DeviceCustomParameterId = DeviceCustomParameters.Id;
@@ -291,7 +291,7 @@ public partial class AnalyticalReportController : ControllerBase
                                     var Timestamp = new List<string>();
                                     while (StartTime <= EndTime)
                                     {
-                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm"));
+                                        Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddYears(1);
                                     }
                                     Count = Timestamp.Count();
@@ -306,18 +306,18 @@ public partial class AnalyticalReportController : ControllerBase
                                             CustomParamterYearly = CustomParamterYearly.Where(x => x.Year == RequestedHourYear);
                                         }
                                         CustomParamterYearly = CustomParamterYearly.Where(x => ReportDeviceCustomParameterIds.Any(Id => Id == x.DeviceCustomParameterId));
-                                        CustomParamterYearly = CustomParamterYearly.Skip(skip ?? 0).Take(take ?? 10);
+                                        CustomParamterYearly = CustomParamterYearly.Take(take ?? 10);
                                         var CustomParamterYearlyMqtt = CustomParamterYearly.ToList();
-                                        if (!(AllReportMqtt.Count >= take))
+                                        if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                         {
                                             foreach (var Mqtt in CustomParamterYearlyMqtt)
                                             {
                                                 var Devices = context.DeviceCustomParameters.Where(x => x.Id == Mqtt.DeviceCustomParameterId).Select(x => x.Devices).FirstOrDefault();
                                                 var DeviceCustomParameters = context.DeviceCustomParameters.Include(x => x.Uoms).Where(x => x.Id == Mqtt.DeviceCustomParameterId).FirstOrDefault();
-                                                if (!(AllReportMqtt.Count >= take))
+                                                if (!(AllReportMqtt.Count >= take * ReportDeviceCustomParameterIds.Length))
                                                 {
                                                     var record = new StatisticsForCustomParameters();
-                                                    record.DateTime = new DateTimeOffset(RequestedHour).ToUnixTimeMilliseconds(); ;
+                                                    record.DateTime = new DateTimeOffset(RequestedHour, TimeSpan.Zero).ToUnixTimeMilliseconds(); ;
                                                     record.DeviceId = Devices.Id;
                                                     record.DeviceName = Devices.Name;
                                                     record.DeviceCustomParameterId = DeviceCustomParameters.Id;
