@@ -59,7 +59,7 @@ namespace PharmaApi.Controllers.Setting
                                     List<string> ListOfDays = new List<string>();
                                     while (From <= To)
                                     {
-                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm"));
+                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddHours(1);
                                     }
                                     totalcount = ListOfDays.Count();
@@ -80,7 +80,7 @@ namespace PharmaApi.Controllers.Setting
                                         MongoQuery = MongoQuery.Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId));
                                         MongoQuery = MongoQuery.Take(take ?? 10);
                                         var MongoDbDateHydrated = MongoQuery.ToList();
-                                        if (ListOfStatisticsForParameters.Count >= take)
+                                        if (ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length)
                                         {
                                             continue;
                                         }
@@ -142,11 +142,11 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                 }
                                             }
-                                            if (!(ListOfStatisticsForParameters.Count >= take))
+                                            if (!(ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length))
                                             {
                                                 ListOfStatisticsForParameters.Add(new StatisticsForParameters()
                                                 {
-                                                    DateTime = new DateTimeOffset(Current).ToUnixTimeMilliseconds(),
+                                                    DateTime = new DateTimeOffset(Current, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     DeviceId = Device.Id,
                                                     DeviceName = Device.Name,
                                                     DeviceParameterId = DeviceParameter.Id,
@@ -171,7 +171,7 @@ namespace PharmaApi.Controllers.Setting
                                     List<string> ListOfDays = new List<string>();
                                     while (From <= To)
                                     {
-                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm"));
+                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddDays(1);
                                     }
                                     totalcount = ListOfDays.Count();
@@ -191,7 +191,7 @@ namespace PharmaApi.Controllers.Setting
                                         MongoQuery = MongoQuery.Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId));
                                         MongoQuery = MongoQuery.Take(take ?? 10);
                                         var MongoDbDateHydrated = MongoQuery.ToList();
-                                        if (ListOfStatisticsForParameters.Count >= take)
+                                        if (ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length)
                                         {
                                             continue;
                                         }
@@ -253,11 +253,11 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                 }
                                             }
-                                            if (!(ListOfStatisticsForParameters.Count >= take))
+                                            if (!(ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length))
                                             {
                                                 ListOfStatisticsForParameters.Add(new StatisticsForParameters()
                                                 {
-                                                    DateTime = new DateTimeOffset(Current).ToUnixTimeMilliseconds(),
+                                                    DateTime = new DateTimeOffset(Current, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     DeviceId = Device.Id,
                                                     DeviceName = Device.Name,
                                                     DeviceParameterId = DeviceParameter.Id,
@@ -282,7 +282,7 @@ namespace PharmaApi.Controllers.Setting
                                     List<string> ListOfDays = new List<string>();
                                     while (From <= To)
                                     {
-                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm"));
+                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddMonths(1);
                                     }
                                     totalcount = ListOfDays.Count();
@@ -301,7 +301,7 @@ namespace PharmaApi.Controllers.Setting
                                         MongoQuery = MongoQuery.Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId));
                                         MongoQuery = MongoQuery.Take(take ?? 10);
                                         var MongoDbDateHydrated = MongoQuery.ToList();
-                                        if (ListOfStatisticsForParameters.Count >= take)
+                                        if (ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length)
                                         {
                                             continue;
                                         }
@@ -363,11 +363,11 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                 }
                                             }
-                                            if (!(ListOfStatisticsForParameters.Count >= take))
+                                            if (!(ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length))
                                             {
                                                 ListOfStatisticsForParameters.Add(new StatisticsForParameters()
                                                 {
-                                                    DateTime = new DateTimeOffset(Current).ToUnixTimeMilliseconds(),
+                                                    DateTime = new DateTimeOffset(Current, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     DeviceId = Device.Id,
                                                     DeviceName = Device.Name,
                                                     DeviceParameterId = DeviceParameter.Id,
@@ -392,7 +392,7 @@ namespace PharmaApi.Controllers.Setting
                                     List<string> ListOfDays = new List<string>();
                                     while (From <= To)
                                     {
-                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm"));
+                                        ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddYears(1);
                                     }
                                     totalcount = ListOfDays.Count();
@@ -410,7 +410,7 @@ namespace PharmaApi.Controllers.Setting
                                         MongoQuery = MongoQuery.Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId));
                                         MongoQuery = MongoQuery.Take(take ?? 10);
                                         var MongoDbDateHydrated = MongoQuery.ToList();
-                                        if (ListOfStatisticsForParameters.Count >= take)
+                                        if (ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length)
                                         {
                                             continue;
                                         }
@@ -472,11 +472,11 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                 }
                                             }
-                                            if (!(ListOfStatisticsForParameters.Count >= take))
+                                            if (!(ListOfStatisticsForParameters.Count >= take * ReportDeviceParameterIds.Length))
                                             {
                                                 ListOfStatisticsForParameters.Add(new StatisticsForParameters()
                                                 {
-                                                    DateTime = new DateTimeOffset(Current).ToUnixTimeMilliseconds(),
+                                                    DateTime = new DateTimeOffset(Current, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     DeviceId = Device.Id,
                                                     DeviceName = Device.Name,
                                                     DeviceParameterId = DeviceParameter.Id,
