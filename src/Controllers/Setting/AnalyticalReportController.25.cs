@@ -87,7 +87,7 @@ namespace PharmaApi.Controllers.Setting
                                     var Hours = new List<string>();
                                     for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddHours(1))
                                     {
-                                        Hours.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm"));
+                                        Hours.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }
                                     Count = Hours.Count();
                                     var PagedDates = Hours.Skip(skip ?? 0).Take(take ?? 10);
@@ -108,10 +108,9 @@ namespace PharmaApi.Controllers.Setting
                                                                                             && x.Hour == RequestedHourHour
                                                                                             )
                                                                                     .Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId))
-                                                                                    .Skip(skip ?? 0)
                                                                                     .Take(take ?? 10)
                                                        .ToList();
-                                        if (Records.Count >= take) { continue; }
+                                        if (Records.Count >= take * ReportDeviceParameterIds?.Length) { continue; }
 
                                         foreach (var Mqtt in MqttRecords)
                                         {
@@ -161,29 +160,29 @@ namespace PharmaApi.Controllers.Setting
 
                                                     else if (conversionRate == null && Expression != null)
                                                     {
-                                                        string expressionfOrSum = Expression.Replace("@Value", sum.ToString());
-                                                        string expressionfOrAverage = Expression.Replace("@Value", avg.ToString());
-                                                        string expressionfOrMin = Expression.Replace("@Value", min.ToString());
-                                                        string expressionfOrMax = Expression.Replace("@Value", max.ToString());
-                                                        string expressionfOrVariance = Expression.Replace("@Value", var.ToString());
-                                                        string expressionfOrStandardDeviation = Expression.Replace("@Value", std.ToString());
+                                                        string expressionfOrAverage = Expression.Replace("@Value", Convert.ToString(avg, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMin = Expression.Replace("@Value", Convert.ToString(min, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMax = Expression.Replace("@Value", Convert.ToString(max, CultureInfo.InvariantCulture));
+                                                        // Sum, variance and standard deviation are not readings: the expression's offset goes
+                                                        // into the sum once per reading and not into the spread, so only its scale applies.
+                                                        string expressionfOrZero = Expression.Replace("@Value", "0");
+                                                        string expressionfOrOne = Expression.Replace("@Value", "1");
 
 
 
 
                                                         var table = new System.Data.DataTable();
-                                                        double sumResult = Convert.ToDouble(table.Compute(expressionfOrSum, string.Empty));
                                                         double AverageResult = Convert.ToDouble(table.Compute(expressionfOrAverage, string.Empty));
                                                         double MinResult = Convert.ToDouble(table.Compute(expressionfOrMin, string.Empty));
                                                         double MaxResult = Convert.ToDouble(table.Compute(expressionfOrMax, string.Empty));
-                                                        double VarianceResult = Convert.ToDouble(table.Compute(expressionfOrVariance, string.Empty));
-                                                        double StandardDeviationResult = Convert.ToDouble(table.Compute(expressionfOrStandardDeviation, string.Empty));
-                                                        sum = sumResult;
+                                                        double OffsetResult = Convert.ToDouble(table.Compute(expressionfOrZero, string.Empty));
+                                                        double ScaleResult = Convert.ToDouble(table.Compute(expressionfOrOne, string.Empty)) - OffsetResult;
+                                                        sum = sum * ScaleResult + Mqtt.Count * OffsetResult;
                                                         avg = AverageResult;
                                                         min = MinResult;
                                                         max = MaxResult;
-                                                        var = VarianceResult;
-                                                        std = StandardDeviationResult;
+                                                        var = var * ScaleResult * ScaleResult;
+                                                        std = std * Math.Abs(ScaleResult);
 
                                                     }
                                                 }
@@ -191,13 +190,13 @@ namespace PharmaApi.Controllers.Setting
 
                                             }
 
-                                            if (Records.Count >= take)
+                                            if (Records.Count >= take * ReportDeviceParameterIds?.Length)
                                             {
                                                 continue;
                                             }
 
                                             StatisticsForParameters Report = new StatisticsForParameters();
-                                            Report.DateTime = new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
+                                            Report.DateTime = new DateTimeOffset(dateTime, TimeSpan.Zero).ToUnixTimeMilliseconds();
                                             Report.DeviceId = RequestedDevice.Id;
                                             Report.DeviceName = RequestedDevice.Name;
                                             Report.DeviceParameterId = RequestedDeviceParameter.Id;
@@ -223,7 +222,7 @@ namespace PharmaApi.Controllers.Setting
                                     var Days = new List<string>();
                                     for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddDays(1))
                                     {
-                                        Days.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm"));
+                                        Days.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }
 
                                     Count = Days.Count();
@@ -244,11 +243,10 @@ namespace PharmaApi.Controllers.Setting
                                                                                                     && x.Day == RequestedHourDay
                                                                                             )
                                                                                     .Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId))
-                                                                                    .Skip(skip ?? 0)
                                                                                     .Take(take ?? 10)
                                                                                     .ToList();
 
-                                        if (Records.Count >= take) { continue; }
+                                        if (Records.Count >= take * ReportDeviceParameterIds?.Length) { continue; }
                                         foreach (var Mqtt in MqttRecords)
                                         {
                                             var RequestedDevice = context.DeviceParameters
@@ -297,29 +295,29 @@ namespace PharmaApi.Controllers.Setting
 
                                                     else if (conversionRate == null && Expression != null)
                                                     {
-                                                        string expressionfOrSum = Expression.Replace("@Value", sum.ToString());
-                                                        string expressionfOrAverage = Expression.Replace("@Value", avg.ToString());
-                                                        string expressionfOrMin = Expression.Replace("@Value", min.ToString());
-                                                        string expressionfOrMax = Expression.Replace("@Value", max.ToString());
-                                                        string expressionfOrVariance = Expression.Replace("@Value", var.ToString());
-                                                        string expressionfOrStandardDeviation = Expression.Replace("@Value", std.ToString());
+                                                        string expressionfOrAverage = Expression.Replace("@Value", Convert.ToString(avg, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMin = Expression.Replace("@Value", Convert.ToString(min, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMax = Expression.Replace("@Value", Convert.ToString(max, CultureInfo.InvariantCulture));
+                                                        // Sum, variance and standard deviation are not readings: the expression's offset goes
+                                                        // into the sum once per reading and not into the spread, so only its scale applies.
+                                                        string expressionfOrZero = Expression.Replace("@Value", "0");
+                                                        string expressionfOrOne = Expression.Replace("@Value", "1");
 
 
 
 
                                                         var table = new System.Data.DataTable();
-                                                        double sumResult = Convert.ToDouble(table.Compute(expressionfOrSum, string.Empty));
                                                         double AverageResult = Convert.ToDouble(table.Compute(expressionfOrAverage, string.Empty));
                                                         double MinResult = Convert.ToDouble(table.Compute(expressionfOrMin, string.Empty));
                                                         double MaxResult = Convert.ToDouble(table.Compute(expressionfOrMax, string.Empty));
-                                                        double VarianceResult = Convert.ToDouble(table.Compute(expressionfOrVariance, string.Empty));
-                                                        double StandardDeviationResult = Convert.ToDouble(table.Compute(expressionfOrStandardDeviation, string.Empty));
-                                                        sum = sumResult;
+                                                        double OffsetResult = Convert.ToDouble(table.Compute(expressionfOrZero, string.Empty));
+                                                        double ScaleResult = Convert.ToDouble(table.Compute(expressionfOrOne, string.Empty)) - OffsetResult;
+                                                        sum = sum * ScaleResult + Mqtt.Count * OffsetResult;
                                                         avg = AverageResult;
                                                         min = MinResult;
                                                         max = MaxResult;
-                                                        var = VarianceResult;
-                                                        std = StandardDeviationResult;
+                                                        var = var * ScaleResult * ScaleResult;
+                                                        std = std * Math.Abs(ScaleResult);
 
                                                     }
                                                 }
@@ -327,13 +325,13 @@ namespace PharmaApi.Controllers.Setting
 
                                             }
 
-                                            if (Records.Count >= take)
+                                            if (Records.Count >= take * ReportDeviceParameterIds?.Length)
                                             {
                                                 continue;
                                             }
 
                                             StatisticsForParameters Report = new StatisticsForParameters();
-                                            Report.DateTime = new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
+                                            Report.DateTime = new DateTimeOffset(dateTime, TimeSpan.Zero).ToUnixTimeMilliseconds();
                                             Report.DeviceId = RequestedDevice.Id;
                                             Report.DeviceName = RequestedDevice.Name;
                                             Report.DeviceParameterId = RequestedDeviceParameter.Id;
@@ -358,7 +356,7 @@ namespace PharmaApi.Controllers.Setting
                                     var Months = new List<string>();
                                     for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddMonths(1))
                                     {
-                                        Months.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm"));
+                                        Months.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }
 
                                     Count = Months.Count();
@@ -377,11 +375,10 @@ namespace PharmaApi.Controllers.Setting
                                                                                                   && x.Month == RequestedHourMonth
                                                                                           )
                                                                                     .Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId))
-                                                                                    .Skip(skip ?? 0)
                                                                                         .Take(take ?? 10)
                                                                                         .ToList();
 
-                                        if (Records.Count >= take) { continue; }
+                                        if (Records.Count >= take * ReportDeviceParameterIds?.Length) { continue; }
 
                                         foreach (var Mqtt in MqttRecords)
                                         {
@@ -431,29 +428,29 @@ namespace PharmaApi.Controllers.Setting
 
                                                     else if (conversionRate == null && Expression != null)
                                                     {
-                                                        string expressionfOrSum = Expression.Replace("@Value", sum.ToString());
-                                                        string expressionfOrAverage = Expression.Replace("@Value", avg.ToString());
-                                                        string expressionfOrMin = Expression.Replace("@Value", min.ToString());
-                                                        string expressionfOrMax = Expression.Replace("@Value", max.ToString());
-                                                        string expressionfOrVariance = Expression.Replace("@Value", var.ToString());
-                                                        string expressionfOrStandardDeviation = Expression.Replace("@Value", std.ToString());
+                                                        string expressionfOrAverage = Expression.Replace("@Value", Convert.ToString(avg, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMin = Expression.Replace("@Value", Convert.ToString(min, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMax = Expression.Replace("@Value", Convert.ToString(max, CultureInfo.InvariantCulture));
+                                                        // Sum, variance and standard deviation are not readings: the expression's offset goes
+                                                        // into the sum once per reading and not into the spread, so only its scale applies.
+                                                        string expressionfOrZero = Expression.Replace("@Value", "0");
+                                                        string expressionfOrOne = Expression.Replace("@Value", "1");
 
 
 
 
                                                         var table = new System.Data.DataTable();
-                                                        double sumResult = Convert.ToDouble(table.Compute(expressionfOrSum, string.Empty));
                                                         double AverageResult = Convert.ToDouble(table.Compute(expressionfOrAverage, string.Empty));
                                                         double MinResult = Convert.ToDouble(table.Compute(expressionfOrMin, string.Empty));
                                                         double MaxResult = Convert.ToDouble(table.Compute(expressionfOrMax, string.Empty));
-                                                        double VarianceResult = Convert.ToDouble(table.Compute(expressionfOrVariance, string.Empty));
-                                                        double StandardDeviationResult = Convert.ToDouble(table.Compute(expressionfOrStandardDeviation, string.Empty));
-                                                        sum = sumResult;
+                                                        double OffsetResult = Convert.ToDouble(table.Compute(expressionfOrZero, string.Empty));
+                                                        double ScaleResult = Convert.ToDouble(table.Compute(expressionfOrOne, string.Empty)) - OffsetResult;
+                                                        sum = sum * ScaleResult + Mqtt.Count * OffsetResult;
                                                         avg = AverageResult;
                                                         min = MinResult;
                                                         max = MaxResult;
-                                                        var = VarianceResult;
-                                                        std = StandardDeviationResult;
+                                                        var = var * ScaleResult * ScaleResult;
+                                                        std = std * Math.Abs(ScaleResult);
 
                                                     }
                                                 }
@@ -461,13 +458,13 @@ namespace PharmaApi.Controllers.Setting
 
                                             }
 
-                                            if (Records.Count >= take)
+                                            if (Records.Count >= take * ReportDeviceParameterIds?.Length)
                                             {
                                                 continue;
                                             }
 
                                             StatisticsForParameters Report = new StatisticsForParameters();
-                                            Report.DateTime = new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
+                                            Report.DateTime = new DateTimeOffset(dateTime, TimeSpan.Zero).ToUnixTimeMilliseconds();
                                             Report.DeviceId = RequestedDevice.Id;
                                             Report.DeviceName = RequestedDevice.Name;
                                             Report.DeviceParameterId = RequestedDeviceParameter.Id;
@@ -492,7 +489,7 @@ namespace PharmaApi.Controllers.Setting
                                     var Years = new List<string>();
                                     for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddYears(1))
                                     {
-                                        Years.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm"));
+                                        Years.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }
 
                                     Count = Years.Count();
@@ -510,12 +507,11 @@ namespace PharmaApi.Controllers.Setting
                                                                                                      x => x.Year == RequestedHourYear
                                                                                           )
                                                                                     .Where(x => ReportDeviceParameterIds.Any(Id => Id == x.DeviceParameterId))
-                                                                                    .Skip(skip ?? 0)
                                                                                         .Take(take ?? 10)
                                                                                         .ToList();
 
 
-                                        if (Records.Count >= take) { continue; }
+                                        if (Records.Count >= take * ReportDeviceParameterIds?.Length) { continue; }
 
                                         foreach (var Mqtt in MqttRecords)
                                         {
@@ -565,29 +561,29 @@ namespace PharmaApi.Controllers.Setting
 
                                                     else if (conversionRate == null && Expression != null)
                                                     {
-                                                        string expressionfOrSum = Expression.Replace("@Value", sum.ToString());
-                                                        string expressionfOrAverage = Expression.Replace("@Value", avg.ToString());
-                                                        string expressionfOrMin = Expression.Replace("@Value", min.ToString());
-                                                        string expressionfOrMax = Expression.Replace("@Value", max.ToString());
-                                                        string expressionfOrVariance = Expression.Replace("@Value", var.ToString());
-                                                        string expressionfOrStandardDeviation = Expression.Replace("@Value", std.ToString());
+                                                        string expressionfOrAverage = Expression.Replace("@Value", Convert.ToString(avg, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMin = Expression.Replace("@Value", Convert.ToString(min, CultureInfo.InvariantCulture));
+                                                        string expressionfOrMax = Expression.Replace("@Value", Convert.ToString(max, CultureInfo.InvariantCulture));
+                                                        // Sum, variance and standard deviation are not readings: the expression's offset goes
+                                                        // into the sum once per reading and not into the spread, so only its scale applies.
+                                                        string expressionfOrZero = Expression.Replace("@Value", "0");
+                                                        string expressionfOrOne = Expression.Replace("@Value", "1");
 
 
 
 
                                                         var table = new System.Data.DataTable();
-                                                        double sumResult = Convert.ToDouble(table.Compute(expressionfOrSum, string.Empty));
                                                         double AverageResult = Convert.ToDouble(table.Compute(expressionfOrAverage, string.Empty));
                                                         double MinResult = Convert.ToDouble(table.Compute(expressionfOrMin, string.Empty));
                                                         double MaxResult = Convert.ToDouble(table.Compute(expressionfOrMax, string.Empty));
-                                                        double VarianceResult = Convert.ToDouble(table.Compute(expressionfOrVariance, string.Empty));
-                                                        double StandardDeviationResult = Convert.ToDouble(table.Compute(expressionfOrStandardDeviation, string.Empty));
-                                                        sum = sumResult;
+                                                        double OffsetResult = Convert.ToDouble(table.Compute(expressionfOrZero, string.Empty));
+                                                        double ScaleResult = Convert.ToDouble(table.Compute(expressionfOrOne, string.Empty)) - OffsetResult;
+                                                        sum = sum * ScaleResult + Mqtt.Count * OffsetResult;
                                                         avg = AverageResult;
                                                         min = MinResult;
                                                         max = MaxResult;
-                                                        var = VarianceResult;
-                                                        std = StandardDeviationResult;
+                                                        var = var * ScaleResult * ScaleResult;
+                                                        std = std * Math.Abs(ScaleResult);
 
                                                     }
                                                 }
@@ -595,13 +591,13 @@ namespace PharmaApi.Controllers.Setting
 
                                             }
 
-                                            if (Records.Count >= take)
+                                            if (Records.Count >= take * ReportDeviceParameterIds?.Length)
                                             {
                                                 continue;
                                             }
 
                                             StatisticsForParameters Report = new StatisticsForParameters();
-                                            Report.DateTime = new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
+                                            Report.DateTime = new DateTimeOffset(dateTime, TimeSpan.Zero).ToUnixTimeMilliseconds();
                                             Report.DeviceId = RequestedDevice.Id;
                                             Report.DeviceName = RequestedDevice.Name;
                                             Report.DeviceParameterId = RequestedDeviceParameter.Id;
