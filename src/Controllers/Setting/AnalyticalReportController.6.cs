@@ -192,7 +192,7 @@ namespace PharmaApi.Controllers.Setting
                                         // The label is parsed back with the exact format it was
                                         // written in. Only the calendar fields below are used to
                                         // match the stored hourly document.
-                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
 
                                         int? RequestedHourYear = ParsedDateTime.Year;
                                         int? RequestedHourMonth = ParsedDateTime.Month;
@@ -245,7 +245,7 @@ namespace PharmaApi.Controllers.Setting
                                             else if (ConversionRate == null && ConversionExpression != null && ConvertedValue != null)
                                             {
                                                 // Replace the variable in the expression with the actual value
-                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.ToString()!);
+                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                                 // Evaluate the expression
                                                 DataTable? DataTable = new DataTable();
@@ -336,7 +336,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     foreach (var Requested in Requesteds)
                                     {
-                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
 
                                         int? RequestedHourYear = ParsedDateTime.Year;
                                         int? RequestedHourMonth = ParsedDateTime.Month;
@@ -378,7 +378,7 @@ namespace PharmaApi.Controllers.Setting
                                             else if (ConversionRate == null && ConversionExpression != null && ConvertedValue != null)
                                             {
                                                 // Replace the variable in the expression with the actual value
-                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.ToString()!);
+                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                                 // Evaluate the expression
                                                 DataTable? DataTable = new DataTable();
@@ -431,7 +431,7 @@ namespace PharmaApi.Controllers.Setting
                                     CurrentDate <= EndDate;
                                     CurrentDate = CurrentDate.AddMonths(1))
                             {
-                                GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm"));
+                                GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                             }
                             // Count is the total number of months in the inclusive range, before
                             // paging.
@@ -471,7 +471,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     foreach (var Requested in Requesteds)
                                     {
-                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
 
                                         int? RequestedHourYear = ParsedDateTime.Year;
                                         int? RequestedHourMonth = ParsedDateTime.Month;
@@ -508,7 +508,7 @@ namespace PharmaApi.Controllers.Setting
                                             else if (ConversionRate == null && ConversionExpression != null && ConvertedValue != null)
                                             {
                                                 // Replace the variable in the expression with the actual value
-                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.ToString()!);
+                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                                 // Evaluate the expression
                                                 DataTable? DataTable = new DataTable();
@@ -560,7 +560,7 @@ namespace PharmaApi.Controllers.Setting
                                     CurrentDate <= EndDate;
                                     CurrentDate = CurrentDate.AddYears(1))
                             {
-                                GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm"));
+                                GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                             }
                             // Count is the total number of years in the range, before paging.
                             Count = GeneratedTimestamps.Count();
@@ -597,7 +597,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     foreach (var Requested in Requesteds)
                                     {
-                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
 
                                         int? RequestedHourYear = ParsedDateTime.Year;
 
@@ -633,7 +633,7 @@ namespace PharmaApi.Controllers.Setting
                                             else if (ConversionRate == null && ConversionExpression != null && ConvertedValue != null)
                                             {
                                                 // Replace the variable in the expression with the actual value
-                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.ToString()!);
+                                                string? ParsedConversionExpression = ConversionExpression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                                 // Evaluate the expression
                                                 DataTable? DataTable = new DataTable();
@@ -745,7 +745,7 @@ namespace PharmaApi.Controllers.Setting
                 // Each label is StartDate plus a whole number of steps. Seconds and smaller parts
                 // of StartDate are dropped by the format, while its minutes are kept in every
                 // label.
-                Timestamps.Add(StartDate.AddTicks(Index * StepTicks).ToString("dd/MM/yyyy HH:mm"));
+                Timestamps.Add(StartDate.AddTicks(Index * StepTicks).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             }
             return Timestamps;
         }
