@@ -217,12 +217,12 @@ namespace PharmaApi.Controllers.Setting
                                                         {
                                                             AvgValue = AvgValue * ConversionRate;
                                                         }
-                                                        else if (ConversionRate == null && ConversionExpression != null)
+                                                        else if (ConversionRate == null && ConversionExpression != null && AvgValue != null)
                                                         {
                                                             // The expression uses "@Value" as a placeholder for
                                                             // the average. The filled-in text is evaluated by
                                                             // DataTable.Compute.
-                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.ToString());
+                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                             DataTable dataTable = new DataTable();
                                                             double NewAvgValue = Convert.ToDouble(dataTable.Compute(NewConversionExpression, string.Empty));
                                                             AvgValue = NewAvgValue;
@@ -234,7 +234,7 @@ namespace PharmaApi.Controllers.Setting
                                                 // so the client can plot it directly.
                                                 AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameters = new AnalyticalReportGraphDataValueForDeviceParameters
                                                 {
-                                                    x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                    x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     y = AvgValue != null ? AvgValue : null
                                                 };
                                                 AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameters);
@@ -245,7 +245,7 @@ namespace PharmaApi.Controllers.Setting
                                             // the requested unit, not the stored one.
                                             var CurrentDeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameter.DeviceParameterId).FirstOrDefault();
 
-                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault();
+                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault() ?? new Uom();
 
                                             AnalyticalReportGraphDataForDeviceParameters AnalyticalReportGraphDataForDeviceParameters = new AnalyticalReportGraphDataForDeviceParameters
                                             {
@@ -274,7 +274,7 @@ namespace PharmaApi.Controllers.Setting
                                             int EstimatedMonth = EstimatedDateTime.Value.Month;
                                             int EstimatedDay = EstimatedDateTime.Value.Day;
 
-                                            List<HourlyPredictions> Hourlys = await HourlyPredictionsCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && x.Year >= CurrentYear && x.Month >= CurrentMonth && x.Day >= CurrentDay && x.Year <= EstimatedYear && x.Month <= EstimatedMonth && x.Day <= EstimatedDay).ToListAsync();
+                                            List<HourlyPredictions> Hourlys = await HourlyPredictionsCollection.Find(x => x.DeviceParameterId == DeviceParameter.DeviceParameterId && ((x.Year == CurrentYear && x.Month == CurrentMonth && x.Day == CurrentDay) || (x.Year == EstimatedYear && x.Month == EstimatedMonth && x.Day == EstimatedDay))).ToListAsync();
 
                                             foreach (var Hourly in Hourlys)
                                             {
@@ -305,9 +305,9 @@ namespace PharmaApi.Controllers.Setting
                                                         {
                                                             AvgValue = AvgValue * ConversionRate;
                                                         }
-                                                        else if (ConversionRate == null && ConversionExpression != null)
+                                                        else if (ConversionRate == null && ConversionExpression != null && AvgValue != null)
                                                         {
-                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.ToString());
+                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                             DataTable dataTable = new DataTable();
                                                             double NewAvgValue = Convert.ToDouble(dataTable.Compute(NewConversionExpression, string.Empty));
                                                             AvgValue = NewAvgValue;
@@ -407,9 +407,9 @@ namespace PharmaApi.Controllers.Setting
                                                         {
                                                             AvgValue = AvgValue * ConversionRate;
                                                         }
-                                                        else if (ConversionRate == null && ConversionExpression != null)
+                                                        else if (ConversionRate == null && ConversionExpression != null && AvgValue != null)
                                                         {
-                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.ToString());
+                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                             DataTable dataTable = new DataTable();
                                                             double NewAvgValue = Convert.ToDouble(dataTable.Compute(NewConversionExpression, string.Empty));
                                                             AvgValue = NewAvgValue;
@@ -419,7 +419,7 @@ namespace PharmaApi.Controllers.Setting
 
                                                 AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameters = new AnalyticalReportGraphDataValueForDeviceParameters
                                                 {
-                                                    x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                    x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     y = AvgValue != null ? AvgValue : null
                                                 };
                                                 AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameters);
@@ -427,7 +427,7 @@ namespace PharmaApi.Controllers.Setting
 
                                             var CurrentDeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameter.DeviceParameterId).FirstOrDefault();
 
-                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault();
+                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault() ?? new Uom();
 
                                             AnalyticalReportGraphDataForDeviceParameters AnalyticalReportGraphDataForDeviceParameters = new AnalyticalReportGraphDataForDeviceParameters
                                             {
@@ -460,7 +460,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     while (StartUnixTimestampMilliseconds <= EndUnixTimestampMilliseconds)
                                     {
-                                        per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm"));
+                                        per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartUnixTimestampMilliseconds = StartUnixTimestampMilliseconds.AddMonths(1);
                                     }
 
@@ -520,9 +520,9 @@ namespace PharmaApi.Controllers.Setting
                                                         {
                                                             AvgValue = AvgValue * ConversionRate;
                                                         }
-                                                        else if (ConversionRate == null && ConversionExpression != null)
+                                                        else if (ConversionRate == null && ConversionExpression != null && AvgValue != null)
                                                         {
-                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.ToString());
+                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                             DataTable dataTable = new DataTable();
                                                             double NewAvgValue = Convert.ToDouble(dataTable.Compute(NewConversionExpression, string.Empty));
                                                             AvgValue = NewAvgValue;
@@ -532,7 +532,7 @@ namespace PharmaApi.Controllers.Setting
 
                                                 AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameters = new AnalyticalReportGraphDataValueForDeviceParameters
                                                 {
-                                                    x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                    x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     y = AvgValue != null ? AvgValue : null
                                                 };
                                                 AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameters);
@@ -540,7 +540,7 @@ namespace PharmaApi.Controllers.Setting
 
                                             var CurrentDeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameter.DeviceParameterId).FirstOrDefault();
 
-                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault();
+                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault() ?? new Uom();
 
                                             AnalyticalReportGraphDataForDeviceParameters AnalyticalReportGraphDataForDeviceParameters = new AnalyticalReportGraphDataForDeviceParameters
                                             {
@@ -570,7 +570,7 @@ namespace PharmaApi.Controllers.Setting
 
                                     while (StartUnixTimestampMilliseconds <= EndUnixTimestampMilliseconds)
                                     {
-                                        per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm"));
+                                        per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartUnixTimestampMilliseconds = StartUnixTimestampMilliseconds.AddYears(1);
                                     }
 
@@ -624,9 +624,9 @@ namespace PharmaApi.Controllers.Setting
                                                         {
                                                             AvgValue = AvgValue * ConversionRate;
                                                         }
-                                                        else if (ConversionRate == null && ConversionExpression != null)
+                                                        else if (ConversionRate == null && ConversionExpression != null && AvgValue != null)
                                                         {
-                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.ToString());
+                                                            var NewConversionExpression = ConversionExpression.Replace("@Value", AvgValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                             DataTable dataTable = new DataTable();
                                                             double NewAvgValue = Convert.ToDouble(dataTable.Compute(NewConversionExpression, string.Empty));
                                                             AvgValue = NewAvgValue;
@@ -636,7 +636,7 @@ namespace PharmaApi.Controllers.Setting
 
                                                 AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameters = new AnalyticalReportGraphDataValueForDeviceParameters
                                                 {
-                                                    x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                    x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                     y = AvgValue != null ? AvgValue : null
                                                 };
                                                 AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameters);
@@ -644,7 +644,7 @@ namespace PharmaApi.Controllers.Setting
 
                                             var CurrentDeviceParameter = context.DeviceParameters.Where(x => x.Id == DeviceParameter.DeviceParameterId).FirstOrDefault();
 
-                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault();
+                                            var CurrentDeviceParameterUom = context.Uoms.Where(x => x.Id == DeviceParameter.DeviceParameterUomId).FirstOrDefault() ?? new Uom();
 
                                             AnalyticalReportGraphDataForDeviceParameters AnalyticalReportGraphDataForDeviceParameters = new AnalyticalReportGraphDataForDeviceParameters
                                             {
@@ -764,7 +764,7 @@ namespace PharmaApi.Controllers.Setting
             {
                 // The label format drops seconds and fractions of a second. Callers parse it back
                 // with the same format, so the two must stay identical.
-                Page.Add(Start.AddTicks(Step.Ticks * i).ToString("dd/MM/yyyy HH:mm"));
+                Page.Add(Start.AddTicks(Step.Ticks * i).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             }
             return Page;
         }
