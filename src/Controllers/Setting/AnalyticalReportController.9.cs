@@ -143,7 +143,7 @@ namespace PharmaApi.Controllers.Setting
                                         var AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
-                                                x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 y = CustomParameterValue ?? null
                                             };
 
@@ -219,7 +219,7 @@ namespace PharmaApi.Controllers.Setting
                                         var AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
-                                                x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 y = CustomParameterValue ?? null
                                             };
 
@@ -265,7 +265,7 @@ namespace PharmaApi.Controllers.Setting
                             List<string> allHoursList = new List<string>();
                             while (StartDateTimeConvert <= EndDateTimeConvert)
                             {
-                                allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm"));
+                                allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 StartDateTimeConvert = StartDateTimeConvert.AddMonths(1);
                             }
                             Count = allHoursList.Count();
@@ -299,7 +299,7 @@ namespace PharmaApi.Controllers.Setting
                                         var AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
-                                                x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 y = CustomParameterValue ?? null
                                             };
 
@@ -345,7 +345,7 @@ namespace PharmaApi.Controllers.Setting
                             List<string> allHoursList = new List<string>();
                             while (StartDateTimeConvert <= EndDateTimeConvert)
                             {
-                                allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm"));
+                                allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 StartDateTimeConvert = StartDateTimeConvert.AddYears(1);
                             }
                             Count = allHoursList.Count();
@@ -377,7 +377,7 @@ namespace PharmaApi.Controllers.Setting
                                         var AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
-                                                x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                 y = CustomParameterValue ?? null
                                             };
 
@@ -460,7 +460,7 @@ namespace PharmaApi.Controllers.Setting
             long last = Math.Min(total, first + Math.Max(take ?? 10, 0));
             for (long i = first; i < last; i++)
             {
-                yield return start.AddTicks(i * stepTicks).ToString("dd/MM/yyyy HH:mm");
+                yield return start.AddTicks(i * stepTicks).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
             }
         }
     }
