@@ -18,7 +18,9 @@ public class SignInAndUserTests
     [Fact]
     public async Task SignIn_ChecksPasswordEmailAndHardware()
     {
-        Assert.Equal("Login Successfull", (string)(await Login(ApiFixture.AdminEmail, ApiFixture.AdminPassword, new[] { "x", "y", "z", "w" }))["Msg"]);
+        var login = await Login(ApiFixture.AdminEmail, ApiFixture.AdminPassword, new[] { "x", "y", "z", "w" });
+        Assert.Equal("Login Successfull", (string)login["Msg"]);
+        Assert.Equal("", (string)login["user"]["Password"]);
         Assert.Equal("Password is Incorrect", (string)(await Login(ApiFixture.AdminEmail, "Wrong@123", ApiFixture.Keys))["Msg"]);
         Assert.Equal("Email Is Required", (string)(await Login("", "Wrong@123", ApiFixture.Keys))["Msg"]);
 
@@ -41,6 +43,18 @@ public class SignInAndUserTests
         var view = await api.Get($"ApplicationUser/Tab1View/{id}");
         var name = (string)view["data"]["UserName"];
         var email = (string)view["data"]["Email"];
+        Assert.Equal("", (string)view["data"]["Password"]);
+
+        // A user allowed to create and update users may not make anyone SuperAdmin.
+        var (_, manager) = await api.CreateUser("Monitoring System", 92, 93);
+        var superAdmin = new
+        {
+            Id = (string?)null, Name = "Boss", RoleName = "SuperAdmin", Email = ApiFixture.Unique("boss").Replace(" ", "") + "@test.local", Password = "Passw0rd!", ConfirmPassword = "Passw0rd!",
+            Country = "IN", State = "GJ", Address = "Street 1", PhoneNumberCode = "+91", PhoneNumber = 1234567, MobileNumberCode = "+91", MobileNumber = 7654321,
+            MotherboardKey = "m", BiosKey = "b", ProcessorKey = "p", HardDriveKey = "h"
+        };
+        Assert.Equal("You Don't Have Permission", (string)(await api.Post("ApplicationUser/ApplicationUserCreateUpdate", superAdmin, manager))["Msg"]);
+        Assert.Equal("You Don't Have Permission", (string)(await api.Post("ApplicationUser/ApplicationUserCreateUpdate", superAdmin with { Id = id, Email = email }, manager))["Msg"]);
 
         var list = await api.Get($"ApplicationUser/GetApplicationUsers?name={Uri.EscapeDataString(name)}");
         Assert.Equal(1, (int)list["totalCount"]);

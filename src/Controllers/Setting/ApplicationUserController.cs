@@ -255,7 +255,7 @@ namespace PharmaApi.Controllers.Setting
                         }
                         if (Role == "SuperAdmin" || Role == "Monitoring System" || Role == "Digital Monitoring And Analytics")
                         {
-                            if (Role == "SuperAdmin" || ActionIds.Contains(92))
+                            if (Role == "SuperAdmin" || (ActionIds.Contains(92) && ApplicationUserDto.RoleName != "SuperAdmin"))
                             {
                                 //CreatesUsers
                                 var user = new ApplicationUser
@@ -264,7 +264,7 @@ namespace PharmaApi.Controllers.Setting
                                     RoleName = ApplicationUserDto.RoleName,
                                     UserName = ApplicationUserDto.Email,
                                     Email = ApplicationUserDto.Email,
-                                    Password = ApplicationUserDto.Password,
+                                    Password = string.Empty,
                                     Country = ApplicationUserDto.Country,
                                     Address = ApplicationUserDto.Address,
                                     State = ApplicationUserDto.State,
@@ -339,7 +339,7 @@ namespace PharmaApi.Controllers.Setting
                         }
                         if (Role == "SuperAdmin" || Role == "Monitoring System" || Role == "Digital Monitoring And Analytics")
                         {
-                            if (Role == "SuperAdmin" || ActionIds.Contains(93))
+                            if (Role == "SuperAdmin" || (ActionIds.Contains(93) && ApplicationUserDto.RoleName != "SuperAdmin"))
                             {
                                 //Update
                                 var user = context.ApplicationUsers.Where(x => x.Id == ApplicationUserDto.Id).FirstOrDefault();
@@ -350,7 +350,7 @@ namespace PharmaApi.Controllers.Setting
                                     var hashedPassword = passwordHasher.HashPassword(user, ApplicationUserDto.Password);
                                     user.PasswordHash = hashedPassword;
 
-                                    user.Password = ApplicationUserDto.Password;
+                                    user.Password = string.Empty;
                                     user.Name = ApplicationUserDto.Name;
                                     user.RoleName = ApplicationUserDto.RoleName;
                                     user.Country = ApplicationUserDto.Country;
@@ -762,7 +762,7 @@ namespace PharmaApi.Controllers.Setting
                             UserName = x.Name,
                             x.RoleName,
                             x.Email,
-                            x.Password,
+                            Password = string.Empty,
                             x.Country,
                             x.State,
                             x.Address,
@@ -1134,7 +1134,7 @@ namespace PharmaApi.Controllers.Setting
                             UserName = user.Name,
                             RoleName = user.RoleName,
                             Email = user.Email,
-                            Password = user.Password,
+                            Password = string.Empty,
                             Country = user.Country,
                             State = user.State,
                             Address = user.Address,
