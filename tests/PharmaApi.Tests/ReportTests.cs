@@ -263,6 +263,9 @@ public class ReportTests
             var value = bucket["NewReportDevicesForCustomParameter"].Single()["NewReportDeviceCustomParameter"].Single()["NewReportDeviceCustomParameterUom"];
             Assert.Equal(Avg("CustomParameterDaily", "DeviceCustomParameterId", dcp, "Daily", t), (double)value["Value"], 6);
         }
+        // A window from noon to 06:00 still reports the day that holds its end.
+        var unaligned = $"StartDateTime={Ms(start.AddHours(12))}&EndDateTime={Ms(end.AddHours(6))}&GroupBy=Daily";
+        Assert.Equal(4, (int)(await api.Post($"Report/GetLiveReportCustomParameterData?{unaligned}", customBody))["Count"]);
         Assert.Equal("Start Date Time Is Required", (string)(await api.Post("Report/GetLiveReportCustomParameterData?GroupBy=Daily", customBody))["msg"]);
     }
 }

@@ -142,7 +142,7 @@ namespace PharmaApi.Controllers.Setting
                         // ends, and is independent of paging. For example, 00:00 to 05:30 spans 5
                         // whole hours, so Count is 5 + 1 = 6. An end before the start gives 0.
                         Count = RequestedEndDateTime >= RequestedStartDateTime
-                            ? (int)((RequestedEndDateTime - RequestedStartDateTime).Ticks / TimeSpan.TicksPerHour) + 1
+                            ? (int)(RequestedEndDateTime.Ticks / TimeSpan.TicksPerHour - RequestedStartDateTime.Ticks / TimeSpan.TicksPerHour) + 1
                             : 0;
                         // Only the requested page of slots is generated. With skip 4 and take 10
                         // on 6 slots, i runs from 4 to 5. The long cast keeps first + size from
@@ -152,7 +152,7 @@ namespace PharmaApi.Controllers.Setting
                             // The "dd/MM/yyyy HH:mm" format drops seconds and milliseconds. Each
                             // slot is therefore truncated to the minute, and that truncated time
                             // is what is returned to the caller.
-                            dates.Add(RequestedStartDateTime.AddHours(i).ToString("dd/MM/yyyy HH:mm"));
+                            dates.Add(RequestedStartDateTime.AddHours(i).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                         }
 
                         //Loops through the selected hours
@@ -227,11 +227,11 @@ namespace PharmaApi.Controllers.Setting
                                 });
                             }
 
-                            // new DateTimeOffset on an Unspecified DateTime applies the server's
-                            // local offset when converting back to Unix milliseconds.
+                            // new DateTimeOffset with a zero offset keeps the UTC clock time as UTC
+                            // when converting back to Unix milliseconds.
                             NewReportDateForCustomParameterList.Add(new NewReportDateForCustomParameter()
                             {
-                                DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                 NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList
                             });
                         }
@@ -243,16 +243,16 @@ namespace PharmaApi.Controllers.Setting
                         var dates = new List<string>();
                         int first = Math.Max(skip ?? 0, 0);
                         int size = Math.Max(take ?? 10, 0);
-                        // The daily Count uses whole 24-hour spans plus one. For example, Jan 1
-                        // 00:00 to Jan 3 12:00 is 2.5 days, which truncates to 2, so Count is 3.
+                        // The daily Count is the number of calendar days touched, both ends included.
+                        // For example, Jan 1 00:00 to Jan 3 12:00 touches Jan 1, 2 and 3, so Count is 3.
                         Count = RequestedEndDateTime >= RequestedStartDateTime
-                            ? (int)((RequestedEndDateTime - RequestedStartDateTime).Ticks / TimeSpan.TicksPerDay) + 1
+                            ? (int)(RequestedEndDateTime.Ticks / TimeSpan.TicksPerDay - RequestedStartDateTime.Ticks / TimeSpan.TicksPerDay) + 1
                             : 0;
                         for (long i = first; i < Count && i < (long)first + size; i++)
                         {
                             // Each day slot keeps the start's time of day. Only year, month and
                             // day are used in the lookup below.
-                            dates.Add(RequestedStartDateTime.AddDays(i).ToString("dd/MM/yyyy HH:mm"));
+                            dates.Add(RequestedStartDateTime.AddDays(i).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                         }
 
                         //Loops through the selected days
@@ -319,7 +319,7 @@ namespace PharmaApi.Controllers.Setting
 
                             NewReportDateForCustomParameterList.Add(new NewReportDateForCustomParameter()
                             {
-                                DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                 NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList
                             });
                         }
@@ -331,9 +331,9 @@ namespace PharmaApi.Controllers.Setting
                         var dates = new List<string>();
                         // AddMonths clamps to the last valid day, and later steps start from the
                         // clamped day. For example, Jan 31 goes to Feb 28 and then Mar 28.
-                        for (var dt = RequestedStartDateTime; dt <= RequestedEndDateTime; dt = dt.AddMonths(1))
+                        for (var dt = RequestedStartDateTime; RequestedEndDateTime >= RequestedStartDateTime && (dt.Year * 12 + dt.Month) <= (RequestedEndDateTime.Year * 12 + RequestedEndDateTime.Month); dt = dt.AddMonths(1))
                         {
-                            dates.Add(dt.ToString("dd/MM/yyyy HH:mm"));
+                            dates.Add(dt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                         }
                         // Count covers all month slots. Paging is applied after it, so the total
                         // is reported even when the page is short.
@@ -403,7 +403,7 @@ namespace PharmaApi.Controllers.Setting
 
                             NewReportDateForCustomParameterList.Add(new NewReportDateForCustomParameter()
                             {
-                                DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                 NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList
                             });
                         }
@@ -413,13 +413,13 @@ namespace PharmaApi.Controllers.Setting
                         var dates = new List<string>();
                         // A start of Feb 29 becomes Feb 28 in the following years, because
                         // AddYears clamps the day.
-                        for (var dt = RequestedStartDateTime; dt <= RequestedEndDateTime; dt = dt.AddYears(1))
+                        for (var dt = RequestedStartDateTime; RequestedEndDateTime >= RequestedStartDateTime && dt.Year <= RequestedEndDateTime.Year; dt = dt.AddYears(1))
                         {
-                            dates.Add(dt.ToString("dd/MM/yyyy HH:mm"));
+                            dates.Add(dt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                         }
                         // Count is the number of yearly slots from the start year while the
-                        // stepped date stays at or before the end. For example, Jun 2020 to Mar
-                        // 2022 gives Jun 2020 and Jun 2021, so Count is 2.
+                        // stepped year stays at or before the end year. For example, Jun 2020 to Mar
+                        // 2022 gives Jun 2020, Jun 2021 and Jun 2022, so Count is 3.
                         Count = dates.Count();
 
                         //Loops through the selected years
@@ -482,7 +482,7 @@ namespace PharmaApi.Controllers.Setting
 
                             NewReportDateForCustomParameterList.Add(new NewReportDateForCustomParameter()
                             {
-                                DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                 NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList
                             });
                         }
