@@ -381,7 +381,7 @@ namespace PharmaApi.Controllers.Setting
                 }
                 else if (userRole == "SuperAdmin" || userRole == "Digital Monitoring And Analytics")
                 {
-                    if (userRole == "SuperAdmin" || Queries.checkApplicationUserHasRoleActionsOfSecondLayer( userId, ((PharmaCommon.Models.Features.Reports)AllrelatedReportDevices.FirstOrDefault().Reports.FeatureEnum).ToString(), ActionFeatures.canReadReport.ToString(), context) == true)
+                    if (userRole == "SuperAdmin" || (AllrelatedReportDevices.Any() && AllrelatedReportDevices.All(d => Queries.checkApplicationUserHasRoleActionsOfSecondLayer( userId, ((PharmaCommon.Models.Features.Reports)d.Reports.FeatureEnum).ToString(), ActionFeatures.canReadReport.ToString(), context) == true)))
                     {
                         var extractedParameters = GeneratedExtractedParametersForNewReport(AllrelatedReportDevices, TimeFrom, TimeTo);
                         if (extractedParameters != null)
