@@ -67,7 +67,7 @@ namespace PharmaApi.Controllers.Setting
                                 var total = q.Count();
 
                                 q = q.Skip(skip ?? 0).Take(take ?? 10);
-                                var FilterTableResult = q.Select(x => new { x.Id, ReportDeviceId, DeviceParameterId = x.DeviceParameters.Id, DeviceParameterName = x.DeviceParameters.Name }).ToList();
+                                var FilterTableResult = q.Select(x => new { x.Id, x.ReportDeviceId, DeviceParameterId = x.DeviceParameters.Id, DeviceParameterName = x.DeviceParameters.Name }).ToList();
 
                                 if (FilterTableResult.Any())
                                 {
