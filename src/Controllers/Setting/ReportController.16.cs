@@ -77,7 +77,7 @@ namespace PharmaApi.Controllers.Setting
                             var reportLists = report.Select(x => new
                             {
                                 Id = x.Id,
-                                ReportDeviceParameterId = ReportDeviceParameterId,
+                                ReportDeviceParameterId = x.ReportDeviceParameterId,
                                 UomId = x.Uoms.Id,
                                 UomName = x.Uoms.Name
                             }).ToList();
