@@ -1,5 +1,6 @@
 using FluentValidation;
 using FluentValidation.Results;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -17,6 +18,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("AnalyticalReportLiveData")]
         public async Task<IActionResult> GetAnalyticalReportLiveDatas(string? globalSearch, string? name, string? graphType, string? applicationUserName, bool? sortDesc, string? sortBy, int? skip, int? take)
         {

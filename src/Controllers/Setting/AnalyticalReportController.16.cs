@@ -21,6 +21,7 @@ namespace PharmaApi.Controllers.Setting
         /// that report device. The globalSearch and name filters, when both are given, must both
         /// match the name.
         /// </summary>
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("getallanalyticalreportdevicecustomparameterpagination")]
         public async Task<IActionResult> getallanalyticalreportdevicecustomparameterpagination(
            string? globalSearch, string? name, long? AnalyticalReportDeviceId,

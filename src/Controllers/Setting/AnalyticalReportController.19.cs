@@ -18,6 +18,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpPost("GetRawData")]
         public async Task<IActionResult> GetRawData(long? StartDateTime, long? EndDateTime, LiveRawData LiveRawData, int? skip, int? take)
         {

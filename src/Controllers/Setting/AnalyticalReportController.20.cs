@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
@@ -12,6 +13,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpPost, Route("StatisticsForDevice")]
         public async Task<IActionResult> AdvancedFilters(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] LiveStatisticsForDeviceCustomParameters LiveStatisticsForDeviceCustomParameters, int? skip, int? take)
         {

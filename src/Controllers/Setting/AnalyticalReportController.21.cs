@@ -22,6 +22,7 @@ public partial class AnalyticalReportController : ControllerBase
     /// <param name="StartDateTime">The start date and time (optional).</param>
     /// <param name="EndDateTime">The end date and time (optional).</param>
     /// <returns>The analytical report data.</returns>
+    [Authorize(Policy = "ApiUser")]
     [HttpGet("GetAnalyticalReportData")]
     public async Task<IActionResult> GetAnalyticalReportDataAsync(long AnalyticalReportId, long? StartDateTime, long? EndDateTime, string? GroupBy, int? skip, int? take)
     {

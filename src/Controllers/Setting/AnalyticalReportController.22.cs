@@ -14,6 +14,7 @@ namespace PharmaApi.Controllers.Setting;
 
 public partial class AnalyticalReportController : ControllerBase
 {
+    [Authorize(Policy = "ApiUser")]
     [HttpPost("GetAnalyticalReportDevicesStatistics")]
     public async Task<IActionResult> GetAnalyticalReportDevicesStatistics(long AnalyticalReportId, long? StartDateTime, long? EndDateTime, string GroupBy, int? skip, int? take)
     {

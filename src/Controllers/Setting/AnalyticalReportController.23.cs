@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Bson.Serialization.Serializers;
@@ -14,6 +15,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class AnalyticalReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("ReadStatistics/")]
         public async Task<IActionResult> ReadStatistics(long AnalyticalReportId, long? StartDateTime, long? EndDateTime, string? GroupBy, int? skip,int? take)
         {

@@ -1,5 +1,6 @@
 using FluentValidation;
 using FluentValidation.Results;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -139,6 +140,7 @@ namespace PharmaApi.Controllers.Setting
         /// <param name="sortDesc">Optional flag to sort descending.</param>
         /// <param name="sortBy">Optional flag to orderby.</param>
         /// <returns>A paginated JSON result of Report objects.</returns>
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetReports")]
         public async Task<IActionResult> GetReports(string? globalSearch = null, string? name = null, string? applicationUserName = null, bool? sortDesc = false, string? sortBy = null, int? skip = 0, int? take = 10)
         {
@@ -245,6 +247,7 @@ namespace PharmaApi.Controllers.Setting
             }
         }
 
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetReportDevice")]
         public async Task<IActionResult> GetReportDevice(long DeviceParamterId, string? name = null, int? skip = 0, int? take = 10)
         {

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -12,6 +13,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class ReportController: ControllerBase {
 
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("ReportStructureQuery")]
         public async Task<IActionResult> ReportStructureQueryAsync(string? globalSearch, string? name, long? ReportDeviceId, bool? sortDesc, string? sortBy, int? skip, int? take)
         {

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
@@ -8,6 +9,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class ReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetReportDevices")]
         public async Task<IActionResult> GetReportDevices(string? globalSearch, string? name, long? ReportId, bool? sortDesc, string? sortBy, int? skip, int? take)
         {

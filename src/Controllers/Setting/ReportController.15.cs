@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -11,6 +12,7 @@ namespace PharmaApi.Controllers.Setting
 {
     public partial class ReportController : ControllerBase
     {
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("Get")]
         public async Task<IActionResult> Get(string globalSearch, string name, long? ReportDeviceId, bool? sortDesc, string sortBy, int? skip, int? take)
         {
@@ -160,6 +162,7 @@ namespace PharmaApi.Controllers.Setting
 
 
 
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetDevice")]
         public async Task<IActionResult> GetDevice(string globalSearch, string name, long? ReportDeviceParameterId, bool? sortDesc, string sortBy, int? skip, int? take)
         {

@@ -17,6 +17,7 @@ namespace PharmaApi.Controllers.Setting
     public partial class ReportController : ControllerBase
     {
         #region GetMethodForReportDeviceParameterUom
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetMethodForReportDeviceParameterUom")]
         public async Task<IActionResult> GetMethodForReportDeviceParameterUom(
            string globalSearch, string name, long? ReportDeviceParameterId,
@@ -191,6 +192,7 @@ namespace PharmaApi.Controllers.Setting
 
         #endregion
         #region GetMethodForReportAsigning
+        [Authorize(Policy = "ApiUser")]
         [HttpGet("GetMethodForReportAsigning")]
         public async Task<IActionResult> GetMethodForReportAsigning(
             string ApplicationUserId, string globalSearch, string name,
