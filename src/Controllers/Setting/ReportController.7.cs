@@ -203,9 +203,9 @@ namespace PharmaApi.Controllers.Setting
 													// rate of 1.8 gives 36.
 													ToValue = ToValue * ConversionRate;
 												}
-												else if (ConversionRate == null && ConversionRateEquation != null)
+												else if (ConversionRate == null && ConversionRateEquation != null && ToValue != null)
 												{
-													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.ToString());
+													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.Value.ToString(CultureInfo.InvariantCulture));
 													var DataTable = new DataTable();
 													var ToValueDouble = Convert.ToDouble(DataTable.Compute(CalcField, string.Empty));
 													ToValue = ToValueDouble;
@@ -232,11 +232,9 @@ namespace PharmaApi.Controllers.Setting
 								NewReportDevicesForParameterList.Add(NewReportDevicesForParameter);
 							}
 
-							// new DateTimeOffset on an Unspecified DateTime applies the server's
-							// local offset. On a server that isn't on UTC, the returned
-							// millisecond timestamp is shifted from the UTC bucket it was read
-							// from.
-							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
+							// The zero offset keeps the UTC clock time as UTC, so the returned
+							// millisecond timestamp is the UTC bucket it was read from.
+							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
 							NewReportDateForParameterList.Add(NewReportDateForParameter);
 						}
 					}
@@ -277,9 +275,9 @@ namespace PharmaApi.Controllers.Setting
 												{
 													ToValue = ToValue * ConversionRate;
 												}
-												else if (ConversionRate == null && ConversionRateEquation != null)
+												else if (ConversionRate == null && ConversionRateEquation != null && ToValue != null)
 												{
-													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.ToString());
+													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.Value.ToString(CultureInfo.InvariantCulture));
 													var DataTable = new DataTable();
 													var ToValueDouble = Convert.ToDouble(DataTable.Compute(CalcField, string.Empty));
 													ToValue = ToValueDouble;
@@ -302,7 +300,7 @@ namespace PharmaApi.Controllers.Setting
 
 								NewReportDevicesForParameterList.Add(NewReportDevicesForParameter);
 							}
-							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
+							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
 							NewReportDateForParameterList.Add(NewReportDateForParameter);
 						}
 					}
@@ -317,9 +315,9 @@ namespace PharmaApi.Controllers.Setting
 							// continues Feb 28 (or 29), then Mar 28 and so on. Only year and month
 							// are used in the lookup, so the day drift doesn't change which record
 							// is found.
-							for (DateTime date = StartDate; date <= EndDate; date = date.AddMonths(1))
+							for (DateTime date = StartDate; StartDate <= EndDate && date.Year * 12 + date.Month <= EndDate.Year * 12 + EndDate.Month; date = date.AddMonths(1))
 							{
-								datesList.Add(date.ToString("dd/MM/yyyy HH:mm"));
+								datesList.Add(date.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
 							}
 						}
 						Count = datesList.Count();
@@ -359,9 +357,9 @@ namespace PharmaApi.Controllers.Setting
 												{
 													ToValue = ToValue * ConversionRate;
 												}
-												else if (ConversionRate == null && ConversionRateEquation != null)
+												else if (ConversionRate == null && ConversionRateEquation != null && ToValue != null)
 												{
-													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.ToString());
+													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.Value.ToString(CultureInfo.InvariantCulture));
 													var DataTable = new DataTable();
 													var ToValueDouble = Convert.ToDouble(DataTable.Compute(CalcField, string.Empty));
 													ToValue = ToValueDouble;
@@ -384,7 +382,7 @@ namespace PharmaApi.Controllers.Setting
 
 								NewReportDevicesForParameterList.Add(NewReportDevicesForParameter);
 							}
-							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
+							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
 							NewReportDateForParameterList.Add(NewReportDateForParameter);
 						}
 					}
@@ -396,9 +394,9 @@ namespace PharmaApi.Controllers.Setting
 						{
 							// Years are counted inclusively from StartDate. A start of Feb 29
 							// moves to Feb 28 in the next year and stays there.
-							for (DateTime date = StartDate; date <= EndDate; date = date.AddYears(1))
+							for (DateTime date = StartDate; StartDate <= EndDate && date.Year <= EndDate.Year; date = date.AddYears(1))
 							{
-								datesList.Add(date.ToString("dd/MM/yyyy HH:mm"));
+								datesList.Add(date.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
 							}
 						}
 						Count = datesList.Count();
@@ -435,9 +433,9 @@ namespace PharmaApi.Controllers.Setting
 												{
 													ToValue = ToValue * ConversionRate;
 												}
-												else if (ConversionRate == null && ConversionRateEquation != null)
+												else if (ConversionRate == null && ConversionRateEquation != null && ToValue != null)
 												{
-													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.ToString());
+													string? CalcField = ConversionRateEquation.Replace("@Value", ToValue.Value.ToString(CultureInfo.InvariantCulture));
 													var DataTable = new DataTable();
 													var ToValueDouble = Convert.ToDouble(DataTable.Compute(CalcField, string.Empty));
 													ToValue = ToValueDouble;
@@ -460,7 +458,7 @@ namespace PharmaApi.Controllers.Setting
 
 								NewReportDevicesForParameterList.Add(NewReportDevicesForParameter);
 							}
-							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
+							NewReportDateForParameter NewReportDateForParameter = new NewReportDateForParameter { DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(), NewReportDevicesForParameter = NewReportDevicesForParameterList };
 							NewReportDateForParameterList.Add(NewReportDateForParameter);
 						}
 					}
@@ -494,13 +492,13 @@ namespace PharmaApi.Controllers.Setting
 
 		/// <summary>
 		/// Returns one page of bucket start times from start through end, stepping by a fixed span.
-		/// count is the number of buckets before paging: floor((end - start) / step) + 1, or 0 when
-		/// start is after end. For example, 10:30 to 13:00 with a one-hour step gives 2 + 1 = 3
-		/// buckets, at 10:30, 11:30 and 12:30.
+		/// count is the number of whole steps (hours or days) touched from start's to end's, both
+		/// included, before paging, or 0 when start is after end. For example, 10:30 to 13:00 with a
+		/// one-hour step touches hours 10 to 13, giving 4 buckets, at 10:30, 11:30, 12:30 and 13:30.
 		/// </summary>
 		private static List<string?> GetDatePage(DateTime start, DateTime end, TimeSpan step, int? skip, int? take, out int count)
 		{
-			count = start <= end ? (int)((end - start).Ticks / step.Ticks) + 1 : 0;
+			count = start <= end ? (int)(end.Ticks / step.Ticks - start.Ticks / step.Ticks) + 1 : 0;
 			int first = Math.Max(skip ?? 0, 0);
 			// Summing in long keeps a large skip plus take from overflowing int. A negative take
 			// gives an empty page, and the page never runs past count.
@@ -511,7 +509,7 @@ namespace PharmaApi.Controllers.Setting
 				// Bucket starts keep the minutes of start, so a start of 10:30 makes hourly
 				// buckets at 10:30, 11:30 and so on. The hourly lookup only matches on the hour,
 				// so those minutes don't affect which record is found.
-				page.Add(start.AddTicks(step.Ticks * i).ToString("dd/MM/yyyy HH:mm"));
+				page.Add(start.AddTicks(step.Ticks * i).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
 			}
 			return page;
 		}

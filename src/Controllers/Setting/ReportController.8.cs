@@ -113,11 +113,10 @@ namespace PharmaApi.Controllers.Setting
                         // empty success reply.
                         if (GroupBy == "Hourly")
                         {
-                            // Inclusive bucket count, truncated to whole hours and plus one for
-                            // the start hour. For example, 10:00 to 13:30 is 3 whole hours plus 1,
-                            // giving 4 buckets: 10, 11, 12 and 13. An end before the start gives 0
-                            // buckets.
-                            var StepCount = StartDate <= EndDate ? (EndDate - StartDate).Ticks / TimeSpan.TicksPerHour + 1 : 0;
+                            // Inclusive bucket count: every clock hour from the start's to the
+                            // end's. For example, 10:30 to 13:15 touches hours 10, 11, 12 and 13,
+                            // giving 4 buckets. An end before the start gives 0 buckets.
+                            var StepCount = StartDate <= EndDate ? EndDate.Ticks / TimeSpan.TicksPerHour - StartDate.Ticks / TimeSpan.TicksPerHour + 1 : 0;
                             Count = (int)StepCount;
                             // A negative skip is clamped to 0. Without skip, paging starts at the
                             // first bucket.
@@ -135,7 +134,7 @@ namespace PharmaApi.Controllers.Setting
                                 // Buckets step from the start time itself, so its minutes carry
                                 // into every entry. The lookup below still matches on the hour
                                 // alone.
-                                DateTimeToProcess.Add(StartDate.AddHours(i).ToString("dd/MM/yyyy HH:mm"));
+                                DateTimeToProcess.Add(StartDate.AddHours(i).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
                             foreach (var requestedHourStr in DateTimeToProcess)
                             {
@@ -196,7 +195,7 @@ namespace PharmaApi.Controllers.Setting
                                 // parsed bucket time, the same form the client sent in.
                                 var NewReportDateForCustomParameter = new NewReportDateForCustomParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList,
                                 };
                                 NewReportDateForCustomParameterList.Add(NewReportDateForCustomParameter);
@@ -205,9 +204,8 @@ namespace PharmaApi.Controllers.Setting
                         else if(GroupBy == "Daily")
                         {
                             // Daily buckets follow the same inclusive rule. For example, 1st 08:00
-                            // to 3rd 07:00 is 1 whole day plus 1, giving 2 buckets: the 1st and
-                            // the 2nd. The partial day on the 3rd is not included.
-                            var StepCount = StartDate <= EndDate ? (EndDate - StartDate).Ticks / TimeSpan.TicksPerDay + 1 : 0;
+                            // to 3rd 07:00 touches the 1st, the 2nd and the 3rd, giving 3 buckets.
+                            var StepCount = StartDate <= EndDate ? EndDate.Ticks / TimeSpan.TicksPerDay - StartDate.Ticks / TimeSpan.TicksPerDay + 1 : 0;
                             Count = (int)StepCount;
                             var SkipCount = skip == null ? 0 : Math.Max(skip.Value, 0);
                             var TakeCount = take == null ? 10 : Math.Max(take.Value, 0);
@@ -216,7 +214,7 @@ namespace PharmaApi.Controllers.Setting
                             // long and the loop is bounded by both the range end and the page end.
                             for (long i = SkipCount; i < StepCount && i < (long)SkipCount + TakeCount; i++)
                             {
-                                DateTimeToProcess.Add(StartDate.AddDays(i).ToString("dd/MM/yyyy HH:mm"));
+                                DateTimeToProcess.Add(StartDate.AddDays(i).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                             }
                             foreach (var requestedHourStr in DateTimeToProcess)
                             {
@@ -268,7 +266,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var NewReportDateForCustomParameter = new NewReportDateForCustomParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList,
                                 };
                                 NewReportDateForCustomParameterList.Add(NewReportDateForCustomParameter);
@@ -279,9 +277,9 @@ namespace PharmaApi.Controllers.Setting
                             // Unlike the hourly and daily branches, every month in the range is
                             // listed first and then paged. Count is the length of that full list.
                             var AllDateTimeList = new List<string>();
-                            while(StartDate <= EndDate)
+                            while(StartDateTime <= EndDateTime && StartDate.Year * 12 + StartDate.Month <= EndDate.Year * 12 + EndDate.Month)
                             {
-                                AllDateTimeList.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                AllDateTimeList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 // StartDate itself is advanced here, so it no longer holds the
                                 // request start after this loop. AddMonths clamps to the month's
                                 // last day, and the clamped day carries forward. For example, a
@@ -342,7 +340,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var NewReportDateForCustomParameter = new NewReportDateForCustomParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList,
                                 };
                                 NewReportDateForCustomParameterList.Add(NewReportDateForCustomParameter);
@@ -353,9 +351,9 @@ namespace PharmaApi.Controllers.Setting
                             // Every year in the range is listed first and then paged, and Count is
                             // the full number of years.
                             var AllDateTimeList = new List<string>();
-                            while(StartDate <= EndDate)
+                            while(StartDateTime <= EndDateTime && StartDate.Year <= EndDate.Year)
                             {
-                                AllDateTimeList.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                AllDateTimeList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 // AddYears moves 29 February to 28 February in a non-leap year,
                                 // and the 28th carries forward from then on.
                                 StartDate = StartDate.AddYears(1);
@@ -410,7 +408,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var NewReportDateForCustomParameter = new NewReportDateForCustomParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForCustomParameter = NewReportDevicesForCustomParameterList,
                                 };
                                 NewReportDateForCustomParameterList.Add(NewReportDateForCustomParameter);

@@ -214,12 +214,12 @@ namespace PharmaApi.Controllers.Setting
                                                     {
                                                         // A conversion expression is stored as text with an
                                                         // "@Value" placeholder. The placeholder is replaced
-                                                        // by the value's ToString output, which follows the
-                                                        // current culture, and the result is evaluated by
+                                                        // by the value formatted with the invariant culture,
+                                                        // and the result is evaluated by
                                                         // DataTable.Compute. Anything Compute cannot parse
                                                         // throws, and the outer catch turns that into the
                                                         // generic error.
-                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable table = new DataTable();
                                                         double result = Convert.ToDouble(table.Compute(expressionString, string.Empty));
                                                         ConvertedValue = result;
@@ -273,7 +273,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var NewReportDateForParameter = new NewReportDateForParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForParameter = NewReportDevicesForParameterList,
                                 };
                                 NewReportDateForParameterList.Add(NewReportDateForParameter);
@@ -328,7 +328,7 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (Multiplier == null && Expression != null)
                                                     {
-                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable table = new DataTable();
                                                         double result = Convert.ToDouble(table.Compute(expressionString, string.Empty));
                                                         ConvertedValue = result;
@@ -379,7 +379,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var NewReportDateForParameter = new NewReportDateForParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForParameter = NewReportDevicesForParameterList,
                                 };
                                 NewReportDateForParameterList.Add(NewReportDateForParameter);
@@ -389,7 +389,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             // Months are stepped with AddMonths, which gives the calendar-stepping
                             // overload, not the fixed-TimeSpan one.
-                            var CurrentTimeArray = GetTimePage(FromDate, ToDate, d => d.AddMonths(1), skip, take, out int TimeCount);
+                            var CurrentTimeArray = GetTimePage(FromDate, ToDate, d => d.AddMonths(1), d => d.Year * 12 + d.Month, skip, take, out int TimeCount);
                             Count = TimeCount;
                             foreach (var CurrentTime in CurrentTimeArray)
                             {
@@ -434,7 +434,7 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (Multiplier == null && Expression != null)
                                                     {
-                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable table = new DataTable();
                                                         double result = Convert.ToDouble(table.Compute(expressionString, string.Empty));
                                                         ConvertedValue = result;
@@ -485,7 +485,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var NewReportDateForParameter = new NewReportDateForParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForParameter = NewReportDevicesForParameterList,
                                 };
                                 NewReportDateForParameterList.Add(NewReportDateForParameter);
@@ -495,7 +495,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             // Years are stepped with AddYears. A start on 29 February becomes 28
                             // February in the following non-leap years.
-                            var CurrentTimeArray = GetTimePage(FromDate, ToDate, d => d.AddYears(1), skip, take, out int TimeCount);
+                            var CurrentTimeArray = GetTimePage(FromDate, ToDate, d => d.AddYears(1), d => d.Year, skip, take, out int TimeCount);
                             Count = TimeCount;
                             foreach (var CurrentTime in CurrentTimeArray)
                             {
@@ -536,7 +536,7 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (Multiplier == null && Expression != null)
                                                     {
-                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                        string expressionString = Expression.Replace("@Value", ConvertedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable table = new DataTable();
                                                         double result = Convert.ToDouble(table.Compute(expressionString, string.Empty));
                                                         ConvertedValue = result;
@@ -587,7 +587,7 @@ namespace PharmaApi.Controllers.Setting
 
                                 var NewReportDateForParameter = new NewReportDateForParameter
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     NewReportDevicesForParameter = NewReportDevicesForParameterList,
                                 };
                                 NewReportDateForParameterList.Add(NewReportDateForParameter);
@@ -655,11 +655,11 @@ namespace PharmaApi.Controllers.Setting
         /// </summary>
         private static List<string> GetTimePage(DateTime fromDate, DateTime toDate, TimeSpan step, int? skip, int? take, out int count)
         {
-            // Both ends are inclusive, and a trailing partial step is dropped by the integer
-            // division. For example, hourly from 00:00 to 03:00 gives 3 + 1 = 4 slots, and 00:00
-            // to 02:30 gives 2 + 1 = 3 slots. A reversed range gives 0 slots, so the page is
-            // empty.
-            count = fromDate <= toDate ? (int)((toDate - fromDate).Ticks / step.Ticks) + 1 : 0;
+            // Both ends are inclusive: every whole step (hour or day) from the start's to the
+            // end's is a slot. For example, hourly from 00:00 to 03:00 gives 4 slots, and 00:30
+            // to 03:15 touches hours 0 to 3, also 4 slots. A reversed range gives 0 slots, so the
+            // page is empty.
+            count = fromDate <= toDate ? (int)(toDate.Ticks / step.Ticks - fromDate.Ticks / step.Ticks) + 1 : 0;
             // A negative skip is treated as 0. A skip at or beyond count yields an empty page, but
             // count still reports the full total.
             int start = Math.Max(skip ?? 0, 0);
@@ -672,7 +672,7 @@ namespace PharmaApi.Controllers.Setting
                 // Each slot is computed from fromDate plus i whole steps rather than by adding to
                 // the previous slot. This lets the loop start directly at skip without walking the
                 // skipped slots.
-                page.Add(fromDate.AddTicks(step.Ticks * i).ToString("dd/MM/yyyy HH:mm"));
+                page.Add(fromDate.AddTicks(step.Ticks * i).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             }
             return page;
         }
@@ -681,9 +681,10 @@ namespace PharmaApi.Controllers.Setting
         /// Builds one page of slot labels for calendar steps (months, years), whose length varies.
         /// Slot positions cannot be computed by division, so the loop walks the whole range. The
         /// out count is the total number of slots, and the cost grows with the range length rather
-        /// than the page size.
+        /// than the page size. bucket numbers a slot's month or year, so the slot in the end's
+        /// month or year is included even when it falls after the end.
         /// </summary>
-        private static List<string> GetTimePage(DateTime fromDate, DateTime toDate, Func<DateTime, DateTime> next, int? skip, int? take, out int count)
+        private static List<string> GetTimePage(DateTime fromDate, DateTime toDate, Func<DateTime, DateTime> next, Func<DateTime, int> bucket, int? skip, int? take, out int count)
         {
             int start = Math.Max(skip ?? 0, 0);
             int size = take ?? 10;
@@ -692,13 +693,13 @@ namespace PharmaApi.Controllers.Setting
             // Each slot is produced from the previous one, so a clamped day carries forward. For
             // example, starting on 31 January with AddMonths(1) gives 28 or 29 February, then 28
             // March, and so on. Both ends are inclusive, and a reversed range gives count 0.
-            for (; fromDate <= toDate; fromDate = next(fromDate))
+            for (var reversed = fromDate > toDate; !reversed && bucket(fromDate) <= bucket(toDate); fromDate = next(fromDate))
             {
                 // Slots before skip and slots after the page is full are only counted, not added,
                 // so count always covers the whole range.
                 if (count >= start && page.Count < size)
                 {
-                    page.Add(fromDate.ToString("dd/MM/yyyy HH:mm"));
+                    page.Add(fromDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 count++;
             }
