@@ -126,9 +126,9 @@ namespace PharmaApi.Controllers.Setting
                                                 {
                                                     ConvertedValue = ConvertedValue * ConversionRate;
                                                 }
-                                                else if (ConversionRate == null && Expression != null)
+                                                else if (ConversionRate == null && Expression != null && ConvertedValue != null)
                                                 {
-                                                    string result = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                    string result = Expression.Replace("@Value", ConvertedValue.Value.ToString(CultureInfo.InvariantCulture));
                                                     DataTable dt = new DataTable();
                                                     double convertedValue = Convert.ToDouble(dt.Compute(result, string.Empty));
                                                     ConvertedValue = convertedValue;
@@ -161,7 +161,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                 };
                                 AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -205,9 +205,9 @@ namespace PharmaApi.Controllers.Setting
                                                 {
                                                     ConvertedValue = ConvertedValue * ConversionRate;
                                                 }
-                                                else if (ConversionRate == null && Expression != null)
+                                                else if (ConversionRate == null && Expression != null && ConvertedValue != null)
                                                 {
-                                                    string result = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                    string result = Expression.Replace("@Value", ConvertedValue.Value.ToString(CultureInfo.InvariantCulture));
                                                     DataTable dt = new DataTable();
                                                     double convertedValue = Convert.ToDouble(dt.Compute(result, string.Empty));
                                                     ConvertedValue = convertedValue;
@@ -240,7 +240,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                 };
                                 AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -253,7 +253,7 @@ namespace PharmaApi.Controllers.Setting
                             List<string> hourlyList = new List<string>();
                             while (StartDate <= EndDate)
                             {
-                                hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 StartDate = StartDate.AddMonths(1);
                             }
                             Count = hourlyList.Count();
@@ -289,9 +289,9 @@ namespace PharmaApi.Controllers.Setting
                                                 {
                                                     ConvertedValue = ConvertedValue * ConversionRate;
                                                 }
-                                                else if (ConversionRate == null && Expression != null)
+                                                else if (ConversionRate == null && Expression != null && ConvertedValue != null)
                                                 {
-                                                    string result = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                    string result = Expression.Replace("@Value", ConvertedValue.Value.ToString(CultureInfo.InvariantCulture));
                                                     DataTable dt = new DataTable();
                                                     double convertedValue = Convert.ToDouble(dt.Compute(result, string.Empty));
                                                     ConvertedValue = convertedValue;
@@ -324,7 +324,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                 };
                                 AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -337,7 +337,7 @@ namespace PharmaApi.Controllers.Setting
                             List<string> hourlyList = new List<string>();
                             while (StartDate <= EndDate)
                             {
-                                hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm"));
+                                hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 StartDate = StartDate.AddYears(1);
                             }
                             Count = hourlyList.Count();
@@ -372,9 +372,9 @@ namespace PharmaApi.Controllers.Setting
                                                 {
                                                     ConvertedValue = ConvertedValue * ConversionRate;
                                                 }
-                                                else if (ConversionRate == null && Expression != null)
+                                                else if (ConversionRate == null && Expression != null && ConvertedValue != null)
                                                 {
-                                                    string result = Expression.Replace("@Value", ConvertedValue.ToString());
+                                                    string result = Expression.Replace("@Value", ConvertedValue.Value.ToString(CultureInfo.InvariantCulture));
                                                     DataTable dt = new DataTable();
                                                     double convertedValue = Convert.ToDouble(dt.Compute(result, string.Empty));
                                                     ConvertedValue = convertedValue;
@@ -407,7 +407,7 @@ namespace PharmaApi.Controllers.Setting
                                 }
                                 var AnalyticalReportDateForParameter = new AnalyticalReportDateForParameter()
                                 {
-                                    DateTime = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                    DateTime = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                     AnalyticalReportDevicesForParameter = AnalyticalReportDevicesForParameterList
                                 };
                                 AnalyticalReportDateForParameterList.Add(AnalyticalReportDateForParameter);
@@ -445,7 +445,7 @@ namespace PharmaApi.Controllers.Setting
             long Last = Math.Min(Total, First + Math.Max(take ?? 10, 0));
             for (long i = First; i < Last; i++)
             {
-                yield return Start.AddTicks(i * StepTicks).ToString("dd/MM/yyyy HH:mm");
+                yield return Start.AddTicks(i * StepTicks).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
             }
         }
     }

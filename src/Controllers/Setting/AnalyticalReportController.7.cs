@@ -206,7 +206,7 @@ namespace PharmaApi.Controllers.Setting
                                             // Slots are offsets from the start, not aligned to the
                                             // clock. A start at 10:15 yields 10:15, 11:15 and so
                                             // on, and each slot is matched by its hour only.
-                                            Requesteds.Add(StartDateTimeConverted.AddHours(i).ToString("dd/MM/yyyy HH:mm"));
+                                            Requesteds.Add(StartDateTimeConverted.AddHours(i).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         }
                                         foreach (var AnalyticalReportDevice in AnalyticalReport.AnalyticalReportDevices)
                                         {
@@ -237,13 +237,11 @@ namespace PharmaApi.Controllers.Setting
                                                     var Newvalue = value;
                                                     // A missing average still emits a point with a null
                                                     // y, so every series in the reply has the same x
-                                                    // values in the same order. new DateTimeOffset
-                                                    // treats the unspecified-Kind time as local server
-                                                    // time, so x equals the input milliseconds only when
-                                                    // the server runs in UTC.
+                                                    // values in the same order. The slot time is UTC
+                                                    // clock time, so x is taken at offset zero.
                                                     var AnalyticalReportGraphDataValueForDeviceCustomParameters = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                                     {
-                                                        x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                        x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                         y = Newvalue == null ? null : Newvalue
                                                     };
                                                     AnalyticalReportGraphDataValueForDeviceCustomParametersList.Add(AnalyticalReportGraphDataValueForDeviceCustomParameters);
@@ -295,7 +293,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             // Each daily slot keeps the start's time of day. Only
                                             // its date is used to match the daily bucket.
-                                            Requesteds.Add(StartDateTimeConverted.AddDays(i).ToString("dd/MM/yyyy HH:mm"));
+                                            Requesteds.Add(StartDateTimeConverted.AddDays(i).ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         }
                                         foreach (var AnalyticalReportDevice in AnalyticalReport.AnalyticalReportDevices)
                                         {
@@ -322,7 +320,7 @@ namespace PharmaApi.Controllers.Setting
                                                     var Newvalue = value;
                                                     var AnalyticalReportGraphDataValueForDeviceCustomParameters = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                                     {
-                                                        x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                        x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                         y = Newvalue == null ? null : Newvalue
                                                     };
                                                     AnalyticalReportGraphDataValueForDeviceCustomParametersList.Add(AnalyticalReportGraphDataValueForDeviceCustomParameters);
@@ -359,7 +357,7 @@ namespace PharmaApi.Controllers.Setting
                                         var RequestedHours = new List<string>();
                                         while (StartDateTimeConverted <= EndDateTimeConverted)
                                         {
-                                            RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm"));
+                                            RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                             // The start itself advances, and AddMonths clamps to
                                             // the month's last day, so the clamp carries forward.
                                             // Example: 31 Jan gives 28 Feb, then 28 Mar. Only year
@@ -399,7 +397,7 @@ namespace PharmaApi.Controllers.Setting
                                                     var Newvalue = value;
                                                     var AnalyticalReportGraphDataValueForDeviceCustomParameters = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                                     {
-                                                        x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                        x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                         y = Newvalue == null ? null : Newvalue
                                                     };
                                                     AnalyticalReportGraphDataValueForDeviceCustomParametersList.Add(AnalyticalReportGraphDataValueForDeviceCustomParameters);
@@ -436,7 +434,7 @@ namespace PharmaApi.Controllers.Setting
                                         var RequestedHours = new List<string>();
                                         while (StartDateTimeConverted <= EndDateTimeConverted)
                                         {
-                                            RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm"));
+                                            RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                             StartDateTimeConverted = StartDateTimeConverted.AddYears(1);
                                         }
                                         Count = RequestedHours.Count();
@@ -464,7 +462,7 @@ namespace PharmaApi.Controllers.Setting
                                                     var Newvalue = value;
                                                     var AnalyticalReportGraphDataValueForDeviceCustomParameters = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                                     {
-                                                        x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
+                                                        x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
                                                         y = Newvalue == null ? null : Newvalue
                                                     };
                                                     AnalyticalReportGraphDataValueForDeviceCustomParametersList.Add(AnalyticalReportGraphDataValueForDeviceCustomParameters);
