@@ -126,7 +126,7 @@ namespace PharmaApi.Controllers.Dashboard
                                 else if (objectrate == null && objectconversionRule != null)
                                 {
                                     // Use rule for conversion
-                                    var modifiedRule = objectconversionRule.Replace("@Value", objectValue.ToString());
+                                    var modifiedRule = objectconversionRule.Replace("@Value", objectValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                                     // DataTable.Compute evaluates the expression text after every
                                     // "@Value" has been replaced by the reading. For example,

@@ -122,12 +122,12 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (UomConversion == null && UomExpression != null)
                                                     {
-                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum.ToString());
-                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg.ToString());
-                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin.ToString());
-                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax.ToString());
-                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance.ToString());
-                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation.ToString());
+                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable dataTable = new DataTable();
                                                         double Sum = Convert.ToDouble(dataTable.Compute(UpdatedSum, string.Empty));
                                                         double Avg = Convert.ToDouble(dataTable.Compute(UpdatedAvg, string.Empty));
@@ -233,12 +233,12 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (UomConversion == null && UomExpression != null)
                                                     {
-                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum.ToString());
-                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg.ToString());
-                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin.ToString());
-                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax.ToString());
-                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance.ToString());
-                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation.ToString());
+                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable dataTable = new DataTable();
                                                         double Sum = Convert.ToDouble(dataTable.Compute(UpdatedSum, string.Empty));
                                                         double Avg = Convert.ToDouble(dataTable.Compute(UpdatedAvg, string.Empty));
@@ -343,12 +343,12 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (UomConversion == null && UomExpression != null)
                                                     {
-                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum.ToString());
-                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg.ToString());
-                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin.ToString());
-                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax.ToString());
-                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance.ToString());
-                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation.ToString());
+                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable dataTable = new DataTable();
                                                         double Sum = Convert.ToDouble(dataTable.Compute(UpdatedSum, string.Empty));
                                                         double Avg = Convert.ToDouble(dataTable.Compute(UpdatedAvg, string.Empty));
@@ -452,12 +452,12 @@ namespace PharmaApi.Controllers.Setting
                                                     }
                                                     else if (UomConversion == null && UomExpression != null)
                                                     {
-                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum.ToString());
-                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg.ToString());
-                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin.ToString());
-                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax.ToString());
-                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance.ToString());
-                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation.ToString());
+                                                        string UpdatedSum = UomExpression.Replace("@Value", UpdateSum?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedAvg = UomExpression.Replace("@Value", UpdateAvg?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMin = UomExpression.Replace("@Value", UpdateMin?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedMax = UomExpression.Replace("@Value", UpdateMax?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedVariance = UomExpression.Replace("@Value", UpdateVariance?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                                        string UpdatedStandardDeviation = UomExpression.Replace("@Value", UpdateStandardDeviation?.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                                         DataTable dataTable = new DataTable();
                                                         double Sum = Convert.ToDouble(dataTable.Compute(UpdatedSum, string.Empty));
                                                         double Avg = Convert.ToDouble(dataTable.Compute(UpdatedAvg, string.Empty));
