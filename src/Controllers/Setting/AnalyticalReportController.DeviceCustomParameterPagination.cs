@@ -41,7 +41,7 @@ namespace PharmaApi.Controllers.Setting
                 // ReadJwtToken only parses the token and does not validate its signature or
                 // lifetime; a missing or malformed header leaves token empty and the parse throws
                 // into the catch below.
-                var jsonToken = handler.ReadJwtToken(token) as System.IdentityModel.Tokens.Jwt.JwtSecurityToken;
+                var jsonToken = handler.ReadJwtToken(token);
                 // The user id is taken from the "sub" claim; if it is absent, userid is null and
                 // is passed on as null.
                 string userid = jsonToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;

@@ -375,7 +375,7 @@ namespace PharmaApi.Controllers.Setting
         {
             count = start <= end ? (int)((end - start).Ticks / step.Ticks + 1) : 0;
             long first = Math.Max(skip.HasValue ? skip.Value : 0, 0);
-            long last = Math.Min((long)count, first + (take.HasValue ? take.Value : 10));
+            long last = Math.Min(count, first + (take.HasValue ? take.Value : 10));
             List<string> dates = new List<string>();
             for (long i = first; i < last; i++)
             {

@@ -80,7 +80,7 @@ namespace PharmaApi.Controllers.Setting
                         DateTime StartDate = DateTimeOffset.FromUnixTimeMilliseconds((long)StartDateTime).DateTime;
                         DateTime EndDate = DateTimeOffset.FromUnixTimeMilliseconds((long)EndDateTime).DateTime;
                         int? Count = 0;
-                        AnalyticalReport AnalyticalReport = context.AnalyticalReports.Where(x => x.Id == (long)AnalyticalReportId).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.Devices).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.AnalyticalReportDeviceParameters).ThenInclude(x => x.DeviceParameters).ThenInclude(x => x.Uoms).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.AnalyticalReportDeviceParameters).ThenInclude(x => x.Uoms).FirstOrDefault();
+                        AnalyticalReport AnalyticalReport = context.AnalyticalReports.Where(x => x.Id == AnalyticalReportId).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.Devices).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.AnalyticalReportDeviceParameters).ThenInclude(x => x.DeviceParameters).ThenInclude(x => x.Uoms).Include(x => x.AnalyticalReportDevices).ThenInclude(x => x.AnalyticalReportDeviceParameters).ThenInclude(x => x.Uoms).FirstOrDefault();
                         if (AnalyticalReport == null)
                         {
                             var Failure = new { Sattus = "0", Message = "Invalid Credential" };
@@ -115,7 +115,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? (double?)null;
+                                        double? ConvertedValue = Value ?? null;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -194,7 +194,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? (double?)null;
+                                        double? ConvertedValue = Value ?? null;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -278,7 +278,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? (double?)null;
+                                        double? ConvertedValue = Value ?? null;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -361,7 +361,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? (double?)null;
+                                        double? ConvertedValue = Value ?? null;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)

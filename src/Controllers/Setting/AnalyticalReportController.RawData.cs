@@ -117,7 +117,7 @@ namespace PharmaApi.Controllers.Setting
 
                                         var item = new RawData
                                         {
-                                            DateTime = MqttReceive.DateTime == null ? (long?)null : ((DateTimeOffset)MqttReceive.DateTime).ToUnixTimeMilliseconds(),
+                                            DateTime = MqttReceive.DateTime == null ? null : ((DateTimeOffset)MqttReceive.DateTime).ToUnixTimeMilliseconds(),
                                             DeviceId = Device.Id,
                                             DeviceName = Device.Name,
                                             DeviceParameterId = DeviceParameter.Id,

@@ -102,7 +102,7 @@ namespace PharmaApi.Controllers.Setting
                             // UTC, so the filter matches every model trained on 2023-11-14,
                             // whatever the time of day.
                             DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                            time = time.AddMilliseconds((double)(long)lastTrainedTime);
+                            time = time.AddMilliseconds((long)lastTrainedTime);
                             DateTime lastTrainedTimeDate = time.Date;
                             // Rows with no LastTrainedTime are never matched here, because this
                             // clause only keeps rows whose stored date equals the requested day.
@@ -128,7 +128,7 @@ namespace PharmaApi.Controllers.Setting
                         int count = datas.Count();
                         // Paging defaults to skip 0 and take 10. For example, skip=20 and take=10
                         // returns rows 21 to 30 of the sorted result.
-                        datas = datas.Skip((int)(skip ?? 0)).Take((int)(take ?? 10));
+                        datas = datas.Skip(skip ?? 0).Take(take ?? 10);
                         
                         var resdatas = datas.Select(x => new
                         {

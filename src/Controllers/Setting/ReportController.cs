@@ -372,7 +372,7 @@ namespace PharmaApi.Controllers.Setting
                         // lives on the template parameter, not on the report device parameter.
                         var newId = from re in context.ReportDeviceParameters
                         join x1 in context.DeviceParameters on re.DeviceParameterId equals x1.Id
-                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(((string)name).ToLower())
+                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(name.ToLower())
                         select re.Id;
                         var totalRecordNew = newId.Count();
                         ReportDeviceParameterSearchFilter = new ReportDeviceParameterSearchFilter
@@ -615,7 +615,7 @@ namespace PharmaApi.Controllers.Setting
                         // there. The matching ids come back in ascending device name order.
                         var newId = from re in context.ReportDevices
                         join x1 in context.Devices on re.DeviceId equals x1.Id
-                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(((string)name).ToLower())
+                        where query.Contains(re.Id) && x1.Name.ToLower().Contains(name.ToLower())
                         orderby x1.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
@@ -735,7 +735,7 @@ namespace PharmaApi.Controllers.Setting
                         // Name matching compares the lowercased report name with the text
                         // lowercased too, so case does not matter.
                         var newId = from re in context.Reports
-                        where query.Contains(re.Id) && re.Name.ToLower().Contains(((string)name).ToLower())
+                        where query.Contains(re.Id) && re.Name.ToLower().Contains(name.ToLower())
                         orderby re.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
@@ -752,11 +752,10 @@ namespace PharmaApi.Controllers.Setting
                     }
 
 
-                    // Reports are ordered by Name when read. The cast on re.Id allows the Contains
-                    // check against the list of long ids.
+                    // Reports are ordered by Name when read.
                     var ReportList =
                     from re in context.Reports
-                    where ReportSearchFilter.Ids.Contains((long)re.Id!)
+                    where ReportSearchFilter.Ids.Contains(re.Id)
                     orderby re.Name ascending
                     select new
                     {
@@ -845,7 +844,7 @@ namespace PharmaApi.Controllers.Setting
                     else
                     {
                         var newId = from re in context.Reports
-                        where query.Contains(re.Id) && re.Name.ToLower().Contains(((string)name).ToLower())
+                        where query.Contains(re.Id) && re.Name.ToLower().Contains(name.ToLower())
                         orderby re.Name ascending
                         select re.Id;
                         var totalRecordNew = newId.Count();
@@ -865,7 +864,7 @@ namespace PharmaApi.Controllers.Setting
 
                     var ReportList =
                     from re in context.Reports
-                    where ReportSearchFilter.Ids.Contains((long)re.Id!)
+                    where ReportSearchFilter.Ids.Contains(re.Id)
                     select new
                     {
                         Id = re.Id,
