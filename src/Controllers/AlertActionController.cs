@@ -182,12 +182,10 @@ namespace PharmaApi.Controllers
                             // filtered set. Skip and Take run after the switch above, so page
                             // boundaries follow the chosen sort order.
                             data = data.Skip(skip ?? 0).Take(take ?? 10);
-                            //sets queryable data
-                            var alertActionData = data;
                             // The projection reads the parameter Ids and names through null checks
                             // because a rule can lack either parameter. When a parameter is
                             // missing, its Id and name are returned as null instead of failing.
-                            var list = alertActionData.Select(x => new
+                            var list = data.Select(x => new
                             {
                                 x.Id,
                                 AlertId = x.Alerts.Id,

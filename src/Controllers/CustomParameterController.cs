@@ -244,9 +244,8 @@ public class CustomParameterController(
                 JwtToken = authorizationHeader.Substring("Bearer ".Length).Trim();
             }
 
-            var stream = JwtToken;
             var handler = new JwtSecurityTokenHandler();
-            var jsonToken = handler.ReadJwtToken(stream);
+            var jsonToken = handler.ReadJwtToken(JwtToken);
 
             // The "sub" claim identifies the user for the role lookups. If the claim is missing,
             // null is passed to both lookup calls.
@@ -428,9 +427,8 @@ public class CustomParameterController(
                         JwtToken = authorizationHeader.Substring("Bearer ".Length).Trim();
                     }
 
-                    var stream = JwtToken;
                     var handler = new JwtSecurityTokenHandler();
-                    var jsonToken = handler.ReadJwtToken(stream);
+                    var jsonToken = handler.ReadJwtToken(JwtToken);
 
                     var userClaim = jsonToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
                     var role = UserCustomRoleIdsGetService.GetRole(userClaim);
@@ -514,9 +512,8 @@ public class CustomParameterController(
                         JwtToken = authorizationHeader.Substring("Bearer ".Length).Trim();
                     }
 
-                    var stream = JwtToken;
                     var handler = new JwtSecurityTokenHandler();
-                    var jsonToken = handler.ReadJwtToken(stream);
+                    var jsonToken = handler.ReadJwtToken(JwtToken);
 
                     var userClaim = jsonToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
                     var role = UserCustomRoleIdsGetService.GetRole(userClaim);
@@ -656,9 +653,8 @@ public class CustomParameterController(
                 JwtToken = authorizationHeader.Substring("Bearer ".Length).Trim();
             }
 
-            var stream = JwtToken;
             var handler = new JwtSecurityTokenHandler();
-            var jsonToken = handler.ReadJwtToken(stream);
+            var jsonToken = handler.ReadJwtToken(JwtToken);
 
             var userClaim = jsonToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
             var role = UserCustomRoleIdsGetService.GetRole(userClaim);
@@ -787,9 +783,8 @@ public class CustomParameterController(
                 JwtToken = authorizationHeader.Substring("Bearer ".Length).Trim();
             }
 
-            var stream = JwtToken;
             var handler = new JwtSecurityTokenHandler();
-            var jsonToken = handler.ReadJwtToken(stream);
+            var jsonToken = handler.ReadJwtToken(JwtToken);
 
             var userClaim = jsonToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
             var role = UserCustomRoleIdsGetService.GetRole(userClaim);

@@ -123,9 +123,8 @@ namespace PharmaApi.Controllers
                         // Paging defaults to the first 10 rows when skip or take is not given.
                         query = query.Skip(skip ?? 0).Take(take ?? 10);
 
-                        var pagedData = query;
                         // Only Id, Name and Symbol are sent back for each row.
-                        var UomList = pagedData.Select(x => new { x.Id, x.Name, x.Symbol }).ToList();
+                        var UomList = query.Select(x => new { x.Id, x.Name, x.Symbol }).ToList();
                         // An empty page, including one where skip is past the last match, returns
                         // 200 with status "0" and "No Data Found". It does not return a total.
                         if (UomList.Any())

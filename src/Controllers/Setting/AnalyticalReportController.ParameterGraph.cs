@@ -154,8 +154,6 @@ namespace PharmaApi.Controllers.Setting
                             List<string>? GeneratedTimestamps = GetPagedTimestamps(StartDate, EndDate, TimeSpan.TicksPerHour, skip ?? 0, take ?? 10, out int TotalTimestamps);
                             Count = TotalTimestamps;
 
-                            IEnumerable<string>? Requesteds = GeneratedTimestamps;
-
                             foreach (var Device in AnalyticalReport.AnalyticalReportDevices)
                             {
                                 List<AnalyticalReportGraphDataForDeviceParameters> AnalyticalReportGraphDataForDeviceParametersList = new List<AnalyticalReportGraphDataForDeviceParameters>();
@@ -187,7 +185,7 @@ namespace PharmaApi.Controllers.Setting
                                     }
                                     // The same page of timestamps is used for every parameter of
                                     // every device, so all series share identical x values.
-                                    foreach (var Requested in Requesteds)
+                                    foreach (var Requested in GeneratedTimestamps)
                                     {
                                         // The label is parsed back with the exact format it was
                                         // written in. Only the calendar fields below are used to
@@ -304,8 +302,6 @@ namespace PharmaApi.Controllers.Setting
                             List<string>? GeneratedTimestamps = GetPagedTimestamps(StartDate, EndDate, TimeSpan.TicksPerDay, skip ?? 0, take ?? 10, out int TotalTimestamps);
                             Count = TotalTimestamps;
 
-                            IEnumerable<string>? Requesteds = GeneratedTimestamps;
-
                             foreach (var Device in AnalyticalReport.AnalyticalReportDevices)
                             {
                                 List<AnalyticalReportGraphDataForDeviceParameters> AnalyticalReportGraphDataForDeviceParametersList = new List<AnalyticalReportGraphDataForDeviceParameters>();
@@ -334,7 +330,7 @@ namespace PharmaApi.Controllers.Setting
                                                         .Where(x => x.Id == DeviceParameter.Uoms.Id)
                                                         .FirstOrDefault();
                                     }
-                                    foreach (var Requested in Requesteds)
+                                    foreach (var Requested in GeneratedTimestamps)
                                     {
                                         DateTime ParsedDateTime = DateTime.ParseExact(Requested, "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
 

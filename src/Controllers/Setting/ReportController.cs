@@ -281,8 +281,7 @@ namespace PharmaApi.Controllers.Setting
 
                     // Both counts report the size of the whole id collection, not the number
                     // matching the name.
-                    long records = totalRecord;
-                    var Records = new { FilteredRecordsCount = records, TotalRecordsCount = totalRecord, UomData = UomIdsList.ToList() };
+                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord, UomData = UomIdsList.ToList() };
                     // The response carries the units twice: UomData holds the rows reloaded by id,
                     // and responses holds the list built in the branch above.
                     var rData = new { status = "1", response=Records, responses=UomList };
@@ -631,8 +630,6 @@ namespace PharmaApi.Controllers.Setting
                     }
 
 
-                    long records = totalRecord;
-
                     var ReportDevicesList =
                     from re in context.ReportDevices
                     where ReportDeviceSearchFilter.Ids.Contains(re.Id)
@@ -646,7 +643,7 @@ namespace PharmaApi.Controllers.Setting
                     // Only Take is applied at this point, because the id list already holds the
                     // selected page. The report name and user name appear once, beside the
                     // records.
-                    var Records = new { FilteredRecordsCount = records, TotalRecordsCount = totalRecord, Name = Report.Name, AppUserName = applicationUser.UserName, Records = ReportDevicesList.Take(take ?? totalRecord).ToList() };
+                    var Records = new { FilteredRecordsCount = totalRecord, TotalRecordsCount = totalRecord, Name = Report.Name, AppUserName = applicationUser.UserName, Records = ReportDevicesList.Take(take ?? totalRecord).ToList() };
                     var rData = new { status = "1", response=Records };
                     return Ok(rData);
                 }
