@@ -31,7 +31,7 @@ namespace PharmaApi.Controllers
 
         [HttpGet("BrokerList")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> UomList([FromQuery] string? globalSearch, [FromQuery] string? name, [FromQuery] string? address, [FromQuery] string? port,[FromQuery] string? userName, [FromQuery] int? skip, [FromQuery] int? take, [FromQuery] string? sortBy, [FromQuery] bool? sortDesc = null)
+        public async Task<IActionResult> BrokerList([FromQuery] string? globalSearch, [FromQuery] string? name, [FromQuery] string? address, [FromQuery] string? port,[FromQuery] string? userName, [FromQuery] int? skip, [FromQuery] int? take, [FromQuery] string? sortBy, [FromQuery] bool? sortDesc = null)
         {
             try
             {

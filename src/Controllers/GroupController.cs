@@ -52,7 +52,7 @@ namespace PharmaApi.Controllers
         [Authorize(Policy = "ApiUser")]
 
 
-        public async Task<IActionResult> GetParameterUom([FromQuery] long? id, [FromQuery] string name, [FromQuery] int? skip, [FromQuery] int? take)
+        public async Task<IActionResult> GetDevices([FromQuery] long? id, [FromQuery] string name, [FromQuery] int? skip, [FromQuery] int? take)
         {
             try
             {

@@ -839,7 +839,7 @@ namespace PharmaApi.Controllers.Dashboard
 
         [HttpGet("ProcessDashboardCreatePermissionCheck")]
         [Authorize(Policy = "ApiUser")]
-        public async Task<IActionResult> RealDashboardCreatePermissionCheck()
+        public async Task<IActionResult> ProcessDashboardCreatePermissionCheck()
         {
             try
             {

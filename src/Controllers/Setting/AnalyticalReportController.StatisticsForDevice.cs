@@ -15,7 +15,7 @@ namespace PharmaApi.Controllers.Setting
     {
         [Authorize(Policy = "ApiUser")]
         [HttpPost, Route("StatisticsForDevice")]
-        public async Task<IActionResult> AdvancedFilters(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] LiveStatisticsForDeviceCustomParameters LiveStatisticsForDeviceCustomParameters, int? skip, int? take)
+        public async Task<IActionResult> StatisticsForDevice(long? StartDateTime, long? EndDateTime, string? GroupBy, [FromBody] LiveStatisticsForDeviceCustomParameters LiveStatisticsForDeviceCustomParameters, int? skip, int? take)
         {
             try
             {

@@ -15,7 +15,7 @@ namespace PharmaApi.Controllers.Setting
        
         // GET: api/<ReportController>/uoms/5
         [HttpGet("uoms/{DeviceParamterId}")]
-        public async Task<IActionResult> GetReports(long DeviceParamterId, string? name, int? skip, int? take)
+        public async Task<IActionResult> GetDeviceParameterUoms(long DeviceParamterId, string? name, int? skip, int? take)
         {
             try
             {
