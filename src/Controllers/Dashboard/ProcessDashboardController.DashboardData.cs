@@ -153,7 +153,7 @@ namespace PharmaApi.Controllers.Dashboard
                                 UomId = item?.Uoms?.Id,
                                 UomName = item?.Uoms?.Name,
                                 UomSymbol = item?.Uoms?.Symbol,
-                                Value = objectValue != null ? objectValue : null,
+                                Value = objectValue,
                             };
 
                             // One entry is added per linked parameter, even when no reading
@@ -177,7 +177,7 @@ namespace PharmaApi.Controllers.Dashboard
                                 UomId = item?.DeviceCustomParameters?.Uoms?.Id,
                                 UomName = item?.DeviceCustomParameters?.Uoms?.Name,
                                 UomSymbol = item?.DeviceCustomParameters?.Uoms?.Symbol,
-                                Value = objectValue != null ? objectValue : null,
+                                Value = objectValue,
                             };
 
                             PDDeviceCustomParameterList.Add(pDDeviceCustomParameter);

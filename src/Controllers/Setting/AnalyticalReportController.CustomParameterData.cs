@@ -179,7 +179,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                             DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
                                             DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
-                                            Value = Value == null ? null : Value,
+                                            Value = Value,
 
                                         };
 
@@ -254,7 +254,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                             DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
                                             DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
-                                            Value = Value == null ? null : Value,
+                                            Value = Value,
 
                                         };
 
@@ -332,7 +332,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                             DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
                                             DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
-                                            Value = Value == null ? null : Value,
+                                            Value = Value,
 
                                         };
 
@@ -407,7 +407,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceCustomParameterUomId = DeviceCustomParameter.DeviceCustomParameters.Uoms.Id,
                                             DeviceCustomParameterUomName = DeviceCustomParameter.DeviceCustomParameters.Uoms.Name,
                                             DeviceCustomParameterUomSymbol = DeviceCustomParameter.DeviceCustomParameters.Uoms.Symbol,
-                                            Value = Value == null ? null : Value,
+                                            Value = Value,
 
                                         };
 

@@ -124,7 +124,7 @@ namespace PharmaApi.Controllers.Setting
                                                 DeviceCustomParameterUomId = CurrentDeviceCutsomParameter.Uoms.Id,
                                                 DeviceCustomParameterUomName = CurrentDeviceCutsomParameter.Uoms.Name,
                                                 DeviceCustomParameterUomSymbol = CurrentDeviceCutsomParameter.Uoms.Symbol,
-                                                Value = Value == null ? null : Value
+                                                Value = Value
                                             };
                                             var AnalyticalReportDeviceCustomParameters = new AnalyticalReportDeviceCustomParameters
                                             {
@@ -179,7 +179,7 @@ namespace PharmaApi.Controllers.Setting
                                                 DeviceCustomParameterUomId = CurrentDeviceCutsomParameter.Uoms.Id,
                                                 DeviceCustomParameterUomName = CurrentDeviceCutsomParameter.Uoms.Name,
                                                 DeviceCustomParameterUomSymbol = CurrentDeviceCutsomParameter.Uoms.Symbol,
-                                                Value = Value == null ? null : Value
+                                                Value = Value
                                             };
                                             var AnalyticalReportDeviceCustomParameters = new AnalyticalReportDeviceCustomParameters
                                             {
@@ -238,7 +238,7 @@ namespace PharmaApi.Controllers.Setting
                                                 DeviceCustomParameterUomId = CurrentDeviceCutsomParameter.Uoms.Id,
                                                 DeviceCustomParameterUomName = CurrentDeviceCutsomParameter.Uoms.Name,
                                                 DeviceCustomParameterUomSymbol = CurrentDeviceCutsomParameter.Uoms.Symbol,
-                                                Value = Value == null ? null : Value
+                                                Value = Value
                                             };
                                             var AnalyticalReportDeviceCustomParameters = new AnalyticalReportDeviceCustomParameters
                                             {
@@ -296,7 +296,7 @@ namespace PharmaApi.Controllers.Setting
                                                 DeviceCustomParameterUomId = CurrentDeviceCutsomParameter.Uoms.Id,
                                                 DeviceCustomParameterUomName = CurrentDeviceCutsomParameter.Uoms.Name,
                                                 DeviceCustomParameterUomSymbol = CurrentDeviceCutsomParameter.Uoms.Symbol,
-                                                Value = Value == null ? null : Value
+                                                Value = Value
                                             };
                                             var AnalyticalReportDeviceCustomParameters = new AnalyticalReportDeviceCustomParameters
                                             {

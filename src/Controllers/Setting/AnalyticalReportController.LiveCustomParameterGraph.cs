@@ -144,7 +144,7 @@ namespace PharmaApi.Controllers.Setting
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
                                                 x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
-                                                y = CustomParameterValue ?? null
+                                                y = CustomParameterValue
                                             };
 
                                         AnalyticalReportGraphDataValueForDeviceCustomParametersList
@@ -220,7 +220,7 @@ namespace PharmaApi.Controllers.Setting
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
                                                 x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
-                                                y = CustomParameterValue ?? null
+                                                y = CustomParameterValue
                                             };
 
                                         AnalyticalReportGraphDataValueForDeviceCustomParametersList
@@ -300,7 +300,7 @@ namespace PharmaApi.Controllers.Setting
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
                                                 x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
-                                                y = CustomParameterValue ?? null
+                                                y = CustomParameterValue
                                             };
 
                                         AnalyticalReportGraphDataValueForDeviceCustomParametersList
@@ -378,7 +378,7 @@ namespace PharmaApi.Controllers.Setting
                                             = new AnalyticalReportGraphDataValueForDeviceCustomParameters
                                             {
                                                 x = new DateTimeOffset(ParsedDateTime, TimeSpan.Zero).ToUnixTimeMilliseconds(),
-                                                y = CustomParameterValue ?? null
+                                                y = CustomParameterValue
                                             };
 
                                         AnalyticalReportGraphDataValueForDeviceCustomParametersList

@@ -115,7 +115,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? null;
+                                        double? ConvertedValue = Value;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -140,7 +140,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceParameterUomId = ToUom.Id,
                                             DeviceParameterUomName = ToUom.Name,
                                             DeviceParameterUomSymbol = ToUom.Symbol,
-                                            Value = ConvertedValue ?? null,
+                                            Value = ConvertedValue,
 
                                         };
                                         var AnalyticalReportDeviceParameters = new AnalyticalReportDeviceParameters()
@@ -194,7 +194,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? null;
+                                        double? ConvertedValue = Value;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -219,7 +219,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceParameterUomId = ToUom.Id,
                                             DeviceParameterUomName = ToUom.Name,
                                             DeviceParameterUomSymbol = ToUom.Symbol,
-                                            Value = ConvertedValue ?? null,
+                                            Value = ConvertedValue,
 
                                         };
                                         var AnalyticalReportDeviceParameters = new AnalyticalReportDeviceParameters()
@@ -278,7 +278,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? null;
+                                        double? ConvertedValue = Value;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -303,7 +303,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceParameterUomId = ToUom.Id,
                                             DeviceParameterUomName = ToUom.Name,
                                             DeviceParameterUomSymbol = ToUom.Symbol,
-                                            Value = ConvertedValue ?? null,
+                                            Value = ConvertedValue,
 
                                         };
                                         var AnalyticalReportDeviceParameters = new AnalyticalReportDeviceParameters()
@@ -361,7 +361,7 @@ namespace PharmaApi.Controllers.Setting
                                         {
                                             ToUom = context.Uoms.Where(x => x.Id == DeviceParameter.Uoms.Id).FirstOrDefault();
                                         }
-                                        double? ConvertedValue = Value ?? null;
+                                        double? ConvertedValue = Value;
                                         if (FromUom != null && ToUom != null)
                                         {
                                             if (FromUom?.Id != ToUom?.Id)
@@ -386,7 +386,7 @@ namespace PharmaApi.Controllers.Setting
                                             DeviceParameterUomId = ToUom.Id,
                                             DeviceParameterUomName = ToUom.Name,
                                             DeviceParameterUomSymbol = ToUom.Symbol,
-                                            Value = ConvertedValue ?? null,
+                                            Value = ConvertedValue,
 
                                         };
                                         var AnalyticalReportDeviceParameters = new AnalyticalReportDeviceParameters()

@@ -211,7 +211,7 @@ namespace PharmaApi.Controllers.Setting
 
                                         // ConvertedValue starts as the stored average in the
                                         // device parameter's own unit.
-                                        double? ConvertedValue = ParamterValue ?? null;
+                                        double? ConvertedValue = ParamterValue;
 
                                         // Conversion is attempted only when both units exist and
                                         // their Ids differ. Otherwise the stored value is returned
@@ -261,7 +261,7 @@ namespace PharmaApi.Controllers.Setting
                                         AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameter = new AnalyticalReportGraphDataValueForDeviceParameters
                                         {
                                             x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
-                                            y = ConvertedValue ?? null
+                                            y = ConvertedValue
                                         };
 
                                         AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameter);
@@ -348,7 +348,7 @@ namespace PharmaApi.Controllers.Setting
                                                 .Project(x => x.Avg)
                                                 .FirstOrDefaultAsync();
 
-                                        double? ConvertedValue = ParamterValue ?? null;
+                                        double? ConvertedValue = ParamterValue;
 
 
                                         // Same conversion rule as hourly: both units must exist
@@ -388,7 +388,7 @@ namespace PharmaApi.Controllers.Setting
                                         AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameter = new AnalyticalReportGraphDataValueForDeviceParameters
                                         {
                                             x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
-                                            y = ConvertedValue ?? null
+                                            y = ConvertedValue
                                         };
 
                                         AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameter);
@@ -481,7 +481,7 @@ namespace PharmaApi.Controllers.Setting
                                                 .Project(x => x.Avg)
                                                 .FirstOrDefaultAsync();
 
-                                        double? ConvertedValue = ParamterValue ?? null;
+                                        double? ConvertedValue = ParamterValue;
                                         // Same conversion rule: both units must exist and differ.
                                         if (FromUom is not null && ToUom is not null && FromUom?.Id != ToUom?.Id)
                                         {
@@ -518,7 +518,7 @@ namespace PharmaApi.Controllers.Setting
                                         AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameter = new AnalyticalReportGraphDataValueForDeviceParameters
                                         {
                                             x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
-                                            y = ConvertedValue ?? null
+                                            y = ConvertedValue
                                         };
 
                                         AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameter);
@@ -605,7 +605,7 @@ namespace PharmaApi.Controllers.Setting
                                                 .Project(x => x.Avg)
                                                 .FirstOrDefaultAsync();
 
-                                        double? ConvertedValue = ParamterValue ?? null;
+                                        double? ConvertedValue = ParamterValue;
 
                                         // Same conversion rule: both units must exist and differ.
                                         if (FromUom is not null && ToUom is not null && FromUom?.Id != ToUom?.Id)
@@ -643,7 +643,7 @@ namespace PharmaApi.Controllers.Setting
                                         AnalyticalReportGraphDataValueForDeviceParameters AnalyticalReportGraphDataValueForDeviceParameter = new AnalyticalReportGraphDataValueForDeviceParameters
                                         {
                                             x = new DateTimeOffset(ParsedDateTime).ToUnixTimeMilliseconds(),
-                                            y = ConvertedValue ?? null
+                                            y = ConvertedValue
                                         };
 
                                         AnalyticalReportGraphDataValueForDeviceParametersList.Add(AnalyticalReportGraphDataValueForDeviceParameter);
