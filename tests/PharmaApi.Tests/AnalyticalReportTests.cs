@@ -96,6 +96,8 @@ public class AnalyticalReportTests
         var r = await CreateReport(data);
         Assert.Equal("Uom Is Required", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, DeviceParameterId = await data.AddDeviceParameter() }))["message"]);
         Assert.Equal("Analytical Report Device Parameter Created", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceParameterCreateUpdate", new { AnalyticalReportDeviceId = r.ReportDeviceId, DeviceParameterId = digital }))["message"]);
+        // Lists page and sort: newest link first, so the second page of one holds the report's own.
+        Assert.Equal(r.ReportParameterId, (long)(await api.Get($"AnalyticalReport/AnalyticalReportDeviceParameterList?AnalyticalReportDeviceId={r.ReportDeviceId}&skip=1&take=1"))["list"].Single()["id"]);
 
         var body = new { ApplicationUserId = api.AdminId, Name = ApiFixture.Unique("Analytical"), GraphType = "Line" };
         var (_, monitoring) = await api.CreateUser("Monitoring System", 71);
@@ -106,6 +108,7 @@ public class AnalyticalReportTests
         Assert.Equal(r.Id, (long)(await api.Get($"AnalyticalReport/AnalyticalReportView/{r.Id}", viewer))["AnalyticalReport"]["Id"]);
         var (_, author) = await api.CreateUser("Digital Monitoring And Analytics", 71, 75);
         Assert.Equal("Analytical Report Created", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", body, author))["message"]);
+        Assert.Single((await api.Get($"AnalyticalReport/UserAnalyticalReportList/{api.AdminId}?take=1"))["list"]);
         Assert.Equal("Analytical Report Device Created", (string)(await api.Post("AnalyticalReport/AnalyticalReportDeviceCreateUpdate", new { AnalyticalReportId = r.Id, DeviceId = (await TestData.Create(api)).DeviceId }, author))["message"]);
         Assert.Equal("You Don't Have Permission", (string)(await api.Post("AnalyticalReport/AnalyticalReportCreateUpdate", new { r.Id, body.ApplicationUserId, body.Name, body.GraphType }, author))["message"]);
     }
@@ -126,7 +129,8 @@ public class AnalyticalReportTests
     /// <summary>The last three periods up to the current hour.</summary>
     private static string Window(string groupBy, int take = 10)
     {
-        var start = groupBy switch { "Hourly" => Hour.AddHours(-2), "Daily" => Hour.AddDays(-2), "Monthly" => Hour.AddMonths(-2), _ => Hour.AddYears(-2) };
+        // A month or year counts whole, though the window ends earlier in it than it starts in the first.
+        var start = groupBy switch { "Hourly" => Hour.AddHours(-2), "Daily" => Hour.AddDays(-2), "Monthly" => Hour.AddMonths(-2).AddMinutes(30), _ => Hour.AddYears(-2).AddMinutes(30) };
         return $"StartDateTime={Ms(start)}&EndDateTime={Ms(Hour)}&GroupBy={groupBy}&take={take}";
     }
 
@@ -150,7 +154,7 @@ public class AnalyticalReportTests
             Assert.Equal("g", (string)graph["DeviceParameterUomSymbol"]);
             var points = graph["AnalyticalReportGraphDataValueForDeviceParameters"];
             Assert.Equal(3, points.Count());
-            Assert.Equal(Ms(Hour), (long)points.Last()["x"]);
+            Assert.Equal(Ms(Hour) / 3600000, (long)points.Last()["x"] / 3600000);
             // Stored averages are in kg; the report shows grams.
             var kg = (await api.Get($"AnalyticalReport/ReadStatistics?AnalyticalReportId={r.Id}&{Window(groupBy)}"))["StatisticsForParameters"].Select(x => (double)x["Average"] * 1000);
             Assert.Equal(kg, Ys(points), new Close());

@@ -21,6 +21,7 @@ public class SignInAndUserTests
         var login = await Login(ApiFixture.AdminEmail, ApiFixture.AdminPassword, new[] { "x", "y", "z", "w" });
         Assert.Equal("Login Successfull", (string)login["Msg"]);
         Assert.Equal("", (string)login["user"]["Password"]);
+        Assert.InRange(new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken((string)login["accessToken"]).ValidTo, DateTime.UtcNow, DateTime.UtcNow.AddDays(1));
         Assert.Equal("Password is Incorrect", (string)(await Login(ApiFixture.AdminEmail, "Wrong@123", ApiFixture.Keys))["Msg"]);
         Assert.Equal("Email Is Required", (string)(await Login("", "Wrong@123", ApiFixture.Keys))["Msg"]);
 

@@ -296,7 +296,7 @@ namespace PharmaApi.Controllers.Setting
                         else if (GroupBy == "Monthly")
                         {
                             var dateList = new List<string>();
-                            while (startDate <= endDate)
+                            while (StartDateTime <= EndDateTime && startDate.Year * 12 + startDate.Month <= endDate.Year * 12 + endDate.Month)
                             {
                                 dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 startDate = startDate.AddMonths(1);
@@ -373,7 +373,7 @@ namespace PharmaApi.Controllers.Setting
                         {
 
                             var dateList = new List<string>();
-                            while (startDate <= endDate)
+                            while (StartDateTime <= EndDateTime && startDate.Year <= endDate.Year)
                             {
                                 dateList.Add(startDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 startDate = startDate.AddYears(1);

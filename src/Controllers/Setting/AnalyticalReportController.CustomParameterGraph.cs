@@ -355,7 +355,7 @@ namespace PharmaApi.Controllers.Setting
                                         // paged, because their lengths vary and the count cannot
                                         // be computed by division.
                                         var RequestedHours = new List<string>();
-                                        while (StartDateTimeConverted <= EndDateTimeConverted)
+                                        while (StartDateTime <= EndDateTime && StartDateTimeConverted.Year * 12 + StartDateTimeConverted.Month <= EndDateTimeConverted.Year * 12 + EndDateTimeConverted.Month)
                                         {
                                             RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                             // The start itself advances, and AddMonths clamps to
@@ -432,7 +432,7 @@ namespace PharmaApi.Controllers.Setting
                                         // one year at a time. A start of 29 Feb moves to 28 Feb
                                         // and stays there.
                                         var RequestedHours = new List<string>();
-                                        while (StartDateTimeConverted <= EndDateTimeConverted)
+                                        while (StartDateTime <= EndDateTime && StartDateTimeConverted.Year <= EndDateTimeConverted.Year)
                                         {
                                             RequestedHours.Add(StartDateTimeConverted.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                             StartDateTimeConverted = StartDateTimeConverted.AddYears(1);

@@ -237,7 +237,7 @@ public partial class AnalyticalReportController : ControllerBase
                                 if (GroupBy == "Monthly")
                                 {
                                     var Timestamp = new List<string>();
-                                    while (StartTime <= EndTime)
+                                    while (StartDateTime <= EndDateTime && StartTime.Year * 12 + StartTime.Month <= EndTime.Year * 12 + EndTime.Month)
                                     {
                                         Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddMonths(1);
@@ -290,7 +290,7 @@ public partial class AnalyticalReportController : ControllerBase
                                 if (GroupBy == "Yearly")
                                 {
                                     var Timestamp = new List<string>();
-                                    while (StartTime <= EndTime)
+                                    while (StartDateTime <= EndDateTime && StartTime.Year <= EndTime.Year)
                                     {
                                         Timestamp.Add(StartTime.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartTime = StartTime.AddYears(1);

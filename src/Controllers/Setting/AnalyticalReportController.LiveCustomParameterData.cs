@@ -211,7 +211,7 @@ namespace PharmaApi.Controllers.Setting
                             else if (GroupBy == "Monthly")
                             {
                                 List<string> formattedDates = new List<string>();
-                                for (; RequestedDateTimeStart <= RequestedDateTimeEnd; RequestedDateTimeStart = RequestedDateTimeStart.AddMonths(1))
+                                for (; StartDateTime <= EndDateTime && RequestedDateTimeStart.Year * 12 + RequestedDateTimeStart.Month <= RequestedDateTimeEnd.Year * 12 + RequestedDateTimeEnd.Month; RequestedDateTimeStart = RequestedDateTimeStart.AddMonths(1))
                                 {
                                     formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 }
@@ -270,7 +270,7 @@ namespace PharmaApi.Controllers.Setting
                             else if (GroupBy == "Yearly")
                             {
                                 List<string> formattedDates = new List<string>();
-                                for (; RequestedDateTimeStart <= RequestedDateTimeEnd; RequestedDateTimeStart = RequestedDateTimeStart.AddYears(1))
+                                for (; StartDateTime <= EndDateTime && RequestedDateTimeStart.Year <= RequestedDateTimeEnd.Year; RequestedDateTimeStart = RequestedDateTimeStart.AddYears(1))
                                 {
                                     formattedDates.Add(RequestedDateTimeStart.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 }

@@ -263,7 +263,7 @@ namespace PharmaApi.Controllers.Setting
                         else if (GroupBy == "Monthly")
                         {
                             List<string> allHoursList = new List<string>();
-                            while (StartDateTimeConvert <= EndDateTimeConvert)
+                            while (StartDateTime <= EndDateTime && StartDateTimeConvert.Year * 12 + StartDateTimeConvert.Month <= EndDateTimeConvert.Year * 12 + EndDateTimeConvert.Month)
                             {
                                 allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 StartDateTimeConvert = StartDateTimeConvert.AddMonths(1);
@@ -343,7 +343,7 @@ namespace PharmaApi.Controllers.Setting
                         else if (GroupBy == "Yearly")
                         {
                             List<string> allHoursList = new List<string>();
-                            while (StartDateTimeConvert <= EndDateTimeConvert)
+                            while (StartDateTime <= EndDateTime && StartDateTimeConvert.Year <= EndDateTimeConvert.Year)
                             {
                                 allHoursList.Add(StartDateTimeConvert.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 StartDateTimeConvert = StartDateTimeConvert.AddYears(1);

@@ -306,7 +306,7 @@ namespace PharmaApi.Controllers.Setting
                             {
                                 //Get List of MonthPeriod
                                 var MonthPeriodList = new List<string>();
-                                for (DateTime Date = StartDate; Date <= EndDate; Date = Date.AddMonths(1))
+                                for (DateTime Date = StartDate; StartDateTime <= EndDateTime && Date.Year * 12 + Date.Month <= EndDate.Year * 12 + EndDate.Month; Date = Date.AddMonths(1))
                                 {
                                     MonthPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 }
@@ -405,7 +405,7 @@ namespace PharmaApi.Controllers.Setting
                             {
                                 //Get List of YearPeriod
                                 var YearPeriodList = new List<string>();
-                                for (DateTime Date = StartDate; Date <= EndDate; Date = Date.AddYears(1))
+                                for (DateTime Date = StartDate; StartDateTime <= EndDateTime && Date.Year <= EndDate.Year; Date = Date.AddYears(1))
                                 {
                                     YearPeriodList.Add(Date.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                 }

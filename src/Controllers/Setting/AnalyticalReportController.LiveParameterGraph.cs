@@ -458,7 +458,7 @@ namespace PharmaApi.Controllers.Setting
                                     // because only Year and Month are used in the lookup.
                                     List<string> per_day_list = new List<string>();
 
-                                    while (StartUnixTimestampMilliseconds <= EndUnixTimestampMilliseconds)
+                                    while (StartDateTime <= EndDateTime && StartUnixTimestampMilliseconds.Year * 12 + StartUnixTimestampMilliseconds.Month <= EndUnixTimestampMilliseconds.Year * 12 + EndUnixTimestampMilliseconds.Month)
                                     {
                                         per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartUnixTimestampMilliseconds = StartUnixTimestampMilliseconds.AddMonths(1);
@@ -568,7 +568,7 @@ namespace PharmaApi.Controllers.Setting
                                     // is used in the lookup below.
                                     List<string> per_day_list = new List<string>();
 
-                                    while (StartUnixTimestampMilliseconds <= EndUnixTimestampMilliseconds)
+                                    while (StartDateTime <= EndDateTime && StartUnixTimestampMilliseconds.Year <= EndUnixTimestampMilliseconds.Year)
                                     {
                                         per_day_list.Add(StartUnixTimestampMilliseconds.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         StartUnixTimestampMilliseconds = StartUnixTimestampMilliseconds.AddYears(1);

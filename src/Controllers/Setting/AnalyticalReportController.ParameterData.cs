@@ -251,7 +251,7 @@ namespace PharmaApi.Controllers.Setting
                         if (GroupBy == "Monthly")
                         {
                             List<string> hourlyList = new List<string>();
-                            while (StartDate <= EndDate)
+                            while (StartDateTime <= EndDateTime && StartDate.Year * 12 + StartDate.Month <= EndDate.Year * 12 + EndDate.Month)
                             {
                                 hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 StartDate = StartDate.AddMonths(1);
@@ -335,7 +335,7 @@ namespace PharmaApi.Controllers.Setting
                         if (GroupBy == "Yearly")
                         {
                             List<string> hourlyList = new List<string>();
-                            while (StartDate <= EndDate)
+                            while (StartDateTime <= EndDateTime && StartDate.Year <= EndDate.Year)
                             {
                                 hourlyList.Add(StartDate.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 StartDate = StartDate.AddYears(1);

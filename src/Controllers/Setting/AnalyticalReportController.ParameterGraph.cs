@@ -424,7 +424,7 @@ namespace PharmaApi.Controllers.Setting
                             // before paging.
                             List<string>? GeneratedTimestamps = new List<string>();
                             for (DateTime CurrentDate = StartDate;
-                                    CurrentDate <= EndDate;
+                                    StartDateTime <= EndDateTime && CurrentDate.Year * 12 + CurrentDate.Month <= EndDate.Year * 12 + EndDate.Month;
                                     CurrentDate = CurrentDate.AddMonths(1))
                             {
                                 GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
@@ -553,7 +553,7 @@ namespace PharmaApi.Controllers.Setting
                             // EndDate, and the full list is built before paging.
                             List<string>? GeneratedTimestamps = new List<string>();
                             for (DateTime CurrentDate = StartDate;
-                                    CurrentDate <= EndDate;
+                                    StartDateTime <= EndDateTime && CurrentDate.Year <= EndDate.Year;
                                     CurrentDate = CurrentDate.AddYears(1))
                             {
                                 GeneratedTimestamps.Add(CurrentDate.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));

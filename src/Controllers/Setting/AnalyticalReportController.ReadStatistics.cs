@@ -282,7 +282,7 @@ namespace PharmaApi.Controllers.Setting
                                 else if (GroupBy == "Monthly")
                                 {
                                     List<string> ListOfDays = new List<string>();
-                                    while (From <= To)
+                                    while (StartDateTime <= EndDateTime && From.Year * 12 + From.Month <= To.Year * 12 + To.Month)
                                     {
                                         ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddMonths(1);
@@ -392,7 +392,7 @@ namespace PharmaApi.Controllers.Setting
                                 else if (GroupBy == "Yearly")
                                 {
                                     List<string> ListOfDays = new List<string>();
-                                    while (From <= To)
+                                    while (StartDateTime <= EndDateTime && From.Year <= To.Year)
                                     {
                                         ListOfDays.Add(From.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                                         From = From.AddYears(1);

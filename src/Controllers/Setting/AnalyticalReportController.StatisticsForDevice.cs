@@ -211,7 +211,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             List<string> MonthsInterval = new();
 
-                            while (RequestedStartDateTime <= RequestedEndDateTime)
+                            while (StartDateTime <= EndDateTime && RequestedStartDateTime.Year * 12 + RequestedStartDateTime.Month <= RequestedEndDateTime.Year * 12 + RequestedEndDateTime.Month)
                             {
                                 MonthsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddMonths(1);
@@ -273,7 +273,7 @@ namespace PharmaApi.Controllers.Setting
                         {
                             List<string> YearsInterval = new();
 
-                            while (RequestedStartDateTime <= RequestedEndDateTime)
+                            while (StartDateTime <= EndDateTime && RequestedStartDateTime.Year <= RequestedEndDateTime.Year)
                             {
                                 YearsInterval.Add(RequestedStartDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                 RequestedStartDateTime = RequestedStartDateTime.AddYears(1);

@@ -356,7 +356,7 @@ namespace PharmaApi.Controllers.Setting
                                 else if (GroupBy == "Monthly")
                                 {
                                     var Months = new List<string>();
-                                    for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddMonths(1))
+                                    for (; StartDateTime <= EndDateTime && StartDateTimes.Year * 12 + StartDateTimes.Month <= EndDateTimes.Year * 12 + EndDateTimes.Month; StartDateTimes = StartDateTimes.AddMonths(1))
                                     {
                                         Months.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }
@@ -489,7 +489,7 @@ namespace PharmaApi.Controllers.Setting
                                 else if (GroupBy == "Yearly")
                                 {
                                     var Years = new List<string>();
-                                    for (; StartDateTimes <= EndDateTimes; StartDateTimes = StartDateTimes.AddYears(1))
+                                    for (; StartDateTime <= EndDateTime && StartDateTimes.Year <= EndDateTimes.Year; StartDateTimes = StartDateTimes.AddYears(1))
                                     {
                                         Years.Add(StartDateTimes.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture));
                                     }

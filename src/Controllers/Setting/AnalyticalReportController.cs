@@ -147,6 +147,7 @@ namespace PharmaApi.Controllers.Setting
                     );
                 }
 
+                query = SortAndPage(query, sortColumn, sortOrder, skip, take);
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
@@ -232,6 +233,7 @@ namespace PharmaApi.Controllers.Setting
                     );
                 }
 
+                query = SortAndPage(query, sortColumn, sortOrder, skip, take);
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
@@ -315,6 +317,7 @@ namespace PharmaApi.Controllers.Setting
                     );
                 }
 
+                query = SortAndPage(query, sortColumn, sortOrder, skip, take);
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
@@ -405,6 +408,7 @@ namespace PharmaApi.Controllers.Setting
                     query = query.Where(mcb => mcb.GraphType == graphType);
                 }
 
+                query = SortAndPage(query, sortColumn, sortOrder, skip, take);
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
@@ -505,6 +509,7 @@ namespace PharmaApi.Controllers.Setting
                     || mcb.ApplicationUsers.PhoneNumber.Contains(applicationUserName));
                 }
 
+                query = SortAndPage(query, sortColumn, sortOrder, skip, take);
                 var List = await query.Select(Data => new
                 {
                     Data.Id,
@@ -834,6 +839,17 @@ namespace PharmaApi.Controllers.Setting
                 string responseMessage = JsonConvert.SerializeObject(customResponse);
                 return BadRequest(responseMessage);
             }
+        }
+
+        /// <summary>
+        /// Orders the rows by the column that sortBy names, in any case (a name that is no column of
+        /// the rows orders by Id), and returns the page that skip and take ask for.
+        /// </summary>
+        private IQueryable<T> SortAndPage<T>(IQueryable<T> query, string sortColumn, bool sortOrder, int? skip, int? take)
+        {
+            string column = context.Model.FindEntityType(typeof(T)).GetProperties().Select(x => x.Name).FirstOrDefault(x => string.Equals(x, sortColumn, StringComparison.OrdinalIgnoreCase)) ?? "Id";
+            query = sortOrder ? query.OrderByDescending(x => EF.Property<object>(x, column)) : query.OrderBy(x => EF.Property<object>(x, column));
+            return query.Skip(skip.Value).Take(take.Value);
         }
     }
 }

@@ -1345,7 +1345,7 @@ namespace PharmaApi.Controllers.Setting
                 var tokenDescriptor = new SecurityTokenDescriptor
                 {
                     Subject = new ClaimsIdentity(claims),
-                    Expires = DateTime.UtcNow.AddDays(365), // Token expiration time
+                    Expires = DateTime.UtcNow.AddHours(8), // Token expiration time: one working shift, then sign in again
                     Issuer = issuer,
                     Audience = audience,
                     SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(key), SecurityAlgorithms.HmacSha256Signature)
