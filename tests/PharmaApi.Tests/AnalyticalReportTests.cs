@@ -154,7 +154,7 @@ public class AnalyticalReportTests
             Assert.Equal("g", (string)graph["DeviceParameterUomSymbol"]);
             var points = graph["AnalyticalReportGraphDataValueForDeviceParameters"];
             Assert.Equal(3, points.Count());
-            Assert.Equal(Ms(Hour) / 3600000, (long)points.Last()["x"] / 3600000);
+            Assert.Equal(Ms(groupBy is "Monthly" or "Yearly" ? Hour.AddMinutes(30) : Hour), (long)points.Last()["x"]);
             // Stored averages are in kg; the report shows grams.
             var kg = (await api.Get($"AnalyticalReport/ReadStatistics?AnalyticalReportId={r.Id}&{Window(groupBy)}"))["StatisticsForParameters"].Select(x => (double)x["Average"] * 1000);
             Assert.Equal(kg, Ys(points), new Close());
